@@ -1,0 +1,3 @@
+using NINA.Sequencer.Interfaces;
+
+namespace RenvaLix.NINA.Nightfront.Import;

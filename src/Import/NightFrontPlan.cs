@@ -1,0 +1,3 @@
+using NINA.Sequencer.SequenceItem.Imaging;
+
+namespace RenvaLix.NINA.Nightfront.Import;

@@ -1,0 +1,1 @@
+namespace RenvaLix.NINA.Nightfront.Import;
