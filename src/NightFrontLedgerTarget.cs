@@ -1,3 +1,5 @@
+using RenvaLix.NINA.Nightfront.Import;
+
 namespace RenvaLix.NINA.Nightfront
 {
     /// <summary>One ledger 'target' block boiled down to what a record is judged by: its display

@@ -1,3 +1,4 @@
+using RenvaLix.NINA.Nightfront.Import;
 using System.Collections.Generic;
 
 namespace RenvaLix.NINA.Nightfront

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using RenvaLix.NINA.Nightfront.Import;
 
 namespace RenvaLix.NINA.Nightfront
 {

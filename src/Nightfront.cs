@@ -89,7 +89,7 @@ namespace RenvaLix.NINA.Nightfront {
 
             focuserConsumer = new NightFrontFocuserConsumer(focuserMediator, profileService, filterOffsetsPathResolver, () => Settings.Default.ManageFilterOffsets);
             filterOffsetsCommitter = new NightFrontFilterOffsetsCommitter(profileService, filterWheelMediator, filterOffsetsPathResolver, () => Settings.Default.ManageFilterOffsets, () => Settings.Default.FilterOffsetsReferenceFilter, parfocalGroups: () => Settings.Default.FilterOffsetsParfocalGroups);
-            FilterOffsets = new NightFrontFilterOffsetsOptions(profileService, filterOffsetsPathResolver, () => Settings.Default.ManageFilterOffsets, () => Settings.Default.FilterOffsetsReferenceFilter, () => filterOffsetsCommitter, parfocalGroups: () => Settings.Default.FilterOffsetsParfocalGroups, setParfocalGroups: value => { Settings.Default.FilterOffsetsParfocalGroups = value ?? string.Empty; CoreUtil.SaveSettings(Settings.Default); });
+            FilterOffsets = new NightFrontFilterOffsetsOptions(profileService, filterOffsetsPathResolver, () => Settings.Default.ManageFilterOffsets, () => Settings.Default.FilterOffsetsReferenceFilter, () => filterOffsetsCommitter, parfocalGroups: () => Settings.Default.FilterOffsetsParfocalGroups, saveParfocalGroups: value => { Settings.Default.FilterOffsetsParfocalGroups = value ?? string.Empty; CoreUtil.SaveSettings(Settings.Default); });
             // Both handlers are attached before either side starts, so a run that completes right
             // after Start still reaches the committer.
             focuserConsumer.AutoFocusCompleted += filterOffsetsCommitter.OnAutoFocusCompleted;

@@ -18,7 +18,7 @@ namespace RenvaLix.NINA.Nightfront.Activity {
         /// The camera lack is optional and is passed through to each row's description.
         /// </summary>
         public static NightFrontActivityFlatsView From(IEnumerable<NightFrontCalibrationRequirement> requirements,
-            DateTime now, NightFrontCameraLack lacks = null) {
+            DateTime now, NightFrontCameraLack lacks = default) {
             // A null sequence counts as no records, and null records are dropped before both lists
             // are built.
             var slots = (requirements ?? Enumerable.Empty<NightFrontCalibrationRequirement>())
@@ -64,7 +64,7 @@ namespace RenvaLix.NINA.Nightfront.Activity {
 
         /// <summary>The row's text: filter, rotator angle, normalized binning, gain, offset and
         /// readout mode, formatted by NightFrontActivityText.FlatSet.</summary>
-        public static string Describe(NightFrontCalibrationRequirement requirement, NightFrontCameraLack lacks = null)
+        public static string Describe(NightFrontCalibrationRequirement requirement, NightFrontCameraLack lacks = default)
             => NightFrontActivityText.FlatSet(requirement.Filter, requirement.RotationAngle,
                 NightFrontCalibrationRequirement.NormalizedBinning(requirement.Binning),
                 requirement.Gain, requirement.Offset, requirement.ReadoutMode, lacks);

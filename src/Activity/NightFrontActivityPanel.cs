@@ -390,14 +390,14 @@ namespace RenvaLix.NINA.Nightfront.Activity
                 return;
             }
 
-            System.Collections.Generic.IEnumerable<NINA.Sequencer.Container.ISequenceContainer> loaded;
+            System.Collections.Generic.IEnumerable<global::NINA.Sequencer.Container.ISequenceContainer> loaded;
             try
             {
                 // A null list from the mediator leads to an unknown answer below, so the pin is
                 // kept.
                 loaded = sequenceMediator
                     .GetAllTargetsInAdvancedSequence()
-                    ?.Cast<NINA.Sequencer.Container.ISequenceContainer>()
+                    ?.Cast<global::NINA.Sequencer.Container.ISequenceContainer>()
                     .ToList();
             }
             catch (Exception)
@@ -420,7 +420,7 @@ namespace RenvaLix.NINA.Nightfront.Activity
         /// </summary>
         internal static bool? PinIsInLoadedSequence(
             NightFrontContainer pinned,
-            System.Collections.Generic.IEnumerable<NINA.Sequencer.Container.ISequenceContainer> loadedTargets)
+            System.Collections.Generic.IEnumerable<global::NINA.Sequencer.Container.ISequenceContainer> loadedTargets)
         {
             if (pinned == null || loadedTargets == null)
             {
@@ -450,8 +450,8 @@ namespace RenvaLix.NINA.Nightfront.Activity
             return found ? (bool?)false : null;
         }
 
-        private static NINA.Sequencer.Container.ISequenceContainer RootOf(
-            NINA.Sequencer.Container.ISequenceContainer container)
+        private static global::NINA.Sequencer.Container.ISequenceContainer RootOf(
+            global::NINA.Sequencer.Container.ISequenceContainer container)
         {
             var node = container;
             // The walk stops after 1000 steps so that a cyclic Parent chain cannot loop forever.

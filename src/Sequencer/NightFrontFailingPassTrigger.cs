@@ -1,3 +1,16 @@
+using NINA.Core.Enum;
+using NINA.Core.Model;
+using NINA.Core.Utility;
+using NINA.Equipment.Interfaces.Mediator;
+using NINA.Equipment.Interfaces.ViewModel;
+using NINA.Sequencer;
+using NINA.Sequencer.Conditions;
+using NINA.Sequencer.Container;
+using NINA.Sequencer.DragDrop;
+using NINA.Sequencer.SequenceItem;
+using NINA.Sequencer.SequenceItem.Imaging;
+using NINA.Sequencer.Trigger;
+using NINA.Sequencer.Utility.DateTimeProvider;
 namespace RenvaLix.NINA.Nightfront.Sequencer {
     using System;
     using System.Collections.Generic;
@@ -9,19 +22,6 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
     using RenvaLix.NINA.Nightfront.Activity;
     using RenvaLix.NINA.Nightfront.Import;
     using Newtonsoft.Json;
-    using NINA.Core.Enum;
-    using NINA.Core.Model;
-    using NINA.Core.Utility;
-    using NINA.Equipment.Interfaces.Mediator;
-    using NINA.Equipment.Interfaces.ViewModel;
-    using NINA.Sequencer;
-    using NINA.Sequencer.Conditions;
-    using NINA.Sequencer.Container;
-    using NINA.Sequencer.DragDrop;
-    using NINA.Sequencer.SequenceItem;
-    using NINA.Sequencer.SequenceItem.Imaging;
-    using NINA.Sequencer.Trigger;
-    using NINA.Sequencer.Utility.DateTimeProvider;
 
     /// <summary>
     /// The wait taken between passes of a NightFront imaging loop whose every exposure failed at once.

@@ -1,13 +1,4 @@
-using RenvaLix.NINA.Nightfront.Capture;
-using RenvaLix.NINA.Nightfront.Consumes;
 using RenvaLix.NINA.Nightfront.Import;
-using RenvaLix.NINA.Nightfront.Journal;
-using RenvaLix.NINA.Nightfront.Moving;
-using RenvaLix.NINA.Nightfront.Pane;
-using RenvaLix.NINA.Nightfront.Productions;
-using RenvaLix.NINA.Nightfront.Safety;
-using RenvaLix.NINA.Nightfront.Scout;
-using RenvaLix.NINA.Nightfront.Transit;
 using NINA.Core.Enum;
 using NINA.Core.Model;
 using NINA.WPF.Base.Mediator;

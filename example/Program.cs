@@ -1,0 +1,84 @@
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using NINA.Core.Model;
+using NINA.Core.Utility;
+using NINA.Equipment.Interfaces.Mediator;
+using NINA.Equipment.Mediator;
+using NINA.Profile;
+using NINA.Profile.Interfaces;
+using NINA.Sequencer.Conditions;
+using NINA.Sequencer.Container;
+using NINA.Sequencer.SequenceItem;
+using NINA.Sequencer.Trigger;
+using NINA.Sequencer.Utility.DateTimeProvider;
+
+namespace RenvaLix.NINA.Nightfront.Example {
+    /// <summary>
+    /// A short host: composes the plug-in's MEF exports with the stand-in services, prints them by
+    /// their Name, and runs the items named on the command line in a sequence, printing the host's log.
+    /// </summary>
+    public static class Program {
+        public static async Task<int> Main(string[] args) {
+            Logger.Echo = Console.Out;
+            var plugin = typeof(RenvaLix.NINA.Nightfront.Sequencer.NightFrontDatedTimeCondition).Assembly;
+            // Types built on WPF cannot load on a machine without it; the catalog takes the rest.
+            Type[] types;
+            try {
+                types = plugin.GetTypes();
+            } catch (System.Reflection.ReflectionTypeLoadException exception) {
+                types = exception.Types.Where(type => type != null).ToArray();
+                Console.WriteLine($"({exception.Types.Length - types.Length} of the plug-in's types need WPF and cannot load here.)");
+            }
+            using var catalog = new TypeCatalog(types);
+            using var container = new CompositionContainer(catalog);
+            container.ComposeExportedValue<IProfileService>(new ProfileService());
+            container.ComposeExportedValue<IList<IDateTimeProvider>>(new List<IDateTimeProvider>());
+            container.ComposeExportedValue<ICameraMediator>(new CameraMediator());
+            container.ComposeExportedValue<IFocuserMediator>(new FocuserMediator());
+            container.ComposeExportedValue<IFilterWheelMediator>(new FilterWheelMediator());
+            container.ComposeExportedValue<IRotatorMediator>(new RotatorMediator());
+            container.ComposeExportedValue<ITelescopeMediator>(new TelescopeMediator());
+            container.ComposeExportedValue<IGuiderMediator>(new GuiderMediator());
+            container.ComposeExportedValue<IWeatherDataMediator>(new WeatherDataMediator());
+            container.ComposeExportedValue<ISafetyMonitorMediator>(new SafetyMonitorMediator());
+            container.ComposeExportedValue<IDomeMediator>(new DomeMediator());
+
+            Console.WriteLine($"Plug-in {plugin.GetName().Name} {plugin.GetName().Version}: exports");
+            foreach (var part in catalog.Parts) {
+                foreach (var export in part.ExportDefinitions) {
+                    export.Metadata.TryGetValue("Name", out var name);
+                    Console.WriteLine($"  {export.ContractName}: {name ?? part.ToString()}");
+                }
+            }
+
+            if (args.Length == 0) {
+                return 0;
+            }
+            var sequence = new SequentialContainer { Name = "Example sequence" };
+            foreach (var wanted in args) {
+                if (Find<ISequenceItem>(container, wanted) is ISequenceItem item) {
+                    sequence.Add(item);
+                } else if (Find<ISequenceCondition>(container, wanted) is ISequenceCondition condition) {
+                    sequence.Add(condition);
+                } else if (Find<ISequenceTrigger>(container, wanted) is ISequenceTrigger trigger) {
+                    sequence.Add(trigger);
+                } else if (Find<ISequenceContainer>(container, wanted) is ISequenceContainer block) {
+                    sequence.Add(block);
+                } else {
+                    Console.Error.WriteLine($"No export is named '{wanted}'.");
+                    return 2;
+                }
+            }
+            var progress = new Progress<ApplicationStatus>(status => Console.WriteLine($"  status: {status.Status} {status.Status2}"));
+            await sequence.Run(progress, CancellationToken.None);
+            Console.WriteLine($"Sequence finished: {sequence.Status}");
+            return 0;
+        }
+
+        private static T Find<T>(CompositionContainer container, string name) =>
+            container.GetExports<T, IDictionary<string, object>>()
+                .Where(export => export.Metadata.TryGetValue("Name", out var exported) && string.Equals(exported as string, name, StringComparison.OrdinalIgnoreCase))
+                .Select(export => export.Value)
+                .FirstOrDefault();
+    }
+}

@@ -1,0 +1,227 @@
+// Stand-in for the host program's equipment layer (NINA.Equipment): device infos, devices and mediators,
+// only with the members the plug-in calls. Each mediator answers from an in-memory device state that a
+// caller sets (Info, Device); nothing talks to hardware.
+using NINA.Core.Model;
+using NINA.Core.Model.Equipment;
+using NINA.Equipment.Equipment.MyCamera;
+using NINA.Equipment.Equipment.MyFilterWheel;
+using NINA.Equipment.Equipment.MyFocuser;
+using NINA.Equipment.Equipment.MyRotator;
+using NINA.Equipment.Equipment.MySafetyMonitor;
+using NINA.Equipment.Equipment.MyTelescope;
+using NINA.Equipment.Equipment.MyWeatherData;
+using NINA.Equipment.Equipment.MyDome;
+using NINA.Equipment.Interfaces;
+
+namespace NINA.Equipment.Equipment {
+    /// <summary>What every device info holds.</summary>
+    public class DeviceInfo {
+        public bool Connected { get; set; }
+        public string Name { get; set; }
+        public string DeviceId { get; set; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyCamera {
+    public class CameraInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public double Temperature { get; set; } = double.NaN;
+        public double TemperatureSetPoint { get; set; } = double.NaN;
+        public bool CoolerOn { get; set; }
+        public bool CanSetTemperature { get; set; }
+        public short ReadoutModeForNormalImages { get; set; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyFocuser {
+    public class FocuserInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public int Position { get; set; }
+        public double Temperature { get; set; } = double.NaN;
+        public bool IsMoving { get; set; }
+    }
+
+    /// <summary>The outcome of an autofocus run, as the host reports it to focuser consumers.</summary>
+    public class AutoFocusInfo {
+        public AutoFocusInfo(double temperature, int position, string filter, DateTime timestamp) {
+            Temperature = temperature;
+            Position = position;
+            Filter = filter;
+            Timestamp = timestamp;
+        }
+
+        public double Temperature { get; }
+        public int Position { get; }
+        public string Filter { get; }
+        public DateTime Timestamp { get; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyFilterWheel {
+    public class FilterWheelInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public FilterInfo SelectedFilter { get; set; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyRotator {
+    public class RotatorInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public float Position { get; set; }
+        public float MechanicalPosition { get; set; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MySafetyMonitor {
+    public class SafetyMonitorInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public bool IsSafe { get; set; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyTelescope {
+    public class TelescopeInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public bool AtPark { get; set; }
+        public bool CanPark { get; set; }
+        public bool TrackingEnabled { get; set; }
+        public bool CanSetTrackingEnabled { get; set; }
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyWeatherData {
+    public class WeatherDataInfo : NINA.Equipment.Equipment.DeviceInfo {
+        public double Temperature { get; set; } = double.NaN;
+        public double Humidity { get; set; } = double.NaN;
+        public double DewPoint { get; set; } = double.NaN;
+        public double Pressure { get; set; } = double.NaN;
+        public double WindSpeed { get; set; } = double.NaN;
+        public double WindDirection { get; set; } = double.NaN;
+        public double WindGust { get; set; } = double.NaN;
+        public double CloudCover { get; set; } = double.NaN;
+        public double RainRate { get; set; } = double.NaN;
+        public double SkyBrightness { get; set; } = double.NaN;
+        public double SkyQuality { get; set; } = double.NaN;
+        public double SkyTemperature { get; set; } = double.NaN;
+        public double StarFWHM { get; set; } = double.NaN;
+    }
+}
+
+namespace NINA.Equipment.Equipment.MyDome {
+    public class DomeInfo : NINA.Equipment.Equipment.DeviceInfo {
+    }
+}
+
+namespace NINA.Equipment.Interfaces {
+    public interface IDevice {
+        bool Connected { get; }
+        string Name { get; }
+    }
+
+    public interface ICamera : IDevice {
+        double TemperatureSetPoint { get; set; }
+        bool CoolerOn { get; set; }
+    }
+
+    public interface IFocuser : IDevice {
+        int MaxIncrement { get; }
+    }
+
+    /// <summary>Told by the focuser mediator about the focuser and autofocus runs.</summary>
+    public interface IFocuserConsumer : IDisposable {
+        void UpdateDeviceInfo(FocuserInfo deviceInfo);
+        void UpdateEndAutoFocusRun(AutoFocusInfo info);
+        void UpdateUserFocused(FocuserInfo info);
+    }
+
+    public enum TrackingMode {
+        Sidereal,
+        Lunar,
+        Solar,
+        King,
+        Custom,
+        Stopped
+    }
+
+    public interface IDomeFollower {
+    }
+}
+
+namespace NINA.Equipment.Interfaces.Mediator {
+    public interface IDeviceMediator<TInfo> {
+        TInfo GetInfo();
+        IDevice GetDevice();
+        event Func<object, EventArgs, Task> Connected;
+        event Func<object, EventArgs, Task> Disconnected;
+    }
+
+    public interface ICameraMediator : IDeviceMediator<CameraInfo> {
+        Task<bool> CoolCamera(double temperature, TimeSpan duration, IProgress<ApplicationStatus> progress, CancellationToken token);
+    }
+
+    public interface IFocuserMediator : IDeviceMediator<FocuserInfo> {
+        void RegisterConsumer(IFocuserConsumer consumer);
+        void RemoveConsumer(IFocuserConsumer consumer);
+        Task<int> MoveFocuser(int position, CancellationToken token);
+        Task<int> MoveFocuserRelative(int offset, CancellationToken token);
+    }
+
+    public interface IFilterWheelMediator : IDeviceMediator<FilterWheelInfo> {
+        Task<FilterInfo> ChangeFilter(FilterInfo filter, CancellationToken token = default, IProgress<ApplicationStatus> progress = null);
+    }
+
+    public interface IRotatorMediator : IDeviceMediator<RotatorInfo> {
+    }
+
+    public interface ISafetyMonitorMediator : IDeviceMediator<SafetyMonitorInfo> {
+    }
+
+    public interface IWeatherDataMediator : IDeviceMediator<WeatherDataInfo> {
+    }
+
+    public interface IDomeMediator : IDeviceMediator<DomeInfo> {
+    }
+
+    public interface ITelescopeMediator : IDeviceMediator<TelescopeInfo> {
+        bool SetTrackingEnabled(bool enabled);
+        bool SetTrackingMode(TrackingMode mode);
+        Task<bool> ParkTelescope(IProgress<ApplicationStatus> progress, CancellationToken token);
+        Task<bool> UnparkTelescope(IProgress<ApplicationStatus> progress, CancellationToken token);
+    }
+
+    public interface IGuiderMediator {
+    }
+}
+
+namespace NINA.Equipment.Model {
+    using NINA.Core.Model.Equipment;
+
+    /// <summary>What the imaging mediator is asked to take.</summary>
+    public class CaptureSequence {
+        public CaptureSequence() { }
+
+        public CaptureSequence(double exposureTime, string imageType, FilterInfo filterType, BinningMode binning, int totalExposureCount) {
+            ExposureTime = exposureTime;
+            ImageType = imageType;
+            FilterType = filterType;
+            Binning = binning;
+            TotalExposureCount = totalExposureCount;
+        }
+
+        public double ExposureTime { get; set; }
+        public string ImageType { get; set; }
+        public FilterInfo FilterType { get; set; }
+        public BinningMode Binning { get; set; }
+        public int TotalExposureCount { get; set; }
+        public int Gain { get; set; } = -1;
+        public int Offset { get; set; } = -1;
+    }
+}
+
+namespace NINA.Equipment.Interfaces.Mediator {
+    using NINA.Equipment.Model;
+    using NINA.Image.Interfaces;
+
+    /// <summary>A frame as the camera returned it.</summary>
+    public interface IExposureData {
+        Task<IImageData> ToImageData(IProgress<ApplicationStatus> progress = null, CancellationToken token = default);
+    }
+
+    public interface IImagingMediator {
+        Task<IExposureData> CaptureImage(CaptureSequence sequence, CancellationToken token, IProgress<ApplicationStatus> progress);
+    }
+}

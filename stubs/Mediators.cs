@@ -1,0 +1,117 @@
+// Stand-in for the host program's device mediators: each answers from an in-memory device state
+// (Info, Device) that a caller sets; nothing talks to hardware.
+using NINA.Core.Model;
+using NINA.Core.Model.Equipment;
+using NINA.Equipment.Equipment.MyCamera;
+using NINA.Equipment.Equipment.MyDome;
+using NINA.Equipment.Equipment.MyFilterWheel;
+using NINA.Equipment.Equipment.MyFocuser;
+using NINA.Equipment.Equipment.MyRotator;
+using NINA.Equipment.Equipment.MySafetyMonitor;
+using NINA.Equipment.Equipment.MyTelescope;
+using NINA.Equipment.Equipment.MyWeatherData;
+using NINA.Equipment.Interfaces;
+using NINA.Equipment.Interfaces.Mediator;
+
+namespace NINA.Equipment.Mediator {
+    /// <summary>What every stand-in mediator shares: the device state and its connect events.</summary>
+    public abstract class DeviceMediator<TInfo> : IDeviceMediator<TInfo> where TInfo : new() {
+        public TInfo Info { get; set; } = new TInfo();
+        public IDevice Device { get; set; }
+        public TInfo GetInfo() => Info;
+        public IDevice GetDevice() => Device;
+        public event Func<object, EventArgs, Task> Connected;
+        public event Func<object, EventArgs, Task> Disconnected;
+
+        /// <summary>Raises Connected or Disconnected, as the host does when a device comes or goes.</summary>
+        public Task RaiseConnectionChanged(bool connected) =>
+            (connected ? Connected : Disconnected)?.Invoke(this, EventArgs.Empty) ?? Task.CompletedTask;
+    }
+
+    public class CameraMediator : DeviceMediator<CameraInfo>, ICameraMediator {
+        public Task<bool> CoolCamera(double temperature, TimeSpan duration, IProgress<ApplicationStatus> progress, CancellationToken token) {
+            token.ThrowIfCancellationRequested();
+            if (!Info.Connected || !Info.CanSetTemperature) {
+                return Task.FromResult(false);
+            }
+            Info.TemperatureSetPoint = temperature;
+            Info.CoolerOn = true;
+            Info.Temperature = temperature;
+            return Task.FromResult(true);
+        }
+    }
+
+    public class FocuserMediator : DeviceMediator<FocuserInfo>, IFocuserMediator {
+        private readonly List<IFocuserConsumer> consumers = new List<IFocuserConsumer>();
+
+        public IReadOnlyList<IFocuserConsumer> Consumers => consumers;
+
+        public void RegisterConsumer(IFocuserConsumer consumer) => consumers.Add(consumer);
+
+        public void RemoveConsumer(IFocuserConsumer consumer) => consumers.Remove(consumer);
+
+        public Task<int> MoveFocuser(int position, CancellationToken token) {
+            token.ThrowIfCancellationRequested();
+            Info.Position = position;
+            consumers.ToList().ForEach(consumer => consumer.UpdateDeviceInfo(Info));
+            return Task.FromResult(Info.Position);
+        }
+
+        public Task<int> MoveFocuserRelative(int offset, CancellationToken token) => MoveFocuser(Info.Position + offset, token);
+
+        /// <summary>Tells the consumers that an autofocus run ended, as the host does.</summary>
+        public void BroadcastAutoFocusRun(AutoFocusInfo info) => consumers.ToList().ForEach(consumer => consumer.UpdateEndAutoFocusRun(info));
+    }
+
+    public class FilterWheelMediator : DeviceMediator<FilterWheelInfo>, IFilterWheelMediator {
+        public Task<FilterInfo> ChangeFilter(FilterInfo filter, CancellationToken token = default, IProgress<ApplicationStatus> progress = null) {
+            token.ThrowIfCancellationRequested();
+            Info.SelectedFilter = filter;
+            return Task.FromResult(filter);
+        }
+    }
+
+    public class RotatorMediator : DeviceMediator<RotatorInfo>, IRotatorMediator {
+    }
+
+    public class SafetyMonitorMediator : DeviceMediator<SafetyMonitorInfo>, ISafetyMonitorMediator {
+    }
+
+    public class WeatherDataMediator : DeviceMediator<WeatherDataInfo>, IWeatherDataMediator {
+    }
+
+    public class DomeMediator : DeviceMediator<DomeInfo>, IDomeMediator {
+    }
+
+    public class TelescopeMediator : DeviceMediator<TelescopeInfo>, ITelescopeMediator {
+        public bool SetTrackingEnabled(bool enabled) {
+            if (!Info.Connected || !Info.CanSetTrackingEnabled) {
+                return false;
+            }
+            Info.TrackingEnabled = enabled;
+            return true;
+        }
+
+        public bool SetTrackingMode(TrackingMode mode) => SetTrackingEnabled(mode != TrackingMode.Stopped);
+
+        public Task<bool> ParkTelescope(IProgress<ApplicationStatus> progress, CancellationToken token) {
+            if (!Info.Connected || !Info.CanPark) {
+                return Task.FromResult(false);
+            }
+            Info.AtPark = true;
+            Info.TrackingEnabled = false;
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> UnparkTelescope(IProgress<ApplicationStatus> progress, CancellationToken token) {
+            if (!Info.Connected) {
+                return Task.FromResult(false);
+            }
+            Info.AtPark = false;
+            return Task.FromResult(true);
+        }
+    }
+
+    public class GuiderMediator : IGuiderMediator {
+    }
+}

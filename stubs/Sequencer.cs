@@ -1,0 +1,434 @@
+// Stand-in for the host program's sequencer (NINA.Sequencer): only the types and members the plug-in
+// calls, written from its callers. Plain but working: a container runs its items in order while its
+// conditions hold, and runs its triggers before and after each item; items set their status.
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using NINA.Core.Enum;
+using NINA.Core.Model;
+using NINA.Sequencer.Conditions;
+using NINA.Sequencer.Container;
+using NINA.Sequencer.Trigger;
+using NINA.Sequencer.Validations;
+
+namespace NINA.Sequencer.SequenceItem {
+    /// <summary>One entry of a sequence.</summary>
+    public interface ISequenceItem : ISequenceEntity, INotifyPropertyChanged {
+        string Name { get; set; }
+        string Description { get; set; }
+        string Category { get; set; }
+        SequenceEntityStatus Status { get; set; }
+        ISequenceContainer Parent { get; }
+        int Attempts { get; set; }
+        void AttachNewParent(ISequenceContainer newParent);
+        Task Run(IProgress<ApplicationStatus> progress, CancellationToken token);
+        Task Execute(IProgress<ApplicationStatus> progress, CancellationToken token);
+        void Skip();
+        void ResetProgress();
+        TimeSpan GetEstimatedDuration();
+        void Initialize();
+        void Teardown();
+        void SequenceBlockInitialize();
+        void SequenceBlockStarted();
+        void SequenceBlockFinished();
+        void SequenceBlockTeardown();
+        object Clone();
+    }
+
+    /// <summary>What items, conditions and triggers share.</summary>
+    public interface ISequenceEntity {
+        string Name { get; set; }
+        SequenceEntityStatus Status { get; set; }
+        ISequenceContainer Parent { get; }
+    }
+
+    /// <summary>The host's property-changed base for sequence entities.</summary>
+    public abstract class SequenceEntity : ISequenceEntity, INotifyPropertyChanged {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        private string name;
+        public string Name { get => name; set { name = value; RaisePropertyChanged(); } }
+        public string Description { get; set; }
+        public string Category { get; set; }
+        public object Icon { get; set; }
+
+        private SequenceEntityStatus status;
+        public SequenceEntityStatus Status { get => status; set { status = value; RaisePropertyChanged(); } }
+
+        public ISequenceContainer Parent { get; private set; }
+
+        public virtual void AttachNewParent(ISequenceContainer newParent) {
+            Parent = newParent;
+            AfterParentChanged();
+        }
+
+        public virtual void AfterParentChanged() { }
+        public virtual void Initialize() { }
+        public virtual void Teardown() { }
+        public virtual void SequenceBlockInitialize() { }
+        public virtual void SequenceBlockStarted() { }
+        public virtual void SequenceBlockFinished() { }
+        public virtual void SequenceBlockTeardown() { }
+
+        /// <summary>Copies the name and look of another entity onto a clone.</summary>
+        protected void CopyMetaData(SequenceEntity other) {
+            Name = other.Name;
+            Description = other.Description;
+            Category = other.Category;
+            Icon = other.Icon;
+        }
+
+        public abstract object Clone();
+    }
+
+    /// <summary>A sequence instruction: Run sets the status around Execute.</summary>
+    public abstract class SequenceItem : SequenceEntity, ISequenceItem {
+        protected SequenceItem() { }
+
+        protected SequenceItem(SequenceItem copyMe) {
+            CopyMetaData(copyMe);
+            Attempts = copyMe.Attempts;
+            ErrorBehavior = copyMe.ErrorBehavior;
+        }
+
+        public int Attempts { get; set; } = 1;
+        public InstructionErrorBehavior ErrorBehavior { get; set; } = InstructionErrorBehavior.ContinueOnError;
+
+        public abstract Task Execute(IProgress<ApplicationStatus> progress, CancellationToken token);
+
+        public virtual async Task Run(IProgress<ApplicationStatus> progress, CancellationToken token) {
+            if (Status == SequenceEntityStatus.DISABLED || Status == SequenceEntityStatus.SKIPPED) {
+                return;
+            }
+            Status = SequenceEntityStatus.RUNNING;
+            for (int attempt = 1; ; attempt++) {
+                try {
+                    await Execute(progress, token);
+                    Status = SequenceEntityStatus.FINISHED;
+                    return;
+                } catch (OperationCanceledException) {
+                    Status = SequenceEntityStatus.CREATED;
+                    throw;
+                } catch (Exception exception) {
+                    if (attempt < Math.Max(1, Attempts)) {
+                        continue;
+                    }
+                    Status = SequenceEntityStatus.FAILED;
+                    NINA.Core.Utility.Logger.Error($"{Name}: {exception.Message}");
+                    if (ErrorBehavior != InstructionErrorBehavior.ContinueOnError) {
+                        throw new SequenceEntityFailedException(exception.Message, exception);
+                    }
+                    return;
+                }
+            }
+        }
+
+        public virtual void Skip() => Status = SequenceEntityStatus.SKIPPED;
+        public virtual void ResetProgress() => Status = SequenceEntityStatus.CREATED;
+        public virtual TimeSpan GetEstimatedDuration() => TimeSpan.Zero;
+        public virtual Task Interrupt() => Parent?.Interrupt() ?? Task.CompletedTask;
+    }
+
+    /// <summary>Thrown when an instruction fails and its error behaviour stops the sequence.</summary>
+    public class SequenceEntityFailedException : Exception {
+        public SequenceEntityFailedException() { }
+        public SequenceEntityFailedException(string message) : base(message) { }
+        public SequenceEntityFailedException(string message, Exception inner) : base(message, inner) { }
+    }
+}
+
+namespace NINA.Sequencer.Container {
+    using NINA.Sequencer.SequenceItem;
+
+    /// <summary>A sequence block holding items, conditions and triggers.</summary>
+    public interface ISequenceContainer : ISequenceItem {
+        IList<ISequenceItem> Items { get; }
+        IList<ISequenceItem> GetItemsSnapshot();
+        IList<ISequenceCondition> Conditions { get; }
+        IList<ISequenceTrigger> Triggers { get; }
+        void Add(ISequenceItem item);
+        bool Remove(ISequenceItem item);
+        void Add(ISequenceCondition condition);
+        bool Remove(ISequenceCondition condition);
+        void Add(ISequenceTrigger trigger);
+        bool Remove(ISequenceTrigger trigger);
+        Task Interrupt();
+        bool CheckConditions(ISequenceItem previousItem, ISequenceItem nextItem);
+    }
+
+    /// <summary>Runs its items one after the other, looping while its conditions hold.</summary>
+    public class SequentialContainer : SequenceItem, ISequenceContainer, IConditionable, ITriggerable {
+        private readonly object lockObject = new object();
+        private CancellationTokenSource interruptSource;
+
+        public SequentialContainer() { }
+
+        public IList<ISequenceItem> Items { get; } = new ObservableCollection<ISequenceItem>();
+        public IList<ISequenceCondition> Conditions { get; } = new ObservableCollection<ISequenceCondition>();
+        public IList<ISequenceTrigger> Triggers { get; } = new ObservableCollection<ISequenceTrigger>();
+        public bool IsExpanded { get; set; } = true;
+
+        public IList<ISequenceItem> GetItemsSnapshot() {
+            lock (lockObject) {
+                return Items.ToList();
+            }
+        }
+
+        public IList<ISequenceCondition> GetConditionsSnapshot() => Conditions.ToList();
+
+        public IList<ISequenceTrigger> GetTriggersSnapshot() => Triggers.ToList();
+
+        public virtual void Add(ISequenceItem item) {
+            lock (lockObject) {
+                Items.Add(item);
+            }
+            item.AttachNewParent(this);
+        }
+
+        public virtual bool Remove(ISequenceItem item) {
+            lock (lockObject) {
+                return Items.Remove(item);
+            }
+        }
+
+        public virtual void Add(ISequenceCondition condition) {
+            Conditions.Add(condition);
+            condition.AttachNewParent(this);
+        }
+
+        public virtual bool Remove(ISequenceCondition condition) => Conditions.Remove(condition);
+
+        public virtual void Add(ISequenceTrigger trigger) {
+            Triggers.Add(trigger);
+            trigger.AttachNewParent(this);
+        }
+
+        public virtual bool Remove(ISequenceTrigger trigger) => Triggers.Remove(trigger);
+
+        public virtual Task Interrupt() {
+            interruptSource?.Cancel();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>True while every condition lets the loop go on.</summary>
+        public virtual bool CheckConditions(ISequenceItem previousItem, ISequenceItem nextItem) {
+            foreach (var condition in Conditions.ToList()) {
+                if (condition.Status != SequenceEntityStatus.DISABLED && !condition.Check(previousItem, nextItem)) {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>Runs each trigger whose ShouldTrigger says so, before the next item.</summary>
+        public virtual async Task RunTriggers(ISequenceItem previousItem, ISequenceItem nextItem, IProgress<ApplicationStatus> progress, CancellationToken token) {
+            foreach (var trigger in Triggers.ToList()) {
+                if (trigger.Status != SequenceEntityStatus.DISABLED && trigger.ShouldTrigger(previousItem, nextItem)) {
+                    await trigger.Run(this, progress, token);
+                }
+            }
+        }
+
+        /// <summary>Runs each trigger whose ShouldTriggerAfter says so, after the previous item.</summary>
+        public virtual async Task RunTriggersAfter(ISequenceItem previousItem, ISequenceItem nextItem, IProgress<ApplicationStatus> progress, CancellationToken token) {
+            foreach (var trigger in Triggers.ToList()) {
+                if (trigger.Status != SequenceEntityStatus.DISABLED && trigger.ShouldTriggerAfter(previousItem, nextItem)) {
+                    await trigger.Run(this, progress, token);
+                }
+            }
+        }
+
+        public override async Task Execute(IProgress<ApplicationStatus> progress, CancellationToken token) {
+            using var source = CancellationTokenSource.CreateLinkedTokenSource(token);
+            interruptSource = source;
+            foreach (var condition in Conditions.ToList()) {
+                condition.SequenceBlockInitialize();
+            }
+            foreach (var trigger in Triggers.ToList()) {
+                trigger.SequenceBlockInitialize();
+            }
+            try {
+                ISequenceItem previous = null;
+                do {
+                    foreach (var condition in Conditions.ToList()) {
+                        condition.SequenceBlockStarted();
+                    }
+                    foreach (var item in Items.ToList()) {
+                        if (item.Status == SequenceEntityStatus.DISABLED || item.Status == SequenceEntityStatus.FINISHED || item.Status == SequenceEntityStatus.SKIPPED) {
+                            continue;
+                        }
+                        if (!CheckConditions(previous, item)) {
+                            break;
+                        }
+                        await RunTriggers(previous, item, progress, source.Token);
+                        await item.Run(progress, source.Token);
+                        await RunTriggersAfter(item, null, progress, source.Token);
+                        previous = item;
+                    }
+                    foreach (var condition in Conditions.ToList()) {
+                        condition.SequenceBlockFinished();
+                    }
+                    if (Conditions.Count == 0 || !CheckConditions(previous, null)) {
+                        break;
+                    }
+                    foreach (var item in Items.ToList()) {
+                        if (item.Status != SequenceEntityStatus.DISABLED) {
+                            item.ResetProgress();
+                        }
+                    }
+                } while (!source.Token.IsCancellationRequested);
+            } catch (OperationCanceledException) when (!token.IsCancellationRequested) {
+                // An interrupt ends the block without failing it.
+            } finally {
+                interruptSource = null;
+                foreach (var condition in Conditions.ToList()) {
+                    condition.SequenceBlockTeardown();
+                }
+                foreach (var trigger in Triggers.ToList()) {
+                    trigger.SequenceBlockTeardown();
+                }
+            }
+        }
+
+        public override void ResetProgress() {
+            base.ResetProgress();
+            foreach (var item in Items.ToList()) {
+                item.ResetProgress();
+            }
+        }
+
+        public override TimeSpan GetEstimatedDuration() =>
+            Items.Aggregate(TimeSpan.Zero, (sum, item) => sum + item.GetEstimatedDuration());
+
+        public override object Clone() {
+            var clone = new SequentialContainer();
+            clone.CopyMetaData(this);
+            foreach (var item in Items) {
+                clone.Add((ISequenceItem)item.Clone());
+            }
+            foreach (var condition in Conditions) {
+                clone.Add((ISequenceCondition)condition.Clone());
+            }
+            foreach (var trigger in Triggers) {
+                clone.Add((ISequenceTrigger)trigger.Clone());
+            }
+            return clone;
+        }
+    }
+}
+
+namespace NINA.Sequencer.Conditions {
+    using NINA.Sequencer.Container;
+    using NINA.Sequencer.SequenceItem;
+
+    /// <summary>A container that holds conditions.</summary>
+    public interface IConditionable {
+        IList<ISequenceCondition> GetConditionsSnapshot();
+        void Add(ISequenceCondition condition);
+        bool Remove(ISequenceCondition condition);
+    }
+
+    /// <summary>A loop condition of a container.</summary>
+    public interface ISequenceCondition : ISequenceEntity, INotifyPropertyChanged {
+        string Name { get; set; }
+        SequenceEntityStatus Status { get; set; }
+        ISequenceContainer Parent { get; }
+        void AttachNewParent(ISequenceContainer newParent);
+        bool Check(ISequenceItem previousItem, ISequenceItem nextItem);
+        void ResetProgress();
+        void SequenceBlockInitialize();
+        void SequenceBlockStarted();
+        void SequenceBlockFinished();
+        void SequenceBlockTeardown();
+        object Clone();
+    }
+
+    /// <summary>Base of the plug-in's conditions.</summary>
+    public abstract class SequenceCondition : SequenceEntity, ISequenceCondition {
+        protected SequenceCondition() { }
+
+        protected SequenceCondition(SequenceCondition copyMe) => CopyMetaData(copyMe);
+
+        public abstract bool Check(ISequenceItem previousItem, ISequenceItem nextItem);
+
+        public virtual void ResetProgress() { }
+    }
+}
+
+namespace NINA.Sequencer.Trigger {
+    using NINA.Sequencer.Container;
+    using NINA.Sequencer.SequenceItem;
+
+    /// <summary>Something a container runs between its items.</summary>
+    public interface ISequenceTrigger : ISequenceEntity, INotifyPropertyChanged {
+        string Name { get; set; }
+        SequenceEntityStatus Status { get; set; }
+        ISequenceContainer Parent { get; }
+        void AttachNewParent(ISequenceContainer newParent);
+        bool ShouldTrigger(ISequenceItem previousItem, ISequenceItem nextItem);
+        bool ShouldTriggerAfter(ISequenceItem previousItem, ISequenceItem nextItem);
+        Task Run(ISequenceContainer context, IProgress<ApplicationStatus> progress, CancellationToken token);
+        void SequenceBlockInitialize();
+        void SequenceBlockStarted();
+        void SequenceBlockFinished();
+        void SequenceBlockTeardown();
+        object Clone();
+    }
+
+    /// <summary>Base of the plug-in's triggers: Run sets the status around Execute.</summary>
+    public abstract class SequenceTrigger : SequenceEntity, ISequenceTrigger {
+        protected SequenceTrigger() { }
+
+        protected SequenceTrigger(SequenceTrigger copyMe) => CopyMetaData(copyMe);
+
+        public SequentialContainer TriggerRunner { get; protected set; } = new SequentialContainer();
+
+        public abstract Task Execute(ISequenceContainer context, IProgress<ApplicationStatus> progress, CancellationToken token);
+
+        public abstract bool ShouldTrigger(ISequenceItem previousItem, ISequenceItem nextItem);
+
+        public virtual bool ShouldTriggerAfter(ISequenceItem previousItem, ISequenceItem nextItem) => false;
+
+        public virtual async Task Run(ISequenceContainer context, IProgress<ApplicationStatus> progress, CancellationToken token) {
+            Status = SequenceEntityStatus.RUNNING;
+            try {
+                await Execute(context, progress, token);
+                Status = SequenceEntityStatus.FINISHED;
+            } catch (OperationCanceledException) {
+                Status = SequenceEntityStatus.CREATED;
+                throw;
+            } catch (Exception exception) {
+                Status = SequenceEntityStatus.FAILED;
+                NINA.Core.Utility.Logger.Error($"{Name}: {exception.Message}");
+            }
+        }
+    }
+
+    /// <summary>A container whose triggers can be asked to run.</summary>
+    public interface ITriggerable {
+        IList<ISequenceTrigger> GetTriggersSnapshot();
+        void Add(ISequenceTrigger trigger);
+        bool Remove(ISequenceTrigger trigger);
+        Task RunTriggers(ISequenceItem previousItem, ISequenceItem nextItem, IProgress<ApplicationStatus> progress, CancellationToken token);
+        Task RunTriggersAfter(ISequenceItem previousItem, ISequenceItem nextItem, IProgress<ApplicationStatus> progress, CancellationToken token);
+    }
+}
+
+namespace NINA.Sequencer.Validations {
+    /// <summary>An entity that reports what keeps it from running.</summary>
+    public interface IValidatable {
+        IList<string> Issues { get; }
+        bool Validate();
+    }
+}
+
+namespace NINA.Sequencer.Utility.DateTimeProvider {
+    /// <summary>A source of the time of day a time condition or wait holds to.</summary>
+    public interface IDateTimeProvider {
+        string Name { get; }
+        DateTime GetDateTime(object context);
+    }
+}
