@@ -2,12 +2,13 @@
 // written from its callers. The log goes to an in-memory list and, when Logger.Echo is set, to the console.
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Configuration;
 using System.Windows;
 
 namespace NINA.Core.Utility {
     /// <summary>The host's log: every line is kept in <see cref="Lines"/> and echoed when asked.</summary>
-    public static class Logger {
+    public static partial class Logger {
         public static ConcurrentQueue<string> Lines { get; } = new ConcurrentQueue<string>();
         public static TextWriter Echo { get; set; }
 
@@ -17,19 +18,19 @@ namespace NINA.Core.Utility {
             Echo?.WriteLine(line);
         }
 
-        public static void Info(string message) => Write("INFO", message);
-        public static void Warning(string message) => Write("WARNING", message);
-        public static void Debug(string message) => Write("DEBUG", message);
-        public static void Error(string message) => Write("ERROR", message);
-        public static void Error(Exception exception) => Write("ERROR", exception?.ToString());
-        public static void Error(string message, Exception exception) => Write("ERROR", message + " " + exception);
+        public static void Info(string message, [CallerMemberName] string memberName = "") => Write("INFO", message);
+        public static void Warning(string message, [CallerMemberName] string memberName = "") => Write("WARNING", message);
+        public static void Debug(string message, [CallerMemberName] string memberName = "") => Write("DEBUG", message);
+        public static void Error(string message, [CallerMemberName] string memberName = "") => Write("ERROR", message);
+        public static void Error(Exception exception, [CallerMemberName] string memberName = "") => Write("ERROR", exception?.ToString());
+        public static void Error(string message, Exception exception, [CallerMemberName] string memberName = "") => Write("ERROR", message + " " + exception);
     }
 
     /// <summary>Host helpers the plug-in calls.</summary>
-    public static class CoreUtil {
+    public static partial class CoreUtil {
         public static string APPLICATIONTEMPPATH { get; set; } = Path.Combine(Path.GetTempPath(), "NINA");
 
-        public static void SaveSettings(ApplicationSettingsBase settings) {
+        public static void SaveSettings(ApplicationSettingsBase settings, [CallerMemberName] string caller = "") {
             try {
                 settings.Save();
             } catch (Exception exception) {
@@ -51,7 +52,7 @@ namespace NINA.Core.Utility {
 
 namespace NINA.Core.Utility.Notification {
     /// <summary>The host's toast notifications, kept in a list for the example host and the tests.</summary>
-    public static class Notification {
+    public static partial class Notification {
         public static ConcurrentQueue<string> Shown { get; } = new ConcurrentQueue<string>();
 
         public static void ShowInformation(string message) => Show("Information", message);
@@ -68,7 +69,7 @@ namespace NINA.Core.Utility.Notification {
 
 namespace NINA.Core.MyMessageBox {
     /// <summary>The host's message box; <see cref="Answer"/> decides what a stand-in user clicks.</summary>
-    public static class MyMessageBox {
+    public static partial class MyMessageBox {
         public static Func<string, MessageBoxButton, MessageBoxResult, MessageBoxResult> Answer { get; set; } = (text, buttons, defaultResult) => defaultResult;
 
         public static MessageBoxResult Show(string text, string caption, MessageBoxButton buttons, MessageBoxResult defaultResult) {
@@ -80,7 +81,7 @@ namespace NINA.Core.MyMessageBox {
 
 namespace NINA.Core.Model {
     /// <summary>A progress line the host shows in its status bar.</summary>
-    public class ApplicationStatus {
+    public partial class ApplicationStatus {
         public string Source { get; set; }
         public string Status { get; set; }
         public string Status2 { get; set; }
@@ -130,7 +131,7 @@ namespace NINA.Core.Enum {
 
 namespace NINA.Core.Model.Equipment {
     /// <summary>One filter of the profile's filter wheel list.</summary>
-    public class FilterInfo {
+    public partial class FilterInfo {
         public FilterInfo() { }
 
         public FilterInfo(string name, int focusOffset, short position) {
@@ -147,14 +148,14 @@ namespace NINA.Core.Model.Equipment {
     }
 
     /// <summary>A camera binning.</summary>
-    public class BinningMode {
-        public BinningMode(short x, short y) {
+    public partial class BinningMode {
+        public BinningMode(int x, int y) {
             X = x;
             Y = y;
         }
 
-        public short X { get; set; }
-        public short Y { get; set; }
+        public int X { get; set; }
+        public int Y { get; set; }
         public string Name => $"{X}x{Y}";
         public override string ToString() => Name;
     }

@@ -15,7 +15,7 @@ using NINA.Equipment.Interfaces;
 
 namespace NINA.Equipment.Equipment {
     /// <summary>What every device info holds.</summary>
-    public class DeviceInfo {
+    public partial class DeviceInfo {
         public bool Connected { get; set; }
         public string Name { get; set; }
         public string DeviceId { get; set; }
@@ -23,25 +23,27 @@ namespace NINA.Equipment.Equipment {
 }
 
 namespace NINA.Equipment.Equipment.MyCamera {
-    public class CameraInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class CameraInfo : NINA.Equipment.Equipment.DeviceInfo {
         public double Temperature { get; set; } = double.NaN;
         public double TemperatureSetPoint { get; set; } = double.NaN;
         public bool CoolerOn { get; set; }
         public bool CanSetTemperature { get; set; }
         public short ReadoutModeForNormalImages { get; set; }
+        public double ExposureMin { get; set; }
+        public double ExposureMax { get; set; } = 3600;
     }
 }
 
 namespace NINA.Equipment.Equipment.MyFocuser {
-    public class FocuserInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class FocuserInfo : NINA.Equipment.Equipment.DeviceInfo {
         public int Position { get; set; }
         public double Temperature { get; set; } = double.NaN;
         public bool IsMoving { get; set; }
     }
 
     /// <summary>The outcome of an autofocus run, as the host reports it to focuser consumers.</summary>
-    public class AutoFocusInfo {
-        public AutoFocusInfo(double temperature, int position, string filter, DateTime timestamp) {
+    public partial class AutoFocusInfo {
+        public AutoFocusInfo(double temperature, double position, string filter, DateTime timestamp) {
             Temperature = temperature;
             Position = position;
             Filter = filter;
@@ -49,33 +51,33 @@ namespace NINA.Equipment.Equipment.MyFocuser {
         }
 
         public double Temperature { get; }
-        public int Position { get; }
+        public double Position { get; }
         public string Filter { get; }
         public DateTime Timestamp { get; }
     }
 }
 
 namespace NINA.Equipment.Equipment.MyFilterWheel {
-    public class FilterWheelInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class FilterWheelInfo : NINA.Equipment.Equipment.DeviceInfo {
         public FilterInfo SelectedFilter { get; set; }
     }
 }
 
 namespace NINA.Equipment.Equipment.MyRotator {
-    public class RotatorInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class RotatorInfo : NINA.Equipment.Equipment.DeviceInfo {
         public float Position { get; set; }
         public float MechanicalPosition { get; set; }
     }
 }
 
 namespace NINA.Equipment.Equipment.MySafetyMonitor {
-    public class SafetyMonitorInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class SafetyMonitorInfo : NINA.Equipment.Equipment.DeviceInfo {
         public bool IsSafe { get; set; }
     }
 }
 
 namespace NINA.Equipment.Equipment.MyTelescope {
-    public class TelescopeInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class TelescopeInfo : NINA.Equipment.Equipment.DeviceInfo {
         public bool AtPark { get; set; }
         public bool CanPark { get; set; }
         public bool TrackingEnabled { get; set; }
@@ -84,7 +86,7 @@ namespace NINA.Equipment.Equipment.MyTelescope {
 }
 
 namespace NINA.Equipment.Equipment.MyWeatherData {
-    public class WeatherDataInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class WeatherDataInfo : NINA.Equipment.Equipment.DeviceInfo {
         public double Temperature { get; set; } = double.NaN;
         public double Humidity { get; set; } = double.NaN;
         public double DewPoint { get; set; } = double.NaN;
@@ -102,27 +104,27 @@ namespace NINA.Equipment.Equipment.MyWeatherData {
 }
 
 namespace NINA.Equipment.Equipment.MyDome {
-    public class DomeInfo : NINA.Equipment.Equipment.DeviceInfo {
+    public partial class DomeInfo : NINA.Equipment.Equipment.DeviceInfo {
     }
 }
 
 namespace NINA.Equipment.Interfaces {
-    public interface IDevice {
+    public partial interface IDevice {
         bool Connected { get; }
         string Name { get; }
     }
 
-    public interface ICamera : IDevice {
+    public partial interface ICamera : IDevice {
         double TemperatureSetPoint { get; set; }
         bool CoolerOn { get; set; }
     }
 
-    public interface IFocuser : IDevice {
+    public partial interface IFocuser : IDevice {
         int MaxIncrement { get; }
     }
 
     /// <summary>Told by the focuser mediator about the focuser and autofocus runs.</summary>
-    public interface IFocuserConsumer : IDisposable {
+    public partial interface IFocuserConsumer : IDisposable {
         void UpdateDeviceInfo(FocuserInfo deviceInfo);
         void UpdateEndAutoFocusRun(AutoFocusInfo info);
         void UpdateUserFocused(FocuserInfo info);
@@ -137,61 +139,83 @@ namespace NINA.Equipment.Interfaces {
         Stopped
     }
 
-    public interface IDomeFollower {
+    public partial interface IDomeFollower {
     }
 }
 
+namespace NINA.Equipment.Interfaces.ViewModel {
+    public partial interface ICameraVM { }
+    public partial interface IFocuserVM { }
+    public partial interface IFilterWheelVM { }
+    public partial interface IRotatorVM { }
+    public partial interface ISafetyMonitorVM { }
+    public partial interface IWeatherDataVM { }
+    public partial interface IDomeVM { }
+    public partial interface ITelescopeVM { }
+}
+
 namespace NINA.Equipment.Interfaces.Mediator {
-    public interface IDeviceMediator<TInfo> {
+    public partial interface ISafetyMonitorConsumer {
+    }
+
+    public partial interface IDeviceMediator<TViewModel, TConsumer, TInfo> {
         TInfo GetInfo();
         IDevice GetDevice();
         event Func<object, EventArgs, Task> Connected;
         event Func<object, EventArgs, Task> Disconnected;
     }
 
-    public interface ICameraMediator : IDeviceMediator<CameraInfo> {
+    public partial interface ICameraMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.ICameraVM, ICameraConsumer, CameraInfo> {
         Task<bool> CoolCamera(double temperature, TimeSpan duration, IProgress<ApplicationStatus> progress, CancellationToken token);
     }
 
-    public interface IFocuserMediator : IDeviceMediator<FocuserInfo> {
+    public partial interface IFocuserMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.IFocuserVM, IFocuserConsumer, FocuserInfo> {
         void RegisterConsumer(IFocuserConsumer consumer);
         void RemoveConsumer(IFocuserConsumer consumer);
         Task<int> MoveFocuser(int position, CancellationToken token);
         Task<int> MoveFocuserRelative(int offset, CancellationToken token);
     }
 
-    public interface IFilterWheelMediator : IDeviceMediator<FilterWheelInfo> {
+    public partial interface IFilterWheelMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.IFilterWheelVM, IFilterWheelConsumer, FilterWheelInfo> {
         Task<FilterInfo> ChangeFilter(FilterInfo filter, CancellationToken token = default, IProgress<ApplicationStatus> progress = null);
     }
 
-    public interface IRotatorMediator : IDeviceMediator<RotatorInfo> {
+    public partial interface IRotatorMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.IRotatorVM, IRotatorConsumer, RotatorInfo> {
     }
 
-    public interface ISafetyMonitorMediator : IDeviceMediator<SafetyMonitorInfo> {
+    public partial interface ISafetyMonitorMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.ISafetyMonitorVM, ISafetyMonitorConsumer, SafetyMonitorInfo> {
     }
 
-    public interface IWeatherDataMediator : IDeviceMediator<WeatherDataInfo> {
+    public partial interface IWeatherDataMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.IWeatherDataVM, IWeatherDataConsumer, WeatherDataInfo> {
     }
 
-    public interface IDomeMediator : IDeviceMediator<DomeInfo> {
+    public partial interface IDomeMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.IDomeVM, IDomeConsumer, DomeInfo> {
     }
 
-    public interface ITelescopeMediator : IDeviceMediator<TelescopeInfo> {
+    public partial interface ITelescopeMediator : IDeviceMediator<NINA.Equipment.Interfaces.ViewModel.ITelescopeVM, ITelescopeConsumer, TelescopeInfo> {
         bool SetTrackingEnabled(bool enabled);
         bool SetTrackingMode(TrackingMode mode);
         Task<bool> ParkTelescope(IProgress<ApplicationStatus> progress, CancellationToken token);
         Task<bool> UnparkTelescope(IProgress<ApplicationStatus> progress, CancellationToken token);
     }
 
-    public interface IGuiderMediator {
+    public partial interface IGuiderMediator {
+        Task<bool> StopGuiding(CancellationToken token);
     }
+
+    public partial interface ICameraConsumer { }
+    public partial interface IFilterWheelConsumer { }
+    public partial interface IRotatorConsumer { }
+    public partial interface IWeatherDataConsumer { }
+    public partial interface IDomeConsumer { }
+    public partial interface ITelescopeConsumer { }
 }
 
 namespace NINA.Equipment.Model {
     using NINA.Core.Model.Equipment;
 
     /// <summary>What the imaging mediator is asked to take.</summary>
-    public class CaptureSequence {
+    public partial class CaptureSequence {
         public CaptureSequence() { }
 
         public CaptureSequence(double exposureTime, string imageType, FilterInfo filterType, BinningMode binning, int totalExposureCount) {
@@ -207,6 +231,15 @@ namespace NINA.Equipment.Model {
         public FilterInfo FilterType { get; set; }
         public BinningMode Binning { get; set; }
         public int TotalExposureCount { get; set; }
+
+        /// <summary>The image type names the host writes into a frame's metadata.</summary>
+        public static partial class ImageTypes {
+            public const string LIGHT = "LIGHT";
+            public const string FLAT = "FLAT";
+            public const string DARK = "DARK";
+            public const string BIAS = "BIAS";
+            public const string SNAPSHOT = "SNAPSHOT";
+        }
         public int Gain { get; set; } = -1;
         public int Offset { get; set; } = -1;
     }
@@ -217,11 +250,11 @@ namespace NINA.Equipment.Interfaces.Mediator {
     using NINA.Image.Interfaces;
 
     /// <summary>A frame as the camera returned it.</summary>
-    public interface IExposureData {
+    public partial interface IExposureData {
         Task<IImageData> ToImageData(IProgress<ApplicationStatus> progress = null, CancellationToken token = default);
     }
 
-    public interface IImagingMediator {
+    public partial interface IImagingMediator {
         Task<IExposureData> CaptureImage(CaptureSequence sequence, CancellationToken token, IProgress<ApplicationStatus> progress);
     }
 }

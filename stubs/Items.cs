@@ -20,7 +20,7 @@ using NINA.WPF.Base.Interfaces.ViewModel;
 
 namespace NINA.Sequencer.SequenceItem.Imaging {
     /// <summary>Takes one frame through the imaging mediator.</summary>
-    public class TakeExposure : SequenceItem {
+    public partial class TakeExposure : SequenceItem {
         private readonly IImagingMediator imagingMediator;
 
         public TakeExposure(IProfileService profileService, ICameraMediator cameraMediator, IImagingMediator imagingMediator, IImageSaveMediator imageSaveMediator, IImageHistoryVM imageHistoryVM) {
@@ -54,7 +54,7 @@ namespace NINA.Sequencer.SequenceItem.Imaging {
 
 namespace NINA.Sequencer.SequenceItem.FilterWheel {
     /// <summary>Moves the filter wheel to a filter.</summary>
-    public class SwitchFilter : SequenceItem {
+    public partial class SwitchFilter : SequenceItem {
         private readonly IFilterWheelMediator filterWheelMediator;
 
         public SwitchFilter(IProfileService profileService, IFilterWheelMediator filterWheelMediator) {
@@ -73,7 +73,7 @@ namespace NINA.Sequencer.SequenceItem.FilterWheel {
 
 namespace NINA.Sequencer.SequenceItem.Camera {
     /// <summary>Sets the camera's readout mode.</summary>
-    public class SetReadoutMode : SequenceItem {
+    public partial class SetReadoutMode : SequenceItem {
         private readonly ICameraMediator cameraMediator;
 
         public SetReadoutMode(ICameraMediator cameraMediator) {
@@ -95,7 +95,7 @@ namespace NINA.Sequencer.SequenceItem.Camera {
     }
 
     /// <summary>Cools the camera to a temperature.</summary>
-    public class CoolCamera : SequenceItem {
+    public partial class CoolCamera : SequenceItem {
         private readonly ICameraMediator cameraMediator;
 
         public CoolCamera(ICameraMediator cameraMediator) {
@@ -115,7 +115,7 @@ namespace NINA.Sequencer.SequenceItem.Camera {
 
 namespace NINA.Sequencer.SequenceItem.Focuser {
     /// <summary>Moves the focuser by a number of steps.</summary>
-    public class MoveFocuserRelative : SequenceItem {
+    public partial class MoveFocuserRelative : SequenceItem {
         private readonly IFocuserMediator focuserMediator;
 
         public MoveFocuserRelative(IFocuserMediator focuserMediator) {
@@ -134,7 +134,7 @@ namespace NINA.Sequencer.SequenceItem.Focuser {
 
 namespace NINA.Sequencer.SequenceItem.Utility {
     /// <summary>Waits until a time of day.</summary>
-    public class WaitForTime : SequenceItem {
+    public partial class WaitForTime : SequenceItem {
         public WaitForTime(IList<IDateTimeProvider> dateTimeProviders) : this(dateTimeProviders, dateTimeProviders?.FirstOrDefault()) { }
 
         public WaitForTime(IList<IDateTimeProvider> dateTimeProviders, IDateTimeProvider selectedProvider) {
@@ -170,15 +170,16 @@ namespace NINA.Sequencer.SequenceItem.Utility {
 
 namespace NINA.Sequencer.SequenceItem.Platesolving {
     /// <summary>Slews to and centers on the target.</summary>
-    public class Center : SequenceItem {
+    public partial class Center : SequenceItem {
         public Center() => Name = "Slew and center";
+        public NINA.WPF.Base.ViewModel.PlateSolvingStatusVM PlateSolveStatusVM { get; } = new NINA.WPF.Base.ViewModel.PlateSolvingStatusVM();
         public InputCoordinates Coordinates { get; set; } = new InputCoordinates();
         public override Task Execute(IProgress<ApplicationStatus> progress, CancellationToken token) => Task.CompletedTask;
         public override object Clone() => new Center { Name = Name, Coordinates = Coordinates };
     }
 
     /// <summary>Slews to, centers on and rotates to the target.</summary>
-    public class CenterAndRotate : Center {
+    public partial class CenterAndRotate : Center {
         public CenterAndRotate() => Name = "Slew, center and rotate";
         public double PositionAngle { get; set; }
         public override object Clone() => new CenterAndRotate { Name = Name, Coordinates = Coordinates, PositionAngle = PositionAngle };
@@ -187,7 +188,7 @@ namespace NINA.Sequencer.SequenceItem.Platesolving {
 
 namespace NINA.Sequencer.SequenceItem.Telescope {
     /// <summary>Turns the mount's tracking on or off.</summary>
-    public class SetTracking : SequenceItem {
+    public partial class SetTracking : SequenceItem {
         private readonly ITelescopeMediator telescopeMediator;
 
         public SetTracking(ITelescopeMediator telescopeMediator) {
@@ -206,9 +207,23 @@ namespace NINA.Sequencer.SequenceItem.Telescope {
     }
 }
 
+namespace NINA.Sequencer.SequenceItem.Autofocus {
+    /// <summary>Runs an autofocus through the host's autofocus routine; the stand-in has none, so it only logs.</summary>
+    public partial class RunAutofocus : SequenceItem {
+        public RunAutofocus() => Name = "Run Autofocus";
+
+        public override Task Execute(IProgress<ApplicationStatus> progress, CancellationToken token) {
+            Logger.Info("Run Autofocus: the stand-in host has no autofocus routine.");
+            return Task.CompletedTask;
+        }
+
+        public override object Clone() => new RunAutofocus { Name = Name };
+    }
+}
+
 namespace NINA.Sequencer.SequenceItem.Guider {
     /// <summary>Dithers the guider.</summary>
-    public class Dither : SequenceItem {
+    public partial class Dither : SequenceItem {
         public Dither() => Name = "Dither";
         public override Task Execute(IProgress<ApplicationStatus> progress, CancellationToken token) => Task.CompletedTask;
         public override object Clone() => new Dither { Name = Name };
@@ -217,7 +232,7 @@ namespace NINA.Sequencer.SequenceItem.Guider {
 
 namespace NINA.Sequencer.Conditions {
     /// <summary>Loops a container a number of times.</summary>
-    public class LoopCondition : SequenceCondition {
+    public partial class LoopCondition : SequenceCondition {
         public LoopCondition() => Name = "Loop For Iterations";
         public int Iterations { get; set; } = 2;
         public int CompletedIterations { get; set; }
@@ -232,7 +247,7 @@ namespace NINA.Sequencer.Conditions {
     }
 
     /// <summary>Loops a container until a time of day.</summary>
-    public class TimeCondition : SequenceCondition {
+    public partial class TimeCondition : SequenceCondition {
         public TimeCondition(IList<IDateTimeProvider> dateTimeProviders) : this(dateTimeProviders, dateTimeProviders?.FirstOrDefault()) { }
 
         public TimeCondition(IList<IDateTimeProvider> dateTimeProviders, IDateTimeProvider selectedProvider) {
@@ -263,13 +278,13 @@ namespace NINA.Sequencer.Conditions {
 
 namespace NINA.Sequencer.Container {
     /// <summary>A container that names one sky target.</summary>
-    public interface IDeepSkyObjectContainer : ISequenceContainer {
+    public partial interface IDeepSkyObjectContainer : ISequenceContainer {
         InputTarget Target { get; set; }
         NighttimeData NighttimeData { get; }
     }
 
     /// <summary>The host's target container: a sequential container with a target.</summary>
-    public class DeepSkyObjectContainer : SequentialContainer, IDeepSkyObjectContainer {
+    public partial class DeepSkyObjectContainer : SequentialContainer, IDeepSkyObjectContainer {
         public DeepSkyObjectContainer(IProfileService profileService, INighttimeCalculator nighttimeCalculator, IFramingAssistantVM framingAssistantVM, IApplicationMediator applicationMediator, IPlanetariumFactory planetariumFactory, ICameraMediator cameraMediator, IFilterWheelMediator filterWheelMediator) {
             Name = "Deep Sky Object";
         }

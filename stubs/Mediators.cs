@@ -12,10 +12,11 @@ using NINA.Equipment.Equipment.MyTelescope;
 using NINA.Equipment.Equipment.MyWeatherData;
 using NINA.Equipment.Interfaces;
 using NINA.Equipment.Interfaces.Mediator;
+using NINA.Equipment.Interfaces.ViewModel;
 
 namespace NINA.Equipment.Mediator {
     /// <summary>What every stand-in mediator shares: the device state and its connect events.</summary>
-    public abstract class DeviceMediator<TInfo> : IDeviceMediator<TInfo> where TInfo : new() {
+    public abstract partial class DeviceMediator<TViewModel, TConsumer, TInfo> : IDeviceMediator<TViewModel, TConsumer, TInfo> where TInfo : new() {
         public TInfo Info { get; set; } = new TInfo();
         public IDevice Device { get; set; }
         public TInfo GetInfo() => Info;
@@ -28,7 +29,7 @@ namespace NINA.Equipment.Mediator {
             (connected ? Connected : Disconnected)?.Invoke(this, EventArgs.Empty) ?? Task.CompletedTask;
     }
 
-    public class CameraMediator : DeviceMediator<CameraInfo>, ICameraMediator {
+    public partial class CameraMediator : DeviceMediator<ICameraVM, ICameraConsumer, CameraInfo>, ICameraMediator {
         public Task<bool> CoolCamera(double temperature, TimeSpan duration, IProgress<ApplicationStatus> progress, CancellationToken token) {
             token.ThrowIfCancellationRequested();
             if (!Info.Connected || !Info.CanSetTemperature) {
@@ -41,7 +42,7 @@ namespace NINA.Equipment.Mediator {
         }
     }
 
-    public class FocuserMediator : DeviceMediator<FocuserInfo>, IFocuserMediator {
+    public partial class FocuserMediator : DeviceMediator<IFocuserVM, IFocuserConsumer, FocuserInfo>, IFocuserMediator {
         private readonly List<IFocuserConsumer> consumers = new List<IFocuserConsumer>();
 
         public IReadOnlyList<IFocuserConsumer> Consumers => consumers;
@@ -63,7 +64,7 @@ namespace NINA.Equipment.Mediator {
         public void BroadcastAutoFocusRun(AutoFocusInfo info) => consumers.ToList().ForEach(consumer => consumer.UpdateEndAutoFocusRun(info));
     }
 
-    public class FilterWheelMediator : DeviceMediator<FilterWheelInfo>, IFilterWheelMediator {
+    public partial class FilterWheelMediator : DeviceMediator<IFilterWheelVM, IFilterWheelConsumer, FilterWheelInfo>, IFilterWheelMediator {
         public Task<FilterInfo> ChangeFilter(FilterInfo filter, CancellationToken token = default, IProgress<ApplicationStatus> progress = null) {
             token.ThrowIfCancellationRequested();
             Info.SelectedFilter = filter;
@@ -71,19 +72,19 @@ namespace NINA.Equipment.Mediator {
         }
     }
 
-    public class RotatorMediator : DeviceMediator<RotatorInfo>, IRotatorMediator {
+    public partial class RotatorMediator : DeviceMediator<IRotatorVM, IRotatorConsumer, RotatorInfo>, IRotatorMediator {
     }
 
-    public class SafetyMonitorMediator : DeviceMediator<SafetyMonitorInfo>, ISafetyMonitorMediator {
+    public partial class SafetyMonitorMediator : DeviceMediator<ISafetyMonitorVM, ISafetyMonitorConsumer, SafetyMonitorInfo>, ISafetyMonitorMediator {
     }
 
-    public class WeatherDataMediator : DeviceMediator<WeatherDataInfo>, IWeatherDataMediator {
+    public partial class WeatherDataMediator : DeviceMediator<IWeatherDataVM, IWeatherDataConsumer, WeatherDataInfo>, IWeatherDataMediator {
     }
 
-    public class DomeMediator : DeviceMediator<DomeInfo>, IDomeMediator {
+    public partial class DomeMediator : DeviceMediator<IDomeVM, IDomeConsumer, DomeInfo>, IDomeMediator {
     }
 
-    public class TelescopeMediator : DeviceMediator<TelescopeInfo>, ITelescopeMediator {
+    public partial class TelescopeMediator : DeviceMediator<ITelescopeVM, ITelescopeConsumer, TelescopeInfo>, ITelescopeMediator {
         public bool SetTrackingEnabled(bool enabled) {
             if (!Info.Connected || !Info.CanSetTrackingEnabled) {
                 return false;
@@ -112,6 +113,13 @@ namespace NINA.Equipment.Mediator {
         }
     }
 
-    public class GuiderMediator : IGuiderMediator {
+    public partial class GuiderMediator : IGuiderMediator {
+        public bool Guiding { get; set; }
+
+        public Task<bool> StopGuiding(CancellationToken token) {
+            var wasGuiding = Guiding;
+            Guiding = false;
+            return Task.FromResult(wasGuiding);
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Ookii.Dialogs.Wpf: the two file dialogs the plug-in's options open. No window is shown:
 // ShowDialog answers with the path a caller set beforehand (null when none was set).
 namespace Ookii.Dialogs.Wpf {
-    public class VistaOpenFileDialog {
+    public partial class VistaOpenFileDialog {
         public static string NextAnswer { get; set; }
         public string Title { get; set; }
         public string Filter { get; set; }
@@ -20,7 +20,7 @@ namespace Ookii.Dialogs.Wpf {
         }
     }
 
-    public class VistaFolderBrowserDialog {
+    public partial class VistaFolderBrowserDialog {
         public static string NextAnswer { get; set; }
         public string Description { get; set; }
         public bool UseDescriptionForTitle { get; set; }

@@ -2,7 +2,7 @@
 using NINA.Plugin.Interfaces;
 
 namespace NINA.Plugin.Interfaces {
-    public interface IPluginManifest {
+    public partial interface IPluginManifest {
         string Name { get; }
         Task Initialize();
         Task Teardown();
@@ -11,7 +11,7 @@ namespace NINA.Plugin.Interfaces {
 
 namespace NINA.Plugin {
     /// <summary>Base of a plug-in's manifest.</summary>
-    public abstract class PluginBase : IPluginManifest {
+    public abstract partial class PluginBase : IPluginManifest {
         public virtual string Name => GetType().Name;
         public virtual Task Initialize() => Task.CompletedTask;
         public virtual Task Teardown() => Task.CompletedTask;

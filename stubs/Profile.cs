@@ -5,12 +5,12 @@ using NINA.Core.Utility;
 using NINA.Core.Model.Equipment;
 
 namespace NINA.Profile.Interfaces {
-    public interface IProfileService {
+    public partial interface IProfileService {
         IProfile ActiveProfile { get; }
         event EventHandler ProfileChanged;
     }
 
-    public interface IProfile {
+    public partial interface IProfile {
         Guid Id { get; }
         string Name { get; }
         IAstrometrySettings AstrometrySettings { get; }
@@ -23,44 +23,44 @@ namespace NINA.Profile.Interfaces {
         IApplicationSettings ApplicationSettings { get; }
     }
 
-    public interface IAstrometrySettings {
+    public partial interface IAstrometrySettings {
         double Latitude { get; set; }
         double Longitude { get; set; }
         double Elevation { get; set; }
         string HorizonFilePath { get; set; }
     }
 
-    public interface ICameraSettings {
+    public partial interface ICameraSettings {
         Guid Id { get; set; }
         double PixelSize { get; set; }
         short? ReadoutModeForNormalImages { get; set; }
     }
 
-    public interface IFilterWheelSettings {
+    public partial interface IFilterWheelSettings {
         string Id { get; set; }
         ObserveAllCollection<FilterInfo> FilterWheelFilters { get; set; }
     }
 
-    public interface IFocuserSettings {
+    public partial interface IFocuserSettings {
         int AutoFocusStepSize { get; set; }
         bool UseFilterWheelOffsets { get; set; }
     }
 
-    public interface IRotatorSettings {
+    public partial interface IRotatorSettings {
         string Id { get; set; }
         NINA.Core.Enum.RotatorRangeTypeEnum RangeType { get; set; }
     }
 
-    public interface IPlateSolveSettings {
+    public partial interface IPlateSolveSettings {
         double Threshold { get; set; }
         short Binning { get; set; }
     }
 
-    public interface ITelescopeSettings {
+    public partial interface ITelescopeSettings {
         double FocalLength { get; set; }
     }
 
-    public interface IApplicationSettings {
+    public partial interface IApplicationSettings {
         int DevicePollingInterval { get; set; }
     }
 }
@@ -69,7 +69,7 @@ namespace NINA.Profile {
     using NINA.Profile.Interfaces;
 
     /// <summary>An in-memory profile whose settings a caller sets.</summary>
-    public class Profile : IProfile {
+    public partial class Profile : IProfile {
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; } = "Default";
         public AstrometrySettings AstrometrySettings { get; } = new AstrometrySettings();
@@ -90,49 +90,49 @@ namespace NINA.Profile {
         IApplicationSettings IProfile.ApplicationSettings => ApplicationSettings;
     }
 
-    public class AstrometrySettings : IAstrometrySettings {
+    public partial class AstrometrySettings : IAstrometrySettings {
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         public double Elevation { get; set; }
         public string HorizonFilePath { get; set; } = string.Empty;
     }
 
-    public class CameraSettings : ICameraSettings {
+    public partial class CameraSettings : ICameraSettings {
         public Guid Id { get; set; } = Guid.NewGuid();
         public double PixelSize { get; set; } = 3.76;
         public short? ReadoutModeForNormalImages { get; set; }
     }
 
-    public class FilterWheelSettings : IFilterWheelSettings {
+    public partial class FilterWheelSettings : IFilterWheelSettings {
         public string Id { get; set; } = "No_Device";
         public ObserveAllCollection<FilterInfo> FilterWheelFilters { get; set; } = new ObserveAllCollection<FilterInfo>();
     }
 
-    public class FocuserSettings : IFocuserSettings {
+    public partial class FocuserSettings : IFocuserSettings {
         public int AutoFocusStepSize { get; set; } = 10;
         public bool UseFilterWheelOffsets { get; set; }
     }
 
-    public class RotatorSettings : IRotatorSettings {
+    public partial class RotatorSettings : IRotatorSettings {
         public string Id { get; set; } = "No_Device";
         public NINA.Core.Enum.RotatorRangeTypeEnum RangeType { get; set; }
     }
 
-    public class PlateSolveSettings : IPlateSolveSettings {
+    public partial class PlateSolveSettings : IPlateSolveSettings {
         public double Threshold { get; set; } = 1;
         public short Binning { get; set; } = 1;
     }
 
-    public class TelescopeSettings : ITelescopeSettings {
+    public partial class TelescopeSettings : ITelescopeSettings {
         public double FocalLength { get; set; } = 500;
     }
 
-    public class ApplicationSettings : IApplicationSettings {
+    public partial class ApplicationSettings : IApplicationSettings {
         public int DevicePollingInterval { get; set; } = 2;
     }
 
     /// <summary>An in-memory profile service holding one profile.</summary>
-    public class ProfileService : IProfileService {
+    public partial class ProfileService : IProfileService {
         private IProfile activeProfile = new Profile();
 
         public IProfile ActiveProfile {
@@ -149,7 +149,7 @@ namespace NINA.Profile {
 
 namespace NINA.Core.Utility {
     /// <summary>An observable collection the host uses for lists in a profile.</summary>
-    public class ObserveAllCollection<T> : ObservableCollection<T> {
+    public partial class ObserveAllCollection<T> : ObservableCollection<T> {
         public ObserveAllCollection() { }
         public ObserveAllCollection(IEnumerable<T> items) : base(items) { }
     }

@@ -10,10 +10,12 @@ using NINA.Sequencer.Conditions;
 using NINA.Sequencer.Container;
 using NINA.Sequencer.Trigger;
 using NINA.Sequencer.Validations;
+using NINA.Sequencer.DragDrop;
 
 namespace NINA.Sequencer.SequenceItem {
+    using NINA.Sequencer;
     /// <summary>One entry of a sequence.</summary>
-    public interface ISequenceItem : ISequenceEntity, INotifyPropertyChanged {
+    public partial interface ISequenceItem : ISequenceEntity, INotifyPropertyChanged {
         string Name { get; set; }
         string Description { get; set; }
         string Category { get; set; }
@@ -35,15 +37,8 @@ namespace NINA.Sequencer.SequenceItem {
         object Clone();
     }
 
-    /// <summary>What items, conditions and triggers share.</summary>
-    public interface ISequenceEntity {
-        string Name { get; set; }
-        SequenceEntityStatus Status { get; set; }
-        ISequenceContainer Parent { get; }
-    }
-
     /// <summary>The host's property-changed base for sequence entities.</summary>
-    public abstract class SequenceEntity : ISequenceEntity, INotifyPropertyChanged {
+    public abstract partial class SequenceEntity : ISequenceEntity, INotifyPropertyChanged {
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) =>
@@ -85,7 +80,7 @@ namespace NINA.Sequencer.SequenceItem {
     }
 
     /// <summary>A sequence instruction: Run sets the status around Execute.</summary>
-    public abstract class SequenceItem : SequenceEntity, ISequenceItem {
+    public abstract partial class SequenceItem : SequenceEntity, ISequenceItem {
         protected SequenceItem() { }
 
         protected SequenceItem(SequenceItem copyMe) {
@@ -133,7 +128,7 @@ namespace NINA.Sequencer.SequenceItem {
     }
 
     /// <summary>Thrown when an instruction fails and its error behaviour stops the sequence.</summary>
-    public class SequenceEntityFailedException : Exception {
+    public partial class SequenceEntityFailedException : Exception {
         public SequenceEntityFailedException() { }
         public SequenceEntityFailedException(string message) : base(message) { }
         public SequenceEntityFailedException(string message, Exception inner) : base(message, inner) { }
@@ -144,7 +139,7 @@ namespace NINA.Sequencer.Container {
     using NINA.Sequencer.SequenceItem;
 
     /// <summary>A sequence block holding items, conditions and triggers.</summary>
-    public interface ISequenceContainer : ISequenceItem {
+    public partial interface ISequenceContainer : ISequenceItem {
         IList<ISequenceItem> Items { get; }
         IList<ISequenceItem> GetItemsSnapshot();
         IList<ISequenceCondition> Conditions { get; }
@@ -160,7 +155,7 @@ namespace NINA.Sequencer.Container {
     }
 
     /// <summary>Runs its items one after the other, looping while its conditions hold.</summary>
-    public class SequentialContainer : SequenceItem, ISequenceContainer, IConditionable, ITriggerable {
+    public partial class SequentialContainer : SequenceItem, ISequenceContainer, IConditionable, ITriggerable {
         private readonly object lockObject = new object();
         private CancellationTokenSource interruptSource;
 
@@ -170,6 +165,21 @@ namespace NINA.Sequencer.Container {
         public IList<ISequenceCondition> Conditions { get; } = new ObservableCollection<ISequenceCondition>();
         public IList<ISequenceTrigger> Triggers { get; } = new ObservableCollection<ISequenceTrigger>();
         public bool IsExpanded { get; set; } = true;
+
+        /// <summary>What keeps the container from running, as its last Validate found.</summary>
+        public IList<string> Issues { get; protected set; } = new List<string>();
+
+        /// <summary>Validates each item and condition that can be, and collects their issues.</summary>
+        public virtual bool Validate() {
+            var issues = new List<string>();
+            foreach (var entity in Items.Cast<object>().Concat(Conditions).Concat(Triggers)) {
+                if (entity is IValidatable validatable && !validatable.Validate()) {
+                    issues.AddRange(validatable.Issues);
+                }
+            }
+            Issues = issues;
+            return issues.Count == 0;
+        }
 
         public IList<ISequenceItem> GetItemsSnapshot() {
             lock (lockObject) {
@@ -293,6 +303,14 @@ namespace NINA.Sequencer.Container {
             }
         }
 
+        /// <summary>Puts the container and everything in it back to not yet run.</summary>
+        public void ResetAll() {
+            ResetProgress();
+            foreach (var condition in Conditions.ToList()) {
+                condition.ResetProgress();
+            }
+        }
+
         public override void ResetProgress() {
             base.ResetProgress();
             foreach (var item in Items.ToList()) {
@@ -325,14 +343,15 @@ namespace NINA.Sequencer.Conditions {
     using NINA.Sequencer.SequenceItem;
 
     /// <summary>A container that holds conditions.</summary>
-    public interface IConditionable {
+    public partial interface IConditionable {
+        IList<ISequenceCondition> Conditions { get; }
         IList<ISequenceCondition> GetConditionsSnapshot();
         void Add(ISequenceCondition condition);
         bool Remove(ISequenceCondition condition);
     }
 
     /// <summary>A loop condition of a container.</summary>
-    public interface ISequenceCondition : ISequenceEntity, INotifyPropertyChanged {
+    public partial interface ISequenceCondition : ISequenceEntity, INotifyPropertyChanged {
         string Name { get; set; }
         SequenceEntityStatus Status { get; set; }
         ISequenceContainer Parent { get; }
@@ -347,7 +366,7 @@ namespace NINA.Sequencer.Conditions {
     }
 
     /// <summary>Base of the plug-in's conditions.</summary>
-    public abstract class SequenceCondition : SequenceEntity, ISequenceCondition {
+    public abstract partial class SequenceCondition : SequenceEntity, ISequenceCondition {
         protected SequenceCondition() { }
 
         protected SequenceCondition(SequenceCondition copyMe) => CopyMetaData(copyMe);
@@ -363,7 +382,7 @@ namespace NINA.Sequencer.Trigger {
     using NINA.Sequencer.SequenceItem;
 
     /// <summary>Something a container runs between its items.</summary>
-    public interface ISequenceTrigger : ISequenceEntity, INotifyPropertyChanged {
+    public partial interface ISequenceTrigger : ISequenceEntity, INotifyPropertyChanged {
         string Name { get; set; }
         SequenceEntityStatus Status { get; set; }
         ISequenceContainer Parent { get; }
@@ -379,7 +398,7 @@ namespace NINA.Sequencer.Trigger {
     }
 
     /// <summary>Base of the plug-in's triggers: Run sets the status around Execute.</summary>
-    public abstract class SequenceTrigger : SequenceEntity, ISequenceTrigger {
+    public abstract partial class SequenceTrigger : SequenceEntity, ISequenceTrigger {
         protected SequenceTrigger() { }
 
         protected SequenceTrigger(SequenceTrigger copyMe) => CopyMetaData(copyMe);
@@ -407,8 +426,12 @@ namespace NINA.Sequencer.Trigger {
         }
     }
 
+    /// <summary>The host's meridian flip trigger.</summary>
+    public partial interface IMeridianFlipTrigger : ISequenceTrigger {
+    }
+
     /// <summary>A container whose triggers can be asked to run.</summary>
-    public interface ITriggerable {
+    public partial interface ITriggerable {
         IList<ISequenceTrigger> GetTriggersSnapshot();
         void Add(ISequenceTrigger trigger);
         bool Remove(ISequenceTrigger trigger);
@@ -419,7 +442,7 @@ namespace NINA.Sequencer.Trigger {
 
 namespace NINA.Sequencer.Validations {
     /// <summary>An entity that reports what keeps it from running.</summary>
-    public interface IValidatable {
+    public partial interface IValidatable {
         IList<string> Issues { get; }
         bool Validate();
     }
@@ -427,8 +450,35 @@ namespace NINA.Sequencer.Validations {
 
 namespace NINA.Sequencer.Utility.DateTimeProvider {
     /// <summary>A source of the time of day a time condition or wait holds to.</summary>
-    public interface IDateTimeProvider {
+    public partial interface IDateTimeProvider {
         string Name { get; }
         DateTime GetDateTime(object context);
+    }
+
+    /// <summary>The plain clock time provider.</summary>
+    public partial class TimeProvider : IDateTimeProvider {
+        public string Name => "Time";
+        public DateTime GetDateTime(object context) => DateTime.Now;
+    }
+}
+
+namespace NINA.Sequencer.DragDrop {
+    using NINA.Sequencer.Container;
+
+    /// <summary>An entity that sits in the sequence tree under a parent.</summary>
+    public partial interface IDroppable {
+        ISequenceContainer Parent { get; }
+    }
+}
+
+namespace NINA.Sequencer {
+    using NINA.Sequencer.Container;
+    using NINA.Sequencer.DragDrop;
+
+    /// <summary>What items, conditions and triggers share.</summary>
+    public partial interface ISequenceEntity : IDroppable {
+        string Name { get; set; }
+        SequenceEntityStatus Status { get; set; }
+        new ISequenceContainer Parent { get; }
     }
 }

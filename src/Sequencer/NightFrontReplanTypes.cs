@@ -56,7 +56,7 @@ internal sealed class NightFrontReplanRequest {
     public IWeatherDataMediator? WeatherDataMediator { get; init; }
     public ISafetyMonitorMediator? SafetyMonitorMediator { get; init; }
     public IRotatorMediator? RotatorMediator { get; init; }
-    public NINA.Equipment.Interfaces.Mediator.ICameraMediator? CameraMediator { get; init; }
+    public global::NINA.Equipment.Interfaces.Mediator.ICameraMediator? CameraMediator { get; init; }
 }
 
 /// <summary>

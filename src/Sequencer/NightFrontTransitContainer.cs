@@ -1428,7 +1428,7 @@ public class NightFrontTransitContainer : DeepSkyObjectContainer
 
         var below = ItemsBelow();
         // The triggers of this container's ancestors and of the items below it, each watched once.
-        var watchTriggers = triggers.Concat(below.OfType<ITriggerable>().SelectMany(t => t.GetTriggersSnapshot() ?? Enumerable.Empty<ISequenceTrigger>())).OfType<INotifyPropertyChanged>().Distinct(ReferenceEqualityComparer.Instance).ToList();
+        var watchTriggers = triggers.Concat(below.OfType<ITriggerable>().SelectMany(t => t.GetTriggersSnapshot() ?? Enumerable.Empty<ISequenceTrigger>())).OfType<INotifyPropertyChanged>().Distinct<INotifyPropertyChanged>(ReferenceEqualityComparer.Instance).ToList();
 
         lock (pauseLock)
         {

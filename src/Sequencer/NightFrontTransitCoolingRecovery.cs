@@ -239,7 +239,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             if (OtherProfileActive(reservationId)) return false;
             if (anyTransitRunning()) return false;
 
-            Task<string> wait = null;
+            Task<bool> wait = null;
             var restoring = false;
             string skippedBecause = null;
             string warning;
