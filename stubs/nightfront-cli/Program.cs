@@ -1,14 +1,14 @@
 // Stand-in for the NightFront planner program `nightfront-cli`, which is not part of this repository.
 // It takes the commands and flags the plug-in passes, reads the config it is given and writes the files
 // and standard output the plug-in parses, computed from that config: a plain plan, not an optimiser.
-// Each command lives in a file of its own under Commands/ and registers itself in Program.Commands.
+// Each command lives in a file of its own under Commands/ and registers itself in Program.Commands
+// from a module initializer.
 namespace NightFrontCli {
     public static partial class Program {
         /// <summary>Every command by name: it takes the arguments after the command word and returns the exit code.</summary>
         internal static readonly Dictionary<string, Func<Arguments, int>> Commands = new Dictionary<string, Func<Arguments, int>>(StringComparer.Ordinal);
 
         public static int Main(string[] args) {
-            RegisterCommands();
             if (args.Length == 0 || !Commands.TryGetValue(args[0], out var command)) {
                 Console.Error.WriteLine("usage: nightfront-cli <" + string.Join("|", Commands.Keys.OrderBy(k => k)) + "> [options]");
                 return 2;
@@ -20,9 +20,6 @@ namespace NightFrontCli {
                 return 1;
             }
         }
-
-        /// <summary>Each command file adds its commands here.</summary>
-        static partial void RegisterCommands();
     }
 
     /// <summary>The flags after the command word: --name=value, --name value, bare --switch, and plain words.</summary>
