@@ -25,11 +25,11 @@ namespace NINA.Equipment.Mediator {
         public List<Star> Stars { get; } = new List<Star>();
 
         /// <summary>Every frame asked for, in order.</summary>
-        public List<CaptureSequence> Captured { get; } = new List<CaptureSequence>();
+        public List<CaptureSequence> Taken { get; } = new List<CaptureSequence>();
 
         public Task<IExposureData> CaptureImage(CaptureSequence sequence, CancellationToken token, IProgress<ApplicationStatus> progress) {
             token.ThrowIfCancellationRequested();
-            Captured.Add(sequence);
+            Taken.Add(sequence);
             double full = (1 << BitDepth) - 1;
             var data = new ushort[Width * Height];
             int reach = (int)Math.Ceiling(4 * StarSigma);

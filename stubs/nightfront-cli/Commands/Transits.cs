@@ -7,7 +7,7 @@
 //                  "transit": { "planetName", "periodDays", "epochUtc" (a mid-transit), "durationMinutes",
 //                               "depthMmag", "hostVMag" } } ];
 //   "transit": { "defaultFilter", "filters": [ { "name", "listedExposures": [ seconds ] } ],
-//                "baselineMinutes", "minAltitudeDeg" };
+//                "baselineMinutes", "minAltitudeDeg", "darkSetTemperatureC" };
 //   "reservations": [ ... ], where reserve-transit adds { "id", "kind": "transit", "targetId", ... }.
 // A transit can be reserved when its whole window (the transit and the baseline either side) is dark
 // (the sun 12° down) with the host at least minAltitudeDeg (30° unless stated) up.
@@ -35,7 +35,7 @@ namespace NightFrontCli {
             var report = new JObject {
                 ["formatVersion"] = 1,
                 ["status"] = "ok",
-                ["nightDate"] = Day(night),
+                ["nightDate"] = NightText(night),
                 ["candidates"] = new JArray(windows.Select(w => {
                     var feasible = w.Observable >= 1;
                     return new JObject {
@@ -45,13 +45,13 @@ namespace NightFrontCli {
                         ["decDeg"] = w.Target["decDeg"],
                         ["hostVMag"] = w.Elements["hostVMag"],
                         ["depthMmag"] = w.Elements["depthMmag"],
-                        ["windowStartUtc"] = Instant(w.Start),
-                        ["windowEndUtc"] = Instant(w.End),
-                        ["predictedMidUtc"] = Instant(w.Mid),
+                        ["windowStartUtc"] = UtcText(w.Start),
+                        ["windowEndUtc"] = UtcText(w.End),
+                        ["predictedMidUtc"] = UtcText(w.Mid),
                         ["observableFraction"] = Math.Round(w.Observable, 3),
                         ["feasible"] = feasible,
                         ["reasonId"] = feasible ? null : "partly-unobservable",
-                        ["reason"] = feasible ? null : WhyNot(w, config),
+                        ["reason"] = feasible ? null : WhyNotReservable(w, config),
                         ["ephemerisSource"] = "config",
                     };
                 })),
@@ -65,7 +65,7 @@ namespace NightFrontCli {
                 ["baselineMinutesChoices"] = new JArray(BaselineChoices),
             };
             File.WriteAllText(arguments.Required("out"), report.ToString(Formatting.Indented));
-            Console.WriteLine($"{windows.Count} transit(s) on the night of {Day(night)} at {site.Latitude:0.###}, {site.Longitude:0.###}.");
+            Console.WriteLine($"{windows.Count} transit(s) on the night of {NightText(night)} at {site.Latitude:0.###}, {site.Longitude:0.###}.");
             return 0;
         }
 
@@ -75,16 +75,16 @@ namespace NightFrontCli {
             var (night, _, _, _, baseline, windows) = ListTransits(config, arguments);
             var planet = arguments.Required("planet");
             var start = arguments.Required("window-start");
-            var window = windows.FirstOrDefault(w => (string)w.Elements["planetName"] == planet && Instant(w.Start) == start);
+            var window = windows.FirstOrDefault(w => (string)w.Elements["planetName"] == planet && UtcText(w.Start) == start);
             if (window is null) {
-                return Refuse($"no transit of {planet} starts at {start} on the night of {Day(night)}");
+                return RefuseReservation($"no transit of {planet} starts at {start} on the night of {NightText(night)}");
             }
             if (window.Observable < 1) {
-                return Refuse($"{planet}: {WhyNot(window, config)}");
+                return RefuseReservation($"{planet}: {WhyNotReservable(window, config)}");
             }
             var filter = arguments.Value("filter") ?? (string)config["transit"]?["defaultFilter"];
             if (string.IsNullOrEmpty(filter)) {
-                return Refuse("no filter was given and the config sets no default transit filter");
+                return RefuseReservation("no filter was given and the config sets no default transit filter");
             }
 
             var reservations = config["reservations"] as JArray ?? new JArray();
@@ -104,9 +104,9 @@ namespace NightFrontCli {
                     ["kind"] = "transit",
                     ["targetId"] = targetId,
                     ["planetName"] = planet,
-                    ["nightDate"] = Day(night),
-                    ["windowStartUtc"] = Instant(window.Start),
-                    ["windowEndUtc"] = Instant(window.End),
+                    ["nightDate"] = NightText(night),
+                    ["windowStartUtc"] = UtcText(window.Start),
+                    ["windowEndUtc"] = UtcText(window.End),
                     ["filter"] = filter,
                     ["baselineMinutes"] = baseline,
                 });
@@ -115,13 +115,13 @@ namespace NightFrontCli {
             File.WriteAllText(arguments.Required("out"), TransitSequence(config, window, id, filter).ToString(Formatting.Indented));
             var span = $"{window.Start:HH:mm}–{window.End:HH:mm} UTC through {filter} (reservation {id})";
             Console.WriteLine(already
-                ? $"{planet} was already reserved for the night of {Day(night)}: {span}."
-                : $"Reserved {planet} for the night of {Day(night)}: {span}.");
+                ? $"{planet} was already reserved for the night of {NightText(night)}: {span}."
+                : $"Reserved {planet} for the night of {NightText(night)}: {span}.");
             notes.ForEach(Console.WriteLine);
             return 0;
         }
 
-        private static int Refuse(string why) {
+        private static int RefuseReservation(string why) {
             Console.Error.WriteLine($"Nothing was reserved: {why}.");
             return 1;
         }
@@ -155,10 +155,10 @@ namespace NightFrontCli {
                 var half = TimeSpan.FromMinutes((double)elements["durationMinutes"] / 2 + baseline);
                 var mid = epoch + Math.Ceiling((noon - epoch) / period) * period;
                 for (; mid < noon.AddDays(1); mid += period) {
-                    var start = Whole(mid - half);
-                    var end = Whole(mid + half);
+                    var start = WholeSecond(mid - half);
+                    var end = WholeSecond(mid + half);
                     windows.Add(new TransitWindow(target, elements, start, mid, end,
-                        Observable(start, end, site, (double)target["raDeg"], (double)target["decDeg"], minAltitude)));
+                        ObservableShare(start, end, site, (double)target["raDeg"], (double)target["decDeg"], minAltitude)));
                 }
             }
             return (night, site, source, siteId, baseline, windows.OrderBy(w => w.Start).ToList());
@@ -174,8 +174,8 @@ namespace NightFrontCli {
             if (near is not null) {
                 var parts = near.Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
                 var nearest = sites.Where(s => s["location"] is JObject)
-                    .OrderBy(s => Kilometres(parts[0], parts[1], At(s["location"])))
-                    .FirstOrDefault(s => Kilometres(parts[0], parts[1], At(s["location"])) <= 10);
+                    .OrderBy(s => SiteKilometres(parts[0], parts[1], At(s["location"])))
+                    .FirstOrDefault(s => SiteKilometres(parts[0], parts[1], At(s["location"])) <= 10);
                 return nearest is null ? ((parts[0], parts[1]), "cli", null) : (At(nearest["location"]), "config", (string)nearest["id"]);
             }
             var home = sites.Count == 1 ? sites[0] : sites.FirstOrDefault(s => (string)s["id"] == (string)config["homeSiteId"]);
@@ -184,7 +184,7 @@ namespace NightFrontCli {
                 : (At(config["location"]), "config", null);
         }
 
-        private static double Kilometres(double latitude, double longitude, (double Latitude, double Longitude) other) {
+        private static double SiteKilometres(double latitude, double longitude, (double Latitude, double Longitude) other) {
             double rad(double deg) => deg * Math.PI / 180;
             var s = Math.Pow(Math.Sin(rad(other.Latitude - latitude) / 2), 2)
                     + Math.Cos(rad(latitude)) * Math.Cos(rad(other.Latitude)) * Math.Pow(Math.Sin(rad(other.Longitude - longitude) / 2), 2);
@@ -192,21 +192,21 @@ namespace NightFrontCli {
         }
 
         /// <summary>The share of the window's minutes that are dark with the host high enough.</summary>
-        private static double Observable(DateTime start, DateTime end, (double Latitude, double Longitude) site, double raDeg, double decDeg, double minAltitude) {
+        private static double ObservableShare(DateTime start, DateTime end, (double Latitude, double Longitude) site, double raDeg, double decDeg, double minAltitude) {
             int minutes = 0, good = 0;
             for (var t = start; t < end; t = t.AddMinutes(1), minutes++) {
-                if (Altitude(t, site, SunPosition(t)) < -12 && Altitude(t, site, (raDeg, decDeg)) >= minAltitude) {
+                if (AltitudeDeg(t, site, SunPosition(t)) < -12 && AltitudeDeg(t, site, (raDeg, decDeg)) >= minAltitude) {
                     good++;
                 }
             }
             return minutes == 0 ? 0 : (double)good / minutes;
         }
 
-        private static string WhyNot(TransitWindow window, JObject config) =>
+        private static string WhyNotReservable(TransitWindow window, JObject config) =>
             $"only {window.Observable * 100:0} % of its window is dark with the host at least {(double?)config["transit"]?["minAltitudeDeg"] ?? 30:0}° up";
 
         /// <summary>A body's altitude in degrees, from the local sidereal time (no refraction, no precession).</summary>
-        private static double Altitude(DateTime utc, (double Latitude, double Longitude) site, (double RaDeg, double DecDeg) body) {
+        private static double AltitudeDeg(DateTime utc, (double Latitude, double Longitude) site, (double RaDeg, double DecDeg) body) {
             var days = (utc - new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc)).TotalDays;
             var hourAngle = (280.46061837 + 360.98564736629 * days + site.Longitude - body.RaDeg) * Math.PI / 180;
             double lat = site.Latitude * Math.PI / 180, dec = body.DecDeg * Math.PI / 180;
@@ -223,33 +223,70 @@ namespace NightFrontCli {
             return ((ra + 360) % 360, Math.Asin(Math.Sin(obliquity) * Math.Sin(longitude)) * 180 / Math.PI);
         }
 
-        private static DateTime Whole(DateTime t) => new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
+        private static DateTime WholeSecond(DateTime t) => new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 
-        private static string Instant(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+        private static string UtcText(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
-        private static string Day(DateTime t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        private static string NightText(DateTime t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-        /// <summary>The reserved transit as the sequence the plug-in imports: one transit container for the window.</summary>
+        /// <summary>
+        /// The reserved transit as the plan the plug-in imports: a target container stating its window (so it
+        /// becomes a transit container), which waits for the window, cools to the darks' set point when the
+        /// config states one, switches the filter, picks the exposure and loops it until the window ends.
+        /// </summary>
         private static JObject TransitSequence(JObject config, TransitWindow window, string reservationId, string filter) {
+            JObject node(string type, object content) => new JObject(new JProperty("$type", type), content);
+            const string Nina = "NINA.Sequencer";
+            var transit = config["transit"] as JObject ?? new JObject();
             var half = TimeSpan.FromMinutes((double)window.Elements["durationMinutes"] / 2);
-            var listed = (config["transit"]?["filters"] as JArray ?? new JArray()).OfType<JObject>()
-                .FirstOrDefault(f => (string)f["name"] == filter)?["listedExposures"] ?? new JArray();
-            return new JObject {
-                ["Name"] = $"{window.Elements["planetName"]} transit",
-                ["Kind"] = "transit",
-                ["ReservationId"] = reservationId,
-                ["TargetName"] = (string)window.Target["name"],
-                ["TargetId"] = (string)window.Target["targetId"],
-                ["RaDeg"] = window.Target["raDeg"],
-                ["DecDeg"] = window.Target["decDeg"],
-                ["NightFrontWindowStartUtc"] = Instant(window.Start),
-                ["NightFrontWindowEndUtc"] = Instant(window.End),
-                ["IngressEarliestUtc"] = Instant(Whole(window.Mid - half)),
-                ["EgressLatestUtc"] = Instant(Whole(window.Mid + half)),
-                ["NightFrontFilterName"] = filter,
-                ["ListedExposures"] = listed,
-                ["HostVMag"] = window.Elements["hostVMag"],
+            var listed = (transit["filters"] as JArray ?? new JArray()).OfType<JObject>()
+                .FirstOrDefault(f => (string)f["name"] == filter)?["listedExposures"] as JArray ?? new JArray();
+            var dark = transit["darkSetTemperatureC"];
+            double ra = (double)window.Target["raDeg"] / 15, dec = (double)window.Target["decDeg"];
+            JObject cool() => node($"NINA.Sequencer.SequenceItem.Camera.CoolCamera, {Nina}", new JProperty("Temperature", dark));
+            var items = new JArray {
+                node($"NINA.Sequencer.SequenceItem.Utility.WaitForTime, {Nina}", new JProperty("NightFrontTimeUtc", UtcText(window.Start))),
+                dark is null ? null : cool(),
+                node($"NINA.Sequencer.SequenceItem.FilterWheel.SwitchFilter, {Nina}", new JProperty("Filter", new JObject { ["Name"] = filter })),
+                node("RenvaLix.NINA.Nightfront.Sequencer.NightFrontPickTransitExposure, RenvaLix.NINA.Nightfront", new object[] {
+                    new JProperty("ReservationId", reservationId),
+                    new JProperty("HostTargetId", window.Target["targetId"]),
+                    new JProperty("HostName", window.Target["name"]),
+                    new JProperty("FilterName", filter),
+                    new JProperty("ListedExposures", listed),
+                    new JProperty("MatchDarkLibrary", listed.Count > 0),
+                    new JProperty("DarkSetTemperatureC", dark),
+                    new JProperty("HostStar", new JObject {
+                        ["Name"] = window.Target["name"], ["RaDeg"] = window.Target["raDeg"], ["DecDeg"] = dec, ["VMag"] = window.Elements["hostVMag"],
+                    }),
+                }),
+                node($"NINA.Sequencer.Container.SequentialContainer, {Nina}", new object[] {
+                    new JProperty("Name", "Transit exposures"),
+                    new JProperty("Items", new JArray {
+                        node($"NINA.Sequencer.SequenceItem.Imaging.TakeExposure, {Nina}", new object[] {
+                            new JProperty("ExposureTime", listed.FirstOrDefault() ?? 60), new JProperty("ImageType", "LIGHT"),
+                        }),
+                    }),
+                    new JProperty("Conditions", new JArray {
+                        node($"NINA.Sequencer.Conditions.TimeCondition, {Nina}", new JProperty("NightFrontUntilUtc", UtcText(window.End))),
+                    }),
+                }),
+                dark is null ? null : cool(),
             };
+            return node($"NINA.Sequencer.Container.DeepSkyObjectContainer, {Nina}", new object[] {
+                new JProperty("Name", $"{window.Elements["planetName"]} transit"),
+                new JProperty("NightFrontTargetId", window.Target["targetId"]),
+                new JProperty("NightFrontWindowStartUtc", UtcText(window.Start)),
+                new JProperty("NightFrontWindowEndUtc", UtcText(window.End)),
+                new JProperty("ReservationId", reservationId),
+                new JProperty("IngressEarliestUtc", UtcText(WholeSecond(window.Mid - half))),
+                new JProperty("EgressLatestUtc", UtcText(WholeSecond(window.Mid + half))),
+                new JProperty("Target", new JObject {
+                    ["TargetName"] = window.Target["name"],
+                    ["InputCoordinates"] = new JObject { ["RAHours"] = ra, ["DecDegrees"] = Math.Abs(dec), ["NegativeDec"] = dec < 0 },
+                }),
+                new JProperty("Items", new JArray(items.Where(i => i.Type != JTokenType.Null))),
+            });
         }
     }
 }
