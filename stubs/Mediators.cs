@@ -68,6 +68,7 @@ namespace NINA.Equipment.Mediator {
         public Task<FilterInfo> ChangeFilter(FilterInfo filter, CancellationToken token = default, IProgress<ApplicationStatus> progress = null) {
             token.ThrowIfCancellationRequested();
             Info.SelectedFilter = filter;
+            consumers.ToList().ForEach(consumer => consumer.UpdateDeviceInfo(Info));
             return Task.FromResult(filter);
         }
     }

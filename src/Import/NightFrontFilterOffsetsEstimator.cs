@@ -276,7 +276,7 @@ public static class NightFrontFilterOffsetsEstimator
         return new NightFrontFilterOffsetEstimate
         {
             Filter = filter,
-            Status = flags.Count == 0 ? NightFrontFilterOffsetStatus.Valid : NightFrontFilterOffsetStatus.Provisional,
+            Status = flags.Count == 0 ? NightFrontFilterOffsetStatus.Ready : NightFrontFilterOffsetStatus.Flagged,
             Offset = median,
             SpreadSigma = sigmaHat,
             BracketsUsed = universe,

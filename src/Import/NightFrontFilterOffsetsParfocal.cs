@@ -113,7 +113,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
 
             return new NightFrontParfocalGroupJudgment {
                 Group = group, Members = members, HoldsReference = holdsReference, ReferenceFilter = referenceFilter,
-                Verdict = equivalent ? NightFrontParfocalVerdict.Equivalent : NightFrontParfocalVerdict.NotEquivalent,
+                Verdict = equivalent ? NightFrontParfocalVerdict.Confirmed : NightFrontParfocalVerdict.PairOutsideTolerance,
                 ToleranceSteps = worst.tol, ToleranceFocusSteps = worst.tf, SigmaSteps = sigmaSteps,
                 LargestBoundSteps = worst.bound, WorstFilter = worst.filter, WorstOther = worst.other,
                 WorstAgainstReference = worst.refPair, WorstDifferenceSteps = worst.diff,
@@ -193,7 +193,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                                                                     planted, group.HoldsReference, t)
                         : default((double?, double?, NightFrontToleranceRule, double?));
                     result[f] = new NightFrontFilterOffsetEstimate {
-                        Filter = f, Status = flags.Count == 0 ? NightFrontFilterOffsetStatus.Estimated : NightFrontFilterOffsetStatus.Flagged,
+                        Filter = f, Status = flags.Count == 0 ? NightFrontFilterOffsetStatus.Ready : NightFrontFilterOffsetStatus.Flagged,
                         Offset = center, SpreadSigma = spread, BracketsUsed = brackets, SetAside = setAside,
                         BracketsInWindow = inWindow, ConfirmedChange = confirmedChange, Flags = flags,
                         ParfocalGroup = group.Group, FocusToleranceSteps = fTol, ToleranceNoiseSteps = noise,
