@@ -179,10 +179,11 @@ public sealed class NightFrontFilterOffsetsRunner {
             }
             var started = runner.utcNow();
             AutoFocusReport report = null;
+            var why = string.Empty;
             try {
                 report = await runner.autoFocus(filter, token).ConfigureAwait(false);
             } catch (Exception ex) when (ex is not OperationCanceledException) {
-                runner.log($"the autofocus through {filter.Name} failed: {ex.Message}");
+                why = ": " + ex.Message;
             }
             Runs++;
             var attempt = new NightFrontAutoFocusAttempt {
@@ -198,7 +199,7 @@ public sealed class NightFrontFilterOffsetsRunner {
             if (report == null) {
                 Failed++;
                 failedInARow++;
-                runner.log($"the autofocus through {filter.Name} failed.");
+                runner.log($"the autofocus through {filter.Name} failed{why}.");
                 if (failedInARow < MaxConsecutiveFailures) {
                     await runner.delay(FailurePause).ConfigureAwait(false);
                 }
