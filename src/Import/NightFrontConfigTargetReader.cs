@@ -109,6 +109,7 @@ public static class NightFrontConfigTargetReader {
                 MinimumImagingTimeMinutes = ReadMinimumImagingMinutes(node["minimumImagingTimeMinutes"]),
                 TargetId = ReadText(node["targetId"])?.Trim() is { Length: > 0 } tid ? tid : null,
                 IsTransitHost = !string.IsNullOrWhiteSpace(ReadText(node["targetId"])) && transitHosts.Contains(ReadText(node["targetId"])),
+                IsMarkedTransitHost = node["transitHost"] is JValue { Type: JTokenType.Boolean } mark && mark.Value<bool>(),
             };
             ReadWindow(node, target);
             if (node["motion"] is JObject motion) {
@@ -430,6 +431,11 @@ public class NightFrontConfigTarget {
     /// Set when a transit reservation in the config names this target's id.
     /// </summary>
     public bool IsTransitHost { get; set; }
+    /// <summary>
+    /// Set when the target itself carries the config's <c>transitHost</c> mark: it stays a transit host
+    /// after its reservations end.
+    /// </summary>
+    public bool IsMarkedTransitHost { get; set; }
     public bool IsTemplateDriven => !string.IsNullOrWhiteSpace(TemplateName);
     public bool IsMosaicPanel => !string.IsNullOrWhiteSpace(MosaicName);
     public bool IsActive => string.Equals(Category, "ACTIVE", StringComparison.OrdinalIgnoreCase);
