@@ -292,8 +292,8 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         private void ApplyFeasibility(string folder, string path) {
             var reportPath = string.IsNullOrWhiteSpace(folder) ? null : Path.Combine(folder, FeasibilityReportFileName);
             var report = NightFrontFeasibilityReader.Read(reportPath);
-            var tonight = NightFrontSiteNight.Tonight(DateTime.UtcNow, profileService(), path, false, out _).Date;
-            if (report == null || report.NightDate != tonight.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) {
+            // Tonight is the site's night of the config, picked by NINA's profile location.
+            if (report == null || report.NightDate != NightFrontSiteNight.Tonight(DateTime.UtcNow, profileService(), path, false, out _).Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) {
                 FeasibilityLine = string.Empty;
                 return;
             }
