@@ -39,9 +39,10 @@ public static class NightFrontConfigTargetReader {
     /// <summary>
     /// The same read as <see cref="Read"/> WITHOUT the empty collapse: null when the
     /// config cannot be read or is not a NightFront config at all, an empty list when it reads
-    /// fine but has no targets, so a failed config read can be shown as such.
+    /// fine but has no targets, so a failed config read can be shown as such. Without a ledger
+    /// path nothing is held against the rows.
     /// </summary>
-    public static IReadOnlyList<NightFrontConfigTarget> TryRead(string configPath, string liveMetadataPath) {
+    public static IReadOnlyList<NightFrontConfigTarget> TryRead(string configPath, string liveMetadataPath = null) {
         return TryRead(configPath, liveMetadataPath, DateTime.Now);
     }
 
