@@ -98,19 +98,12 @@ namespace RenvaLix.NINA.Nightfront.Import {
         }
 
         /// <summary>
-        /// Where the planner program sits beside the plug-in assembly: whichever of
-        /// <c>nightfront-cli.exe</c> and <c>nightfront-cli</c> exists there, else the name this
-        /// system runs programs by.
+        /// Where the planner program sits beside the plug-in assembly: <c>nightfront-cli.exe</c>
+        /// on Windows, <c>nightfront-cli</c> elsewhere.
         /// </summary>
-        public static string CoLocatedCliPath(string assemblyLocation) {
-            // The assembly's own path is what callers pass; a folder is taken as it is.
-            var folder = Directory.Exists(assemblyLocation) ? assemblyLocation : Path.GetDirectoryName(assemblyLocation) ?? string.Empty;
-            var withExtension = Path.Combine(folder, CliFileName);
-            var withoutExtension = Path.Combine(folder, CliFileNameWithoutExtension);
-            if (File.Exists(withExtension)) return withExtension;
-            if (File.Exists(withoutExtension)) return withoutExtension;
-            return OperatingSystem.IsWindows() ? withExtension : withoutExtension;
-        }
+        public static string CoLocatedCliPath(string assemblyLocation)
+            => Path.Combine(Path.GetDirectoryName(assemblyLocation) ?? string.Empty,
+                OperatingSystem.IsWindows() ? CliFileName : CliFileNameWithoutExtension);
 
         /// <summary>
         /// The live metadata file when it exists; otherwise null, with the reason in
