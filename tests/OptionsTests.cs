@@ -1,4 +1,5 @@
 using RenvaLix.NINA.Nightfront.Import;
+using RenvaLix.NINA.Nightfront.Sequencer;
 using Xunit;
 
 namespace RenvaLix.NINA.Nightfront.Tests {
@@ -42,6 +43,19 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             File.WriteAllText(tooLarge, new string(' ', NightFrontManifestFetcher.MaxBytes + 1));
             Assert.Contains("larger than", (await NightFrontManifestFetcher.FetchAsync(new Uri(tooLarge).AbsoluteUri, "agent", CancellationToken.None)).Failure);
             Assert.Null(NightFrontUpdateCheck.Decide("{\"schema\": 2, \"plugin\": {\"version\": \"99.0\"}}", "1.0"));
+        }
+
+        [Fact]
+        public void SettingsReadBackInTheirCanonicalForms() {
+            // The options page's combo boxes show whatever the settings file holds as one of their options.
+            Assert.Equal(NightFrontPlanningMode.Greedy, NightFrontPlanningMode.Canonicalize("greedy (fast)"));
+            Assert.Equal(NightFrontPlanningMode.Optimizer, NightFrontPlanningMode.Canonicalize("optimizer ga"));
+            Assert.True(NightFrontPlanningMode.UsesStrategy("Proportional"));
+            Assert.False(NightFrontPlanningMode.UsesStrategy(""));
+            Assert.Equal("--plan-selection=Max Quality", NightFrontPlanSelection.BuildFlagOrNull("max quality"));
+            Assert.Null(NightFrontPlanSelection.BuildFlagOrNull("something else"));
+            Assert.Equal(NightFrontIdleMountMode.Park, NightFrontIdleMountMode.Canonicalize(" park "));
+            Assert.Equal((5, 1440, 30), (NightFrontIdleMountMode.ClampMinutes(-3), NightFrontIdleMountMode.ClampMinutes(5000), NightFrontIdleMountMode.ClampMinutes(30)));
         }
 
         [Fact]
