@@ -77,7 +77,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             return picked.Count > 0 ? $"{line} — chose: {string.Join(", ", picked)}" : line;
         }
 
-        internal static void LogRun(string subject, string cliPath, IEnumerable<string> arguments, NightFrontPlanResult result, Action<string> logInfo = null) {
+        internal static void LogRun(string subject, string cliPath, IEnumerable<string> arguments, NightFrontPlanResult result = null, Action<string> logInfo = null) {
             try {
                 logInfo ??= TestInfoSink ?? ((m) => Logger.Info(m));
                 logInfo(DescribeRun(subject, cliPath, arguments, result));
