@@ -235,7 +235,8 @@ namespace NINA.Sequencer.Conditions {
     public partial class LoopCondition : SequenceCondition {
         public LoopCondition() => Name = "Loop For Iterations";
         public int Iterations { get; set; } = 2;
-        public int CompletedIterations { get; set; }
+        private int completedIterations;
+        public int CompletedIterations { get => completedIterations; set { completedIterations = value; RaisePropertyChanged(); } }
 
         public override bool Check(ISequenceItem previousItem, ISequenceItem nextItem) => CompletedIterations < Iterations;
 

@@ -298,6 +298,45 @@ namespace RenvaLix.NINA.Nightfront.Import {
             }
         }
 
+        /// <summary>
+        /// Records one light frame: its filter joins the target's metadata, with the rotation angle
+        /// measured when it was taken, and <paramref name="requirement"/> is queued unless a
+        /// requirement for the same filter, angle, readout mode, binning, gain and offset is held
+        /// already, done or not. False when the file could not be written.
+        /// </summary>
+        public static bool RecordLight(string livePath, string targetName, double? measuredRotationAngle,
+            NightFrontCalibrationRequirement requirement, double rangeSpanDegrees) {
+            return Update(livePath, metadata => {
+                var changed = false;
+                var target = metadata.TargetMetadata.FirstOrDefault(t => t != null && NightFrontTargetNames.SameTarget(t.TargetName, targetName));
+                if (target == null) {
+                    target = new NightFrontTargetMetadata { TargetName = targetName };
+                    metadata.TargetMetadata.Add(target);
+                    changed = true;
+                }
+                if (measuredRotationAngle.HasValue && target.MeasuredRotationAngle != measuredRotationAngle) {
+                    target.MeasuredRotationAngle = measuredRotationAngle;
+                    changed = true;
+                }
+                target.Filters ??= new List<string>();
+                if (!target.Filters.Contains(requirement.Filter, StringComparer.OrdinalIgnoreCase)) {
+                    target.Filters.Add(requirement.Filter);
+                    changed = true;
+                }
+                if (!metadata.CalibrationRequirements.Any(r => r != null
+                        && string.Equals(r.Filter, requirement.Filter, StringComparison.OrdinalIgnoreCase)
+                        && NightFrontRotatorAngles.SameAngle(r.RotationAngle, requirement.RotationAngle, rangeSpanDegrees)
+                        && r.ReadoutMode == requirement.ReadoutMode
+                        && NightFrontCalibrationRequirement.NormalizedBinning(r.Binning) == NightFrontCalibrationRequirement.NormalizedBinning(requirement.Binning)
+                        && r.Gain == requirement.Gain
+                        && r.Offset == requirement.Offset)) {
+                    metadata.CalibrationRequirements.Add(requirement);
+                    changed = true;
+                }
+                return changed;
+            }) == null;
+        }
+
         // Not completed, and not held by a live claim.
         private static bool Outstanding(NightFrontCalibrationRequirement requirement, DateTime now) {
             return !requirement.FlatsCompletedDate.HasValue && (!requirement.Claimed || IsStaleClaim(requirement, now));

@@ -336,7 +336,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
 
             // Already up: keep it held.
             if (idleMount.IsHeld) {
-                await idleMount.HoldAsync(services, token: token);
+                await idleMount.HoldAsync(services, null, null, token);
                 return;
             }
 
@@ -349,7 +349,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
 
             await idleMount.HoldAsync(services,
                                       $"after {minimum.TotalMinutes:0} min with no target",
-                                      token: token);
+                                      null, token);
         }
 
         // The line for what the sequence is waiting on right now. The
@@ -1002,21 +1002,21 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             if (idle == IdlePass.Empty) {
                 // The Empty line replaces the status outright and is not put back afterwards,
                 // unlike the finished-pass line below.
-                line = NightFrontFillNight.DescribeEmptyPassWait(delay, openEnded: false);
+                line = NightFrontFillNight.DescribeEmptyPassWait(delay, lowerCase: false);
                 FillStatus = line;
                 // The open-ended wording reaches the log and activity window only once per fill
                 // state, so an idle night does not log a line every minute.
                 if (!fillState.EmptyPassNoted) {
                     fillState.EmptyPassNoted = true;
-                    NoteIdlePass(NightFrontFillNight.DescribeEmptyPassWait(delay, openEnded: true));
+                    NoteIdlePass(NightFrontFillNight.DescribeEmptyPassWait(delay, lowerCase: true));
                 }
             } else {
                 shownBefore = FillStatus;
-                line = NightFrontFillNight.DescribeFinishedPassWait(delay, shownBefore, openEnded: false);
+                line = NightFrontFillNight.DescribeFinishedPassWait(delay, shownBefore, lowerCase: false);
                 ShowPassStatus(line);
                 if (!fillState.FinishedPassNoted) {
                     fillState.FinishedPassNoted = true;
-                    NoteIdlePass(NightFrontFillNight.DescribeFinishedPassWait(delay, null, openEnded: true));
+                    NoteIdlePass(NightFrontFillNight.DescribeFinishedPassWait(delay, null, lowerCase: true));
                 }
             }
 
@@ -1232,7 +1232,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
                     Logger.Info($"NightFront: {filled}.");
                     // The plan record keeps the imported items, so the activity window can list
                     // the refill's targets.
-                    NightFrontActivityLog.RecordPlan("refill", "Refill", filled, "info", outcome.Imported, now, summary: filled);
+                    NightFrontActivityLog.RecordPlan("refill", "Refill", filled, "info", outcome.Imported, now, text: filled);
                     Notification.ShowInformation($"NightFront: {filled}.");
                     // True makes Execute rerun the container at once on the installed plan.
                     return true;

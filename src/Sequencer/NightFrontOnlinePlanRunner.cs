@@ -175,7 +175,7 @@ public static class NightFrontOnlinePlanRunner
             // scratch file is discarded.
             if (exitCode != 0)
             {
-                NightFrontCliDiagnostics.LogRun("Nightly Update", cliPath, arguments);
+                NightFrontCliDiagnostics.LogRun("Nightly Update", cliPath, arguments, null);
                 // stderr is preferred as the reason; stdout is used only when stderr is blank.
                 var detail = string.IsNullOrWhiteSpace(stderr) ? stdout : stderr;
                 Logger.Error(

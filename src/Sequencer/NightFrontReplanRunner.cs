@@ -111,7 +111,7 @@ internal static class NightFrontReplanRunner
         // and the folder scan all use the same night and zone, so they agree on which night
         // "tonight" is.
         var tonight = NightFrontSiteNight.Tonight(now.ToUniversalTime(), request.ProfileService, configPath,
-                                                  includeTonightForClass: true, out var zone);
+                                                  retry: true, out var zone);
 
         string cliOutputPath = null;
         // This is set only after the container has been repopulated. The finally block uses it to
@@ -233,7 +233,7 @@ internal static class NightFrontReplanRunner
             var recorder = NightFrontPlanApplier.CurrentCollectedRecorder;
             // When there is no recorder, no flush delegate is passed.
             var tonightNightInProgress = RenvaLix.NINA.Nightfront.Import.NightFrontCollectedWriter.NightInProgressAfterFlush(
-                recorder == null ? null : new Func<bool>(recorder.Flush), cliNow, sessionOutcome: null);
+                recorder == null ? null : new Func<bool>(recorder.Flush), cliNow, flushFailures: null);
             var collectedPath = RenvaLix.NINA.Nightfront.Import.NightFrontCollectedWriter.WriteOrNone(
                 folder, configPath,
                 NightFrontMetadataPaths.GetLiveMetadataPath(folder), cliNow,
@@ -271,8 +271,8 @@ internal static class NightFrontReplanRunner
             NightFrontCliDiagnostics.LogRun(subject, cliPath, cliArgs, result);
             NightFrontCliDiagnostics.Log(result, cliStderr, subject);
 
-            var disposition = NightFrontPlanOutcome.Decide(result, resultExists, zeroExitSucceeded: true,
-                presentButUnreadable: presentButUnreadable && result == null);
+            var disposition = NightFrontPlanOutcome.Decide(result, resultExists, allowLegacyNoResultContract: true,
+                resultFileUnreadable: presentButUnreadable && result == null);
             if (disposition == NightFrontPlanDisposition.EmptyContainer)
             {
                 // Only when emptying is requested does a running last-target continuation win. The
@@ -306,7 +306,7 @@ internal static class NightFrontReplanRunner
                     // The carry runs even if the populate throws. The populate's exception still
                     // propagates afterwards.
                     PopulateThenCarry(subject,
-                        () => container.PopulateItems(Enumerable.Empty<ISequenceItem>(), imported: null),
+                        () => container.PopulateItems(Enumerable.Empty<ISequenceItem>()),
                         () => LogCarried(subject, container.CarryMovingVerdicts(movingBeforeEmptying,
                             Enumerable.Empty<ISequenceItem>(), now, carryConfig)));
                     Logger.Warning(
@@ -324,13 +324,13 @@ internal static class NightFrontReplanRunner
                 // Reservation and site notes are announced only when the container was emptied.
                 // Otherwise the finished plan stays and the suffixes are empty.
                 var noNotes = request.EmptyContainerOnNothingToPlan
-                    ? NightFrontReservationAnnouncer.Announce(result, request.LogSubject, runner: null, image: null) : string.Empty;
-                var siteNotes = request.EmptyContainerOnNothingToPlan
-                    ? NightFrontSiteAnnouncer.Announce(result, request.LogSubject, runner: null, image: null) : string.Empty;
+                    ? NightFrontReservationAnnouncer.Announce(result, request.LogSubject) : string.Empty;
+                var noSiteNotes = request.EmptyContainerOnNothingToPlan
+                    ? NightFrontSiteAnnouncer.Announce(result, request.LogSubject) : string.Empty;
                 return new NightFrontReplanOutcome
                 {
                     Kind = NightFrontReplanOutcomeKind.NothingToPlan, Authorship = priorAuthorship, Result = result,
-                    ReservationNotesSuffix = noNotes, SiteNotesSuffix = siteNotes,
+                    ReservationNotesSuffix = noNotes, SiteNotesSuffix = noSiteNotes,
                 };
             }
 
@@ -377,7 +377,7 @@ internal static class NightFrontReplanRunner
             var movingBeforeReplan = container.CaptureMovingRows(now, carryConfig, tonightDated);
             NightFrontPlanApplier.ApplyImported(container, request.Importer, imported, Path.GetFileName(finalOutputPath), folder,
                 request.RotatorMediator, request.ProfileService, request.CameraMediator,
-                carry: installed => LogCarried(subject, container.CarryMovingVerdicts(movingBeforeReplan, installed, now, carryConfig)));
+                afterPopulate: installed => LogCarried(subject, container.CarryMovingVerdicts(movingBeforeReplan, installed, now, carryConfig)));
             // The variant is stored normalized so that the next KeepsRunningPlan comparison
             // matches. For example, " Short " is stored as "Short", and a blank variant is stored
             // as null.
@@ -405,9 +405,9 @@ internal static class NightFrontReplanRunner
                     : $"Was: {NightFrontPlanApplier.Describe(before)}. Now: {NightFrontPlanApplier.Describe(afterTargets)}."));
 
             var movingNotes = NightFrontMovingAnnouncer.Announce(
-                result, request.Importer, request.LogSubject, byFacts: true);
-            var reservationNotes = NightFrontReservationAnnouncer.Announce(result, request.LogSubject, runner: null, image: null);
-            var siteNotes = NightFrontSiteAnnouncer.Announce(result, request.LogSubject, runner: null, image: null);
+                result, request.Importer, request.LogSubject);
+            var reservationNotes = NightFrontReservationAnnouncer.Announce(result, request.LogSubject);
+            var siteNotes = NightFrontSiteAnnouncer.Announce(result, request.LogSubject);
 
             return new NightFrontReplanOutcome
             {
