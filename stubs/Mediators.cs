@@ -90,7 +90,8 @@ namespace NINA.Equipment.Mediator {
                 return false;
             }
             Info.TrackingEnabled = enabled;
-            return true;
+            // As the host: whether the mount tracks afterwards.
+            return Info.TrackingEnabled;
         }
 
         public bool SetTrackingMode(TrackingMode mode) => SetTrackingEnabled(mode != TrackingMode.Stopped);

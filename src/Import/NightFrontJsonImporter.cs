@@ -138,7 +138,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
             }
 
             var run = new Run(this, root);
-            var items = IsTarget(root) ? new List<ISequenceItem> { run.Item(root) } : Values(root["Items"]).Select(run.Item).ToList();
+            var items = root["$type"] != null && IsTarget(root) ? new List<ISequenceItem> { run.Item(root) } : Values(root["Items"]).Select(run.Item).ToList();
             TargetIds = run.Ids;
             MovingTargetLines = run.MovingLines;
             MovingTargetsImported = run.MovingImported;

@@ -165,15 +165,20 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(finalOutputPath)}.{Guid.NewGuid():N}.plan-tmp.json");
 
         /// <summary>
-        /// The planner's replan command: the search preset, tonight's progress, the exposure variant,
-        /// plan selection, horizon, site, collected frames, overfill, the plug-in's capabilities and
+        /// The planner's replan command: the search preset, overfill, tonight's progress, the exposure
+        /// variant, plan selection, horizon, site, collected frames, the plug-in's capabilities and
         /// the plan's end, then the config, the conditions (a path or "none") and the output path.
         /// </summary>
         internal static List<string> BuildReplanArguments(string preset, string configPath, string progressPath,
             string conditionsPathOrNone, string outputPath, string collectedPathOrNone, string exposureVariant,
             string planSelection, IProfileService profileService, bool overfill = false,
             string movingConfigNameFlag = null, DateTime? planUntil = null) {
-            var arguments = new List<string> { "replan", "--preset=" + preset, "--progress=" + progressPath };
+            var arguments = new List<string> { "replan", "--preset=" + preset };
+            // A bare switch goes before the --name=value flags, so it never takes a word after it.
+            if (overfill) {
+                arguments.Add("--overfill");
+            }
+            arguments.Add("--progress=" + progressPath);
             if (NightFrontReplanRunner.NormalizedVariant(exposureVariant) is { } variant) {
                 arguments.Add("--variant=" + variant);
             }
@@ -189,9 +194,6 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             // "none" is the no-ledger sentinel, never a path.
             if (!string.IsNullOrEmpty(collectedPathOrNone) && collectedPathOrNone != "none") {
                 arguments.Add("--collected=" + collectedPathOrNone);
-            }
-            if (overfill) {
-                arguments.Add("--overfill");
             }
             if (movingConfigNameFlag != null) {
                 arguments.Add(movingConfigNameFlag);

@@ -1,0 +1,240 @@
+// Stand-in for the planner's `plan` and `replan` commands. It reads the config's active targets,
+// takes away what the collected-frames ledger (--collected) says is already shot, and lays what is
+// left end to end over tonight's dark hours, the night reckoned at the config's site: 21:00 to 05:00
+// in its zone, from now (the clock NIGHTFRONT_CLI_NOW states, when set), up to --plan-until. A
+// night's worth that does not fit is cut down in proportion. It writes the plan as NINA sequence JSON
+// with NightFront's keys, the result envelope beside it (<plan>.result.json) and the authorship marker
+// (<plan>.authorship.json); `replan --overfill` plans full rows again when nothing is left.
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace NightFrontCli {
+    public static partial class Program {
+        private const string Sequencer = ", NINA.Sequencer";
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterPlan() {
+            Commands["plan"] = arguments => WritePlan(arguments, false, null);
+            Commands["replan"] = arguments => WritePlan(arguments, arguments.Has("overfill"), arguments.Value("plan-until"));
+        }
+
+        /// <summary>The words after the flags are the config, the conditions (a path or "none") and the output plan.</summary>
+        private static int WritePlan(Arguments arguments, bool overfill, string planUntil) {
+            if (arguments.Words.Count < 3) {
+                throw new ArgumentException("expected <config> <conditions|none> <output>");
+            }
+            string configPath = arguments.Words[0], outputPath = arguments.Words[2];
+            var config = Read(configPath);
+            var now = Environment.GetEnvironmentVariable("NIGHTFRONT_CLI_NOW") is { Length: > 0 } stated
+                ? DateTime.Parse(stated, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal)
+                : DateTime.UtcNow;
+            var zone = SiteZone(config);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(now, zone);
+            var night = (local.Hour < 12 ? local.Date.AddDays(-1) : local.Date).Date;
+            var darkStart = TimeZoneInfo.ConvertTimeToUtc(night.AddHours(21), zone);
+            var darkEnd = TimeZoneInfo.ConvertTimeToUtc(night.AddHours(29), zone);
+            var start = now > darkStart ? now : darkStart;
+            var end = planUntil != null && DateTime.Parse(planUntil, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) is var until && until < darkEnd
+                ? until : darkEnd;
+            var result = new JObject {
+                ["nightDate"] = night.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                ["windowStartUtc"] = Utc(start),
+                ["windowEndUtc"] = Utc(end),
+                ["forecastSource"] = "none",
+                ["overfill"] = false,
+            };
+            var resultPath = SidePath(outputPath, ".result.json");
+            if (start >= end) {
+                result["status"] = "NO_DARK_TIME";
+                result["message"] = "No dark time is left tonight.";
+                File.WriteAllText(resultPath, result.ToString());
+                return 0;
+            }
+
+            var targets = Targets(config, Collected(arguments.Value("collected")), false);
+            if (targets.Count == 0 && overfill) {
+                targets = Targets(config, new List<JObject>(), true);
+                result["overfill"] = true;
+            }
+            if (targets.Count == 0) {
+                result["status"] = "NOTHING_TO_PLAN";
+                result["message"] = "Every active target is complete.";
+                File.WriteAllText(resultPath, result.ToString());
+                return 0;
+            }
+
+            // What does not fit in the window is cut down in proportion.
+            var wanted = targets.Sum(t => t.Rows.Sum(r => r.Frames * r.Exposure));
+            var scale = Math.Min(1.0, (end - start).TotalSeconds / wanted);
+            var items = new JArray();
+            var at = start;
+            var planned = 0;
+            foreach (var target in targets) {
+                var rows = target.Rows.Select(r => r with { Frames = (int)Math.Floor(r.Frames * scale) }).Where(r => r.Frames > 0).ToList();
+                if (rows.Count == 0) {
+                    continue;
+                }
+                at = at.AddSeconds(rows.Sum(r => r.Frames * r.Exposure));
+                planned += rows.Sum(r => r.Frames);
+                items.Add(TargetNode(target, rows, at, zone));
+            }
+            var plan = new JObject {
+                ["$type"] = "NINA.Sequencer.Container.SequenceRootContainer" + Sequencer,
+                ["Name"] = "NightFront plan " + result["nightDate"],
+                ["Items"] = items,
+            };
+            File.WriteAllText(outputPath, plan.ToString());
+            result["status"] = items.Count > 0 ? "PLANNED" : "NOTHING_TO_PLAN";
+            result["targetCount"] = items.Count;
+            result["plannedSubframes"] = planned;
+            result["planFile"] = Path.GetFileName(outputPath);
+            result["message"] = $"Planned {items.Count} target(s) from {start:HH:mm} to {at:HH:mm} UTC.";
+            File.WriteAllText(resultPath, result.ToString());
+            var strategy = arguments.Value("strategy");
+            File.WriteAllText(SidePath(outputPath, ".authorship.json"), new JObject {
+                ["authoredBy"] = strategy == null ? "GA" : "GENERATED",
+                ["planName"] = plan["Name"],
+                ["strategyId"] = strategy,
+                ["exportedAtUtc"] = Utc(now),
+            }.ToString());
+            return 0;
+        }
+
+        private sealed record Row(string Filter, int Exposure, int Gain, int Offset, int Frames);
+
+        private sealed record Target(string Name, string Id, double RaDeg, double DecDeg, double Rotation, List<Row> Rows);
+
+        /// <summary>The enabled, active, unfinished targets with coordinates, each with the frames its rows still need (or their full count).</summary>
+        private static List<Target> Targets(JObject config, List<JObject> collected, bool fullRows) {
+            var targets = new List<Target>();
+            foreach (var node in (config["targets"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
+                var name = (string)node["name"];
+                if (string.IsNullOrWhiteSpace(name) || (bool?)node["enabled"] == false
+                    || !string.Equals((string)node["category"] ?? "ACTIVE", "ACTIVE", StringComparison.OrdinalIgnoreCase)
+                    || node["completedAtUtc"] is { Type: not JTokenType.Null } || node["raDeg"] is null || node["decDeg"] is null) {
+                    continue;
+                }
+                var id = (string)node["targetId"];
+                var rows = new List<Row>();
+                foreach (var row in (node["filters"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
+                    var filter = (string)row["type"];
+                    if (string.IsNullOrWhiteSpace(filter)) {
+                        continue;
+                    }
+                    var exposure = Math.Max(1, (int?)row["exposureSeconds"] ?? 1);
+                    var hours = (double?)row["integrationHours"] ?? 0;
+                    var frames = (int?)row["planned"] ?? (hours > 0 && ((int?)row["subframes"] ?? 0) <= 0
+                        ? Math.Max(1, (int)(hours * 3600 / exposure)) : (int?)row["subframes"] ?? 0);
+                    if (!fullRows) {
+                        frames -= Math.Max(0, (int?)row["accepted"] ?? 0) + collected
+                            .Where(e => (id != null && (string)e["targetId"] == id || SameName((string)e["target"], name))
+                                        && string.Equals((string)e["filter"], filter, StringComparison.OrdinalIgnoreCase)
+                                        && (int?)e["exposureSeconds"] == exposure)
+                            .Sum(e => Math.Max(0, (int?)e["count"] ?? 0));
+                    }
+                    if (frames > 0) {
+                        rows.Add(new Row(filter, exposure, (int?)row["gain"] ?? 0, (int?)row["offset"] ?? 0, frames));
+                    }
+                }
+                if (rows.Count > 0) {
+                    targets.Add(new Target(name, id, (double)node["raDeg"], (double)node["decDeg"], (double?)node["rotationAngleDeg"] ?? 0, rows));
+                }
+            }
+            return targets;
+        }
+
+        private static List<JObject> Collected(string path) =>
+            path == null || !File.Exists(path) ? new List<JObject>() : (Read(path)["entries"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+
+        /// <summary>A JSON file, its dates kept as the strings they are written as.</summary>
+        private static JObject Read(string path) {
+            using var reader = new JsonTextReader(new StringReader(File.ReadAllText(path))) { DateParseHandling = DateParseHandling.None };
+            return JObject.Load(reader);
+        }
+
+        private static bool SameName(string a, string b) =>
+            string.Equals(Regex.Replace((a ?? "").Trim(), @"\s+", " "), Regex.Replace((b ?? "").Trim(), @"\s+", " "), StringComparison.Ordinal);
+
+        /// <summary>One target container: centred, then one loop per row, gated at its planned end.</summary>
+        private static JObject TargetNode(Target target, List<Row> rows, DateTime endUtc, TimeZoneInfo zone) {
+            var coordinates = Coordinates(target.RaDeg, target.DecDeg);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(endUtc, zone);
+            var items = new JArray {
+                new JObject {
+                    ["$type"] = "NINA.Sequencer.SequenceItem.Platesolving.CenterAndRotate" + Sequencer,
+                    ["Coordinates"] = coordinates.DeepClone(),
+                    ["PositionAngle"] = target.Rotation,
+                }
+            };
+            foreach (var row in rows) {
+                items.Add(new JObject {
+                    ["$type"] = "NINA.Sequencer.Container.SequentialContainer" + Sequencer,
+                    ["Name"] = $"{row.Filter} {row.Exposure}s",
+                    ["Conditions"] = new JArray { new JObject { ["$type"] = "NINA.Sequencer.Conditions.LoopCondition" + Sequencer, ["Iterations"] = row.Frames } },
+                    ["Items"] = new JArray {
+                        new JObject { ["$type"] = "NINA.Sequencer.SequenceItem.FilterWheel.SwitchFilter" + Sequencer, ["Filter"] = new JObject { ["Name"] = row.Filter } },
+                        new JObject {
+                            ["$type"] = "NINA.Sequencer.SequenceItem.Imaging.TakeExposure" + Sequencer,
+                            ["ExposureTime"] = row.Exposure, ["Gain"] = row.Gain, ["Offset"] = row.Offset,
+                            ["Binning"] = new JObject { ["X"] = 1, ["Y"] = 1 }, ["ImageType"] = "LIGHT",
+                        },
+                    },
+                });
+            }
+            var node = new JObject {
+                ["$type"] = "NINA.Sequencer.Container.DeepSkyObjectContainer" + Sequencer,
+                ["Name"] = target.Name,
+                ["Target"] = new JObject { ["TargetName"] = target.Name, ["PositionAngle"] = target.Rotation, ["InputCoordinates"] = coordinates },
+                ["Conditions"] = new JArray {
+                    new JObject {
+                        ["$type"] = "NINA.Sequencer.Conditions.TimeCondition" + Sequencer,
+                        ["Hours"] = local.Hour, ["Minutes"] = local.Minute, ["Seconds"] = local.Second,
+                        ["NightFrontUntilUtc"] = Utc(endUtc),
+                    }
+                },
+                ["Items"] = items,
+            };
+            if (target.Id != null) {
+                node["NightFrontTargetId"] = target.Id;
+            }
+            return node;
+        }
+
+        private static JObject Coordinates(double raDeg, double decDeg) {
+            var ra = raDeg / 15;
+            var dec = Math.Abs(decDeg);
+            return new JObject {
+                ["RAHours"] = (int)ra, ["RAMinutes"] = (int)(ra * 60 % 60), ["RASeconds"] = ra * 3600 % 60,
+                ["NegativeDec"] = decDeg < 0,
+                ["DecDegrees"] = (int)dec, ["DecMinutes"] = (int)(dec * 60 % 60), ["DecSeconds"] = dec * 3600 % 60,
+            };
+        }
+
+        /// <summary>The site's zone: the config's time zone id, else whole hours from its longitude, else this computer's.</summary>
+        private static TimeZoneInfo SiteZone(JObject config) {
+            var sites = (config["sites"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+            var site = sites.Count == 1 ? sites[0] : sites.FirstOrDefault(s => (string)s["id"] != null && (string)s["id"] == (string)config["homeSiteId"]);
+            var location = site?["location"] as JObject ?? config["location"] as JObject;
+            if ((string)location?["timezoneId"] is { Length: > 0 } id) {
+                try {
+                    return TimeZoneInfo.FindSystemTimeZoneById(id);
+                } catch (Exception) {
+                    // Not an id this computer knows: the longitude decides.
+                }
+            }
+            if ((double?)location?["longitude"] is { } longitude) {
+                var offset = (int)Math.Clamp(Math.Floor(longitude / 15.0 + 0.5), -12, 14);
+                return TimeZoneInfo.CreateCustomTimeZone($"UTC{offset:+0;-0;+0}", TimeSpan.FromHours(offset), $"UTC{offset:+0;-0;+0}", $"UTC{offset:+0;-0;+0}");
+            }
+            return TimeZoneInfo.Local;
+        }
+
+        private static string Utc(DateTime utc) => utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+
+        /// <summary>A file beside the plan, named after it: <c>{plan name}{suffix}</c>.</summary>
+        private static string SidePath(string planPath, string suffix) =>
+            Path.Combine(Path.GetDirectoryName(Path.GetFullPath(planPath)) ?? "", Path.GetFileNameWithoutExtension(planPath) + suffix);
+    }
+}
