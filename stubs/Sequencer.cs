@@ -273,9 +273,10 @@ namespace NINA.Sequencer.Container {
                         if (!CheckConditions(previous, item)) {
                             break;
                         }
-                        await RunTriggers(previous, item, progress, source.Token);
+                        // Through the interface, as the host does, so a container that re-implements it is asked.
+                        await ((ITriggerable)this).RunTriggers(previous, item, progress, source.Token);
                         await item.Run(progress, source.Token);
-                        await RunTriggersAfter(item, null, progress, source.Token);
+                        await ((ITriggerable)this).RunTriggersAfter(item, null, progress, source.Token);
                         previous = item;
                     }
                     foreach (var condition in Conditions.ToList()) {
