@@ -73,7 +73,7 @@ namespace RenvaLix.NINA.Nightfront.Tests {
         }
 
         [Fact]
-        public void ImportConvertsDatedWaitsCyclesAndRefusesUnknownTypes() {
+        public void ImportConvertsDatedWaitsCyclesTransitsAndRefusesUnknownTypes() {
             var plan = """
                 {"$type": "NINA.Sequencer.Container.SequenceRootContainer, NINA.Sequencer", "Items": {"$values": [
                   {"$type": "NINA.Sequencer.SequenceItem.Utility.WaitForTime, NINA.Sequencer", "NightFrontTimeUtc": "2026-12-14T22:00:00Z"},
@@ -85,7 +85,13 @@ namespace RenvaLix.NINA.Nightfront.Tests {
                    "Items": [{"$type": "NINA.Sequencer.SequenceItem.FilterWheel.SwitchFilter, NINA.Sequencer", "Filter": {"Name": "L"}},
                              {"$type": "NINA.Sequencer.SequenceItem.Imaging.TakeExposure, NINA.Sequencer", "ExposureTime": 60},
                              {"$type": "NINA.Sequencer.SequenceItem.FilterWheel.SwitchFilter, NINA.Sequencer", "Filter": {"Name": "R"}},
-                             {"$type": "NINA.Sequencer.SequenceItem.Imaging.TakeExposure, NINA.Sequencer", "ExposureTime": 60}]}]}}
+                             {"$type": "NINA.Sequencer.SequenceItem.Imaging.TakeExposure, NINA.Sequencer", "ExposureTime": 60}]},
+                  {"$type": "NINA.Sequencer.Container.DeepSkyObjectContainer, NINA.Sequencer", "ReservationId": "r-1",
+                   "NightFrontWindowStartUtc": "2026-12-14T22:00:00Z", "NightFrontWindowEndUtc": "2026-12-15T01:00:00Z", "Items": [
+                    {"$type": "NINA.Sequencer.SequenceItem.Utility.WaitForTime, NINA.Sequencer", "NightFrontTimeUtc": "2026-12-14T22:00:00Z"},
+                    {"$type": "NINA.Sequencer.SequenceItem.Focuser.MoveFocuserRelative, NINA.Sequencer", "RelativePosition": 50},
+                    {"$type": "NINA.Sequencer.SequenceItem.Imaging.TakeExposure, NINA.Sequencer", "ExposureTime": 30},
+                    {"$type": "NINA.Sequencer.SequenceItem.Focuser.MoveFocuserRelative, NINA.Sequencer", "RelativePosition": -50}]}]}}
                 """;
             var items = Importer().Import(plan);
 
@@ -94,6 +100,9 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             var body = (SequentialContainer)items[2];
             var cycle = NightFrontExposureCycleTrigger.CycleOf(body);
             Assert.Null(cycle.CheckBody(NightFrontJsonImporter.BodyPairs(body)));
+            var transit = (NightFrontTransitContainer)items[3];
+            Assert.Equal(("r-1", new DateTime(2026, 12, 15, 1, 0, 0, DateTimeKind.Utc)), (transit.ReservationId, transit.WindowEndUtc));
+            Assert.Equal((0, 1, 3, -50), (transit.WaitItemIndex, transit.DefocusItemIndex, transit.RestoreItemIndex, transit.ExportedRestoreSteps));
             var unknown = Assert.Throws<NightFrontImportException>(() => Importer().Import("""{"Items": [{"$type": "Some.Plugin.Item, Some.Plugin"}]}"""));
             Assert.Equal("Some.Plugin.Item", unknown.UnknownTypeName);
         }

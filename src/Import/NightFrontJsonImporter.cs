@@ -57,7 +57,8 @@ namespace RenvaLix.NINA.Nightfront.Import {
     /// <c>NightFrontWindowStartUtc</c>/<c>NightFrontWindowEndUtc</c> becomes a
     /// <see cref="NightFrontTransitContainer"/> (its other keys read as the container's own), whose
     /// first WaitForTime, first and last MoveFocuserRelative (defocus, focus restore), first and last
-    /// CoolCamera (cool, setpoint restore) and first RunAutofocus are attached as its hooks; an
+    /// CoolCamera (cool, setpoint restore) and first RunAutofocus are attached as its hooks (or the
+    /// items its <c>…ItemIndex</c> keys name, when it states them); an
     /// Orbitals container (its <c>ObjectType</c> 1 comet, 2 or 3 asteroid) is marked moving, and is
     /// imported as a target container at its planned position when Orbitals is not installed. A
     /// SetReadoutMode without a <c>Mode</c> restores the night's default mode. A SwitchFilter names
@@ -259,10 +260,8 @@ namespace RenvaLix.NINA.Nightfront.Import {
                 if (Text(node, "Name") is { } name) {
                     item.Name = name;
                 }
-                if (item is SequentialContainer container) {
+                if (item is ISequenceContainer container) {
                     Fill(container, node);
-                } else if (item is ISequenceContainer foreign) {
-                    Fill(foreign, node);
                 }
                 return item;
             }
@@ -286,8 +285,13 @@ namespace RenvaLix.NINA.Nightfront.Import {
                     NightFrontFailingSegmentTrigger.GuardIfSegment(sequential);
                     NightFrontFailingPassTrigger.GuardIfImagingLoop(sequential);
                 }
+                // A transit saved with its hooks' places finds them there; a planned one by their roles.
                 if (container is NightFrontTransitContainer transit) {
-                    AttachHooks(transit);
+                    if (node.Properties().Any(key => key.Name.EndsWith("ItemIndex", StringComparison.Ordinal))) {
+                        transit.ReattachAfterReload(default);
+                    } else {
+                        AttachHooks(transit);
+                    }
                 }
             }
 
