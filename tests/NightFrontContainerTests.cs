@@ -26,6 +26,7 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             var arguments = NightFrontReplanInstruction.BuildReplanArguments("Fast", config, Path.Combine(folder, "p.json"), "none", output,
                 collected, null, null, null);
             var (exit, _, error) = await NightFrontCliRunner.RunAsync(PlannerStandIn.Path, arguments, 60, CancellationToken.None);
+            Environment.SetEnvironmentVariable("NIGHTFRONT_CLI_NOW", null);
             Assert.True(exit == 0, error);
             var result = NightFrontPlanResult.TryRead(output, out _);
             Assert.Equal(NightFrontPlanDisposition.Import, NightFrontPlanOutcome.Decide(result, File.Exists(output), true, false));

@@ -65,19 +65,13 @@ namespace RenvaLix.NINA.Nightfront.Import {
     /// its filter by <c>Filter.Name</c>, or, in the no-wheel form, by <c>NightFrontFilterName</c>.
     /// </para>
     /// </summary>
-    public class NightFrontJsonImporter {
+    public partial class NightFrontJsonImporter {
         private const string TargetIdKey = "NightFrontTargetId";
         private const string UntilUtcKey = "NightFrontUntilUtc";
         private const string TimeUtcKey = "NightFrontTimeUtc";
         private const string WindowStartUtcKey = "NightFrontWindowStartUtc";
         private const string WindowEndUtcKey = "NightFrontWindowEndUtc";
         private const string FilterNameKey = "NightFrontFilterName";
-
-        // The id each imported target container was planned under; weak, so it goes with the item.
-        private static readonly ConditionalWeakTable<ISequenceItem, string> targetIds = new ConditionalWeakTable<ISequenceItem, string>();
-
-        // The readout-mode settings that put the night's default mode back.
-        private static readonly ConditionalWeakTable<SetReadoutMode, object> defaultRestores = new ConditionalWeakTable<SetReadoutMode, object>();
 
         private readonly Dictionary<Type, object> services;
         private readonly INightFrontReadoutModeDefaults readoutModeDefaults;
@@ -144,47 +138,6 @@ namespace RenvaLix.NINA.Nightfront.Import {
             MovingTargetLines = run.MovingLines;
             MovingTargetsImported = run.MovingImported;
             return items;
-        }
-
-        /// <summary>The target id an imported target container (or its continuation) was planned under, or null.</summary>
-        public static string TargetIdOf(ISequenceItem item) => item != null && targetIds.TryGetValue(item, out var id) ? id : null;
-
-        /// <summary>Gives <paramref name="to"/> the target id of <paramref name="from"/>, when it has one.</summary>
-        public static void AdoptTargetId(ISequenceItem from, ISequenceItem to) {
-            if (to != null && TargetIdOf(from) is { } id) {
-                targetIds.AddOrUpdate(to, id);
-            }
-        }
-
-        /// <summary>Whether a readout-mode setting was imported to put the night's default mode back.</summary>
-        public static bool IsDefaultReadoutRestore(SetReadoutMode setReadoutMode) =>
-            setReadoutMode != null && defaultRestores.TryGetValue(setReadoutMode, out _);
-
-        /// <summary>A dated key of a plan node as a UTC instant, or null when it is missing or not a date.</summary>
-        public static DateTime? ReadUtc(JObject node, string key) {
-            var token = node?[key];
-            if (token is JValue { Type: JTokenType.Date } date) {
-                return date.Value is DateTimeOffset offset ? offset.UtcDateTime : NightFrontUtc.AsUtc((DateTime)date.Value);
-            }
-            if (token is JValue { Type: JTokenType.String } text &&
-                DateTime.TryParse((string)text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed)) {
-                return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
-            }
-            return null;
-        }
-
-        /// <summary>The container's own exposures in order, each with the filter the switch before it set.</summary>
-        public static IReadOnlyList<(string Filter, double ExposureSeconds)> BodyPairs(ISequenceContainer container) {
-            var pairs = new List<(string Filter, double ExposureSeconds)>();
-            string filter = null;
-            foreach (var item in container?.GetItemsSnapshot() ?? new List<ISequenceItem>()) {
-                if (item is SwitchFilter switchFilter) {
-                    filter = switchFilter.Filter?.Name;
-                } else if (item is TakeExposure exposure) {
-                    pairs.Add((filter, exposure.ExposureTime));
-                }
-            }
-            return pairs;
         }
 
         private T Service<T>() => (T)services[typeof(T)];
