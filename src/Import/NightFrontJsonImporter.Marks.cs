@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Runtime.CompilerServices;
-using Newtonsoft.Json.Linq;
 using NINA.Sequencer.Container;
 using NINA.Sequencer.SequenceItem;
 using NINA.Sequencer.SequenceItem.Camera;
@@ -11,8 +9,8 @@ using NINA.Sequencer.SequenceItem.Imaging;
 
 namespace RenvaLix.NINA.Nightfront.Import {
     /// <summary>
-    /// What an import leaves on the items it builds, and how a plan's dated keys and a container's
-    /// exposures are read: the marks other classes ask about without importing.
+    /// What an import leaves on the items it builds, and how a container's exposures are read: the
+    /// marks other classes ask about without importing.
     /// </summary>
     public partial class NightFrontJsonImporter {
         // The id each imported target container was planned under; weak, so it goes with the item.
@@ -34,19 +32,6 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// <summary>Whether a readout-mode setting was imported to put the night's default mode back.</summary>
         public static bool IsDefaultReadoutRestore(SetReadoutMode setReadoutMode) =>
             setReadoutMode != null && defaultRestores.TryGetValue(setReadoutMode, out _);
-
-        /// <summary>A dated key of a plan node as a UTC instant, or null when it is missing or not a date.</summary>
-        public static DateTime? ReadUtc(JObject node, string key) {
-            var token = node?[key];
-            if (token is JValue { Type: JTokenType.Date } date) {
-                return date.Value is DateTimeOffset offset ? offset.UtcDateTime : NightFrontUtc.AsUtc((DateTime)date.Value);
-            }
-            if (token is JValue { Type: JTokenType.String } text &&
-                DateTime.TryParse((string)text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed)) {
-                return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
-            }
-            return null;
-        }
 
         /// <summary>The container's own exposures in order, each with the filter the switch before it set.</summary>
         public static IReadOnlyList<(string Filter, double ExposureSeconds)> BodyPairs(ISequenceContainer container) {
