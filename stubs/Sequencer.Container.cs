@@ -1,10 +1,6 @@
 // Stands in for the host program: what the NightFront container's plan, continuation and replan need
 // from the host's sequencer, written from the plug-in's callers. Entities clone as the host's do (a
-// target container clones into a target container), and an imaging mediator counts what it was asked
-// to take.
-using NINA.Core.Model;
-using NINA.Equipment.Interfaces.Mediator;
-using NINA.Equipment.Model;
+// target container clones into a target container).
 using NINA.Sequencer.Conditions;
 using NINA.Sequencer.SequenceItem;
 using NINA.Sequencer.Trigger;
@@ -39,19 +35,6 @@ namespace NINA.Sequencer.Container {
                 clone.Add((ISequenceTrigger)trigger.Clone());
             }
             return clone;
-        }
-    }
-}
-
-namespace NINA.Equipment.Mediator {
-    /// <summary>The imaging mediator: takes a frame at once and counts the frames it was asked for.</summary>
-    public partial class ImagingMediator : IImagingMediator {
-        public int Captured { get; private set; }
-
-        public Task<IExposureData> CaptureImage(CaptureSequence sequence, CancellationToken token, IProgress<ApplicationStatus> progress) {
-            token.ThrowIfCancellationRequested();
-            Captured++;
-            return Task.FromResult<IExposureData>(null);
         }
     }
 }

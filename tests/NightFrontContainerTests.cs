@@ -63,7 +63,7 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             var live = NightFrontMetadataPaths.GetLiveMetadataPath(folder);
             using var recorder = new NightFrontCollectedRecorder(items, live, Evening, importer.TargetIds);
             await lights.Run(new Progress<ApplicationStatus>(), CancellationToken.None);
-            Assert.Equal(8, imaging.Captured);
+            Assert.Equal(8, imaging.Taken.Count);
             Assert.True(recorder.Flush());
             var ledger = NightFrontCollectedWriter.WriteOrNone(folder, config, live, Evening);
             var entry = (JObject)JObject.Parse(File.ReadAllText(ledger))["entries"].Single();
