@@ -12,16 +12,19 @@ using Newtonsoft.Json.Linq;
 
 namespace NightFrontCli {
     public static partial class Program {
-        private const string Sequencer = ", NINA.Sequencer";
-
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterPlan() {
-            Commands["plan"] = arguments => WritePlan(arguments, false, null);
-            Commands["replan"] = arguments => WritePlan(arguments, arguments.Has("overfill"), arguments.Value("plan-until"));
+            Commands["plan"] = arguments => PlanCommands.WritePlan(arguments, false, null);
+            Commands["replan"] = arguments => PlanCommands.WritePlan(arguments, arguments.Has("overfill"), arguments.Value("plan-until"));
         }
+    }
+
+    /// <summary>What `plan` and `replan` share, kept apart from the other commands' helpers.</summary>
+    internal static class PlanCommands {
+        private const string Sequencer = ", NINA.Sequencer";
 
         /// <summary>The words after the flags are the config, the conditions (a path or "none") and the output plan.</summary>
-        private static int WritePlan(Arguments arguments, bool overfill, string planUntil) {
+        internal static int WritePlan(Arguments arguments, bool overfill, string planUntil) {
             if (arguments.Words.Count < 3) {
                 throw new ArgumentException("expected <config> <conditions|none> <output>");
             }
