@@ -39,9 +39,10 @@ public static class NightFrontConfigTargetReader {
     /// <summary>
     /// The same read as <see cref="Read"/> WITHOUT the empty collapse: null when the
     /// config cannot be read or is not a NightFront config at all, an empty list when it reads
-    /// fine but has no targets, so a failed config read can be shown as such.
+    /// fine but has no targets, so a failed config read can be shown as such. Without a ledger
+    /// path nothing is held against the rows.
     /// </summary>
-    public static IReadOnlyList<NightFrontConfigTarget> TryRead(string configPath, string liveMetadataPath) {
+    public static IReadOnlyList<NightFrontConfigTarget> TryRead(string configPath, string liveMetadataPath = null) {
         return TryRead(configPath, liveMetadataPath, DateTime.Now);
     }
 
@@ -109,6 +110,7 @@ public static class NightFrontConfigTargetReader {
                 MinimumImagingTimeMinutes = ReadMinimumImagingMinutes(node["minimumImagingTimeMinutes"]),
                 TargetId = ReadText(node["targetId"])?.Trim() is { Length: > 0 } tid ? tid : null,
                 IsTransitHost = !string.IsNullOrWhiteSpace(ReadText(node["targetId"])) && transitHosts.Contains(ReadText(node["targetId"])),
+                IsMarkedTransitHost = node["transitHost"] is JValue { Type: JTokenType.Boolean } mark && mark.Value<bool>(),
             };
             ReadWindow(node, target);
             if (node["motion"] is JObject motion) {
@@ -430,6 +432,11 @@ public class NightFrontConfigTarget {
     /// Set when a transit reservation in the config names this target's id.
     /// </summary>
     public bool IsTransitHost { get; set; }
+    /// <summary>
+    /// Set when the target itself carries the config's <c>transitHost</c> mark: it stays a transit host
+    /// after its reservations end.
+    /// </summary>
+    public bool IsMarkedTransitHost { get; set; }
     public bool IsTemplateDriven => !string.IsNullOrWhiteSpace(TemplateName);
     public bool IsMosaicPanel => !string.IsNullOrWhiteSpace(MosaicName);
     public bool IsActive => string.Equals(Category, "ACTIVE", StringComparison.OrdinalIgnoreCase);
