@@ -83,8 +83,8 @@ namespace RenvaLix.NINA.Nightfront.Messaging
             // sequence leaves no channels at all; only null brings in the two built-in services.
             this.channels = channels?.OfType<INightFrontMessageChannel>().ToList() ?? new List<INightFrontMessageChannel>
             {
-                new NightFrontPushoverChannel("https://api.pushover.net", null),
-                new NightFrontTelegramChannel("https://api.telegram.org", null, null),
+                new NightFrontPushoverChannel(BaseUrl("https://api.pushover.net"), null),
+                new NightFrontTelegramChannel(BaseUrl("https://api.telegram.org"), null, null),
             };
             this.clock = clock ?? (() => DateTime.Now);
             this.logWarning = logWarning ?? (line => Logger.Warning(line));
@@ -92,6 +92,16 @@ namespace RenvaLix.NINA.Nightfront.Messaging
             // The floor of 1 keeps RemoveFirst in Enqueue from ever running on an empty list. With
             // a cap of 0, Count >= 0 would always hold.
             this.maxQueuedMessages = Math.Max(1, maxQueuedMessages);
+        }
+
+        /// <summary>The environment variable that points both services' addresses at a stand-in.</summary>
+        public const string BaseUrlVariable = "NIGHTFRONT_MESSAGING_URL";
+
+        /// <summary>The stand-in's address when the variable names one, else the service's own.</summary>
+        private static string BaseUrl(string serviceUrl)
+        {
+            var overridden = Environment.GetEnvironmentVariable(BaseUrlVariable)?.Trim();
+            return string.IsNullOrEmpty(overridden) ? serviceUrl : overridden;
         }
 
         /// <summary>Raised when the status shown for a service changes.</summary>
