@@ -2,7 +2,6 @@ using NightFrontPhoneServices;
 using NINA.Image.ImageData;
 using NINA.Image.Interfaces;
 using NINA.Profile;
-using NINA.Profile.Interfaces;
 using NINA.WPF.Base.Interfaces.Mediator;
 using NINA.WPF.Base.Mediator;
 using RenvaLix.NINA.Nightfront.Activity;
@@ -134,7 +133,7 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             };
             var rows = new[] { new NightFrontPlanTargetRow("t-m31", "M31"), new NightFrontPlanTargetRow("t-m42", "M42") };
             using var images = new NightFrontLightImages(mediator, () => new Profile(), messenger, () => settings, () => rows,
-                () => new NightFrontImageChoice(targets), stretch: (data, profile) => Task.FromResult<IRenderedImage>(null));
+                () => new NightFrontImageChoice(targets), stretch: (data, profile) => new TaskCompletionSource<IRenderedImage>().Task);
             images.Start();
             images.SetChoice(new NightFrontImageChoice(targets));
             // Subscribed after the follower, so it reads what the follower noted in each before pass.
@@ -147,8 +146,8 @@ namespace RenvaLix.NINA.Nightfront.Tests {
                 await mediator.Save(frame, new ImageSavedEventArgs { MetaData = frame.MetaData, Filter = "Ha", Duration = 300 });
             }
 
-            // The M31 light went on to be stretched and encoded (which WPF does, so not here) and
-            // holds Telegram's image slot for the interval.
+            // The M31 light went on to its stretch (which never ends here) and holds Telegram's image
+            // slot for the interval.
             Assert.Equal(new[] { 0, 1 }, noted);
             Assert.Equal(0, images.PendingCount);
             Assert.Empty(messenger.AdmitImage(DateTime.Now, settings));
