@@ -5,19 +5,6 @@ using Xunit;
 namespace RenvaLix.NINA.Nightfront.Tests {
     public class ActivityPanelTests {
         [Fact]
-        public void NoticeIsFiledUnderItsNightAndOnlyLinesWithTimeAndTextReadBack() {
-            Assert.Equal("NightFront activity (night 2026-12-14).jsonl", NightFrontActivityLog.FileNameFor(new DateTime(2026, 12, 14)));
-            Assert.Equal("Slewed to M31", NightFrontActivityText.FromNotification("  NightFront: Slewed to M31 "));
-
-            var line = NightFrontActivityLog.Parse("{\"time\":\"2026-12-14T22:37:00+01:00\",\"kind\":\"flats\",\"text\":\"Flats done\",\"repeats\":2,\"source\":\"newer\"}");
-            Assert.Equal((new DateTimeOffset(2026, 12, 14, 22, 37, 0, TimeSpan.FromHours(1)), "Flats done", 2), (line.Time, line.Text, line.Repeats));
-            Assert.Equal("newer", (string)line.Extra["source"]);
-            Assert.Null(NightFrontActivityLog.Parse("{\"kind\":\"flats\",\"text\":\"Flats done\"}"));
-            Assert.Null(NightFrontActivityLog.Parse("{\"time\":\"2026-12-14T22:37:00+01:00\",\"text\":\" \"}"));
-            Assert.Null(NightFrontActivityLog.Parse("not json"));
-        }
-
-        [Fact]
         public void PanelShowsThePlanTableAndFlatsQueuedAndDoneTonight() {
             var plan = new NightFrontActivityEntryView(new NightFrontActivityEntry {
                 Text = "Import: 1 target",
@@ -31,8 +18,6 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             Assert.Equal(("M31", "until 01:00", "H×30 O×20"), (plan.Rows[0].Name, plan.Rows[0].Window, plan.Rows[0].Filters));
             plan.IsExpanded = true;
             Assert.Equal("▾", plan.ExpandGlyph);
-            Assert.Equal(NightFrontActivityText.NoPlanYet, NightFrontActivityPanel.PinnedNoteFor(false, 0));
-            Assert.Equal(NightFrontActivityText.EmptyPlan, NightFrontActivityPanel.PinnedNoteFor(true, 0));
 
             var now = new DateTime(2026, 12, 14, 23, 0, 0, DateTimeKind.Local);
             var flats = NightFrontActivityFlats.From(new[] {

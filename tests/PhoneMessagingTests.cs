@@ -29,8 +29,8 @@ namespace RenvaLix.NINA.Nightfront.Tests {
                 Environment.SetEnvironmentVariable(NightFrontMessenger.BaseUrlVariable, null);
             }
             messenger.Forward(new NightFrontActivityEntry {
-                Time = new DateTimeOffset(2026, 12, 14, 22, 37, 0, TimeSpan.Zero), Kind = NightFrontActivityKinds.Flats,
-                Level = NightFrontActivityLevels.Warning, Text = "Sky flats stopped: the sky is too dark.",
+                Time = new DateTimeOffset(2026, 12, 14, 22, 37, 0, TimeSpan.Zero), Kind = "flats",
+                Level = "warning", Text = "Sky flats stopped: the sky is too dark.",
             });
             Assert.True(messenger.Shutdown(TimeSpan.FromSeconds(10)));
 
