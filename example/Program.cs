@@ -4,13 +4,22 @@ using NINA.Core.Model;
 using NINA.Core.Utility;
 using NINA.Equipment.Interfaces.Mediator;
 using NINA.Equipment.Mediator;
+using NINA.Plugin.Interfaces;
 using NINA.Profile;
 using NINA.Profile.Interfaces;
 using NINA.Sequencer.Conditions;
 using NINA.Sequencer.Container;
 using NINA.Sequencer.SequenceItem;
 using NINA.Sequencer.Trigger;
+using NINA.Sequencer.Interfaces.Mediator;
+using NINA.Sequencer.Mediator;
 using NINA.Sequencer.Utility.DateTimeProvider;
+using NINA.WPF.Base.Interfaces;
+using NINA.WPF.Base.Interfaces.Mediator;
+using NINA.WPF.Base.Interfaces.ViewModel;
+using NINA.WPF.Base.Mediator;
+using NINA.WPF.Base.ViewModel;
+using NINA.WPF.Base.ViewModel.AutoFocus;
 
 namespace RenvaLix.NINA.Nightfront.Example {
     /// <summary>
@@ -42,6 +51,11 @@ namespace RenvaLix.NINA.Nightfront.Example {
             container.ComposeExportedValue<IWeatherDataMediator>(new WeatherDataMediator());
             container.ComposeExportedValue<ISafetyMonitorMediator>(new SafetyMonitorMediator());
             container.ComposeExportedValue<IDomeMediator>(new DomeMediator());
+            container.ComposeExportedValue<IFramingAssistantVM>(new FramingAssistantVM());
+            container.ComposeExportedValue<IApplicationMediator>(new ApplicationMediator());
+            container.ComposeExportedValue<ISequenceMediator>(new SequenceMediator());
+            container.ComposeExportedValue<IImageSaveMediator>(new ImageSaveMediator());
+            container.ComposeExportedValue<IAutoFocusVMFactory>(new AutoFocusVMFactory());
 
             Console.WriteLine($"Plug-in {plugin.GetName().Name} {plugin.GetName().Version}: exports");
             foreach (var part in catalog.Parts) {
@@ -49,6 +63,18 @@ namespace RenvaLix.NINA.Nightfront.Example {
                     export.Metadata.TryGetValue("Name", out var name);
                     Console.WriteLine($"  {export.ContractName}: {name ?? part.ToString()}");
                 }
+            }
+
+            // The host creates the manifest, which starts the plug-in's services, and calls Teardown
+            // when it closes. Here the start stops at the first type that needs WPF.
+            try {
+                foreach (var manifest in container.GetExportedValues<IPluginManifest>()) {
+                    Console.WriteLine($"Started {manifest.Name}.");
+                    await manifest.Teardown();
+                    Console.WriteLine($"Tore down {manifest.Name}.");
+                }
+            } catch (Exception exception) {
+                Console.WriteLine("The plug-in's start stopped: " + (exception.InnerException ?? exception).GetBaseException().Message);
             }
 
             if (args.Length == 0) {
