@@ -63,6 +63,9 @@ namespace NINA.Equipment.Mediator {
             public ImageMetaData MetaData { get; }
             public IImageArray Data => this;
 
+            /// <summary>Rendering for display takes WPF, which the stand-in does not load.</summary>
+            public IRenderedImage RenderImage() => throw new NotSupportedException("the stand-in camera's frames are not rendered");
+
             public Task<IImageData> ToImageData(IProgress<ApplicationStatus> progress = null, CancellationToken token = default) =>
                 Task.FromResult<IImageData>(this);
         }
