@@ -44,6 +44,25 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             Logger.Info("NightFront: " + marker);
         }
 
+        /// <summary>
+        /// The instruction as the host builds it: the excerpt goes under the night-log base folder
+        /// (the config's folder), cut from the host's own log folder at the noon the night began by
+        /// the machine's clock, with the profile's site and site line, the registered conditions
+        /// recorder and this plugin's version line.
+        /// </summary>
+        [ImportingConstructor]
+        public NightFrontSaveNightLogInstruction(IProfileService profileService)
+            : this(() => NightFrontFolders.NightLogBaseFolder,
+                   NightFrontNightLogExcerpt.DefaultNinaLogFolder,
+                   () => DateTime.Now,
+                   () => SiteOf(profileService),
+                   markerWriter: LogMarker,
+                   siteLineProvider: () => NightFrontSiteNear.NightLogSiteLine(NightFrontSiteNear.ReadProfile(profileService)),
+                   conditionsRecorderProvider: () => NightFrontConditionsRecorder.Current,
+                   versionLineProvider: NightFrontNightLogExcerpt.PluginVersionLine)
+        {
+        }
+
         internal NightFrontSaveNightLogInstruction(
             Func<string> dataFolderProvider,
             Func<string> ninaLogFolderProvider,

@@ -767,7 +767,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
 
                 // Nothing reachable from this angle — say so and stop.
                 NightFrontFlatsRunProtocol.WarnUnreachableAngles(livePath, rotatorAngle.Value, span,
-                    nightAngleIsKnown: !NightFrontRotatorAngles.NoRotatorChosen(profileService));
+                    manualRotator: !NightFrontRotatorAngles.NoRotatorChosen(profileService));
                 return false;
             }
 
