@@ -43,6 +43,7 @@ namespace RenvaLix.NINA.Nightfront.Example {
             container.ComposeExportedValue<IProfileService>(new ProfileService());
             container.ComposeExportedValue<IList<IDateTimeProvider>>(new List<IDateTimeProvider>());
             container.ComposeExportedValue<ICameraMediator>(new CameraMediator());
+            container.ComposeExportedValue<IImagingMediator>(new ImagingMediator());
             container.ComposeExportedValue<IFocuserMediator>(new FocuserMediator());
             container.ComposeExportedValue<IFilterWheelMediator>(new FilterWheelMediator());
             container.ComposeExportedValue<IRotatorMediator>(new RotatorMediator());
