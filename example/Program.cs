@@ -43,8 +43,10 @@ namespace RenvaLix.NINA.Nightfront.Example {
             container.ComposeExportedValue<IProfileService>(new ProfileService());
             container.ComposeExportedValue<IList<IDateTimeProvider>>(new List<IDateTimeProvider>());
             container.ComposeExportedValue<ICameraMediator>(new CameraMediator());
-            container.ComposeExportedValue<IFocuserMediator>(new FocuserMediator());
-            container.ComposeExportedValue<IFilterWheelMediator>(new FilterWheelMediator());
+            var focuser = new FocuserMediator();
+            var filterWheel = new FilterWheelMediator();
+            container.ComposeExportedValue<IFocuserMediator>(focuser);
+            container.ComposeExportedValue<IFilterWheelMediator>(filterWheel);
             container.ComposeExportedValue<IRotatorMediator>(new RotatorMediator());
             container.ComposeExportedValue<ITelescopeMediator>(new TelescopeMediator());
             container.ComposeExportedValue<IGuiderMediator>(new GuiderMediator());
@@ -74,8 +76,21 @@ namespace RenvaLix.NINA.Nightfront.Example {
                     Console.WriteLine($"Tore down {manifest.Name}.");
                 }
             } catch (Exception exception) {
-                Console.WriteLine("The plug-in's start stopped: " + (exception.InnerException ?? exception).GetBaseException().Message);
+                var cause = exception;
+                while (cause.InnerException != null) {
+                    cause = cause.InnerException;
+                }
+                if (exception is System.ComponentModel.Composition.CompositionException composition && composition.RootCauses.Count > 0) {
+                    cause = composition.RootCauses[0];
+                    while (cause.InnerException != null) {
+                        cause = cause.InnerException;
+                    }
+                }
+                string where = cause.StackTrace?.Split('\n').FirstOrDefault(line => line.Contains("RenvaLix"))?.Trim() ?? "while the host created the manifest";
+                Console.WriteLine($"The plug-in's start stopped {where}: {cause.Message}");
             }
+            // The filter-offsets recorder and committer start first; they register with the focuser and the wheel.
+            Console.WriteLine($"Services registered with the focuser: {focuser.Consumers.Count}, with the filter wheel: {filterWheel.Consumers.Count}.");
 
             if (args.Length == 0) {
                 return 0;

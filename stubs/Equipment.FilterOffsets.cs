@@ -26,6 +26,8 @@ namespace NINA.Equipment.Mediator {
     public partial class FilterWheelMediator {
         private readonly List<IFilterWheelConsumer> consumers = new List<IFilterWheelConsumer>();
 
+        public IReadOnlyList<IFilterWheelConsumer> Consumers => consumers;
+
         public void RegisterConsumer(IFilterWheelConsumer consumer) => consumers.Add(consumer);
 
         public void RemoveConsumer(IFilterWheelConsumer consumer) => consumers.Remove(consumer);
