@@ -266,6 +266,7 @@ namespace NINA.Sequencer.Container {
                     foreach (var condition in Conditions.ToList()) {
                         condition.SequenceBlockStarted();
                     }
+                    int ran = 0;
                     foreach (var item in Items.ToList()) {
                         if (item.Status == SequenceEntityStatus.DISABLED || item.Status == SequenceEntityStatus.FINISHED || item.Status == SequenceEntityStatus.SKIPPED) {
                             continue;
@@ -278,11 +279,13 @@ namespace NINA.Sequencer.Container {
                         await item.Run(progress, source.Token);
                         await ((ITriggerable)this).RunTriggersAfter(item, null, progress, source.Token);
                         previous = item;
+                        ran++;
                     }
                     foreach (var condition in Conditions.ToList()) {
                         condition.SequenceBlockFinished();
                     }
-                    if (Conditions.Count == 0 || !CheckConditions(previous, null)) {
+                    // A pass that ran nothing would loop forever without waiting.
+                    if (ran == 0 || Conditions.Count == 0 || !CheckConditions(previous, null)) {
                         break;
                     }
                     foreach (var item in Items.ToList()) {
