@@ -150,14 +150,14 @@ namespace NINA.Sequencer.SequenceItem.Utility {
         public int Seconds { get; set; }
         public int MinutesOffset { get; set; }
 
-        /// <summary>The next moment the time of day is reached.</summary>
-        protected DateTime NextOccurrence(DateTime now) {
-            var at = now.Date + new TimeSpan(Hours, Minutes + MinutesOffset, Seconds);
+        /// <summary>The next moment a time of day is reached: today's, or tomorrow's once today's is over half a day past.</summary>
+        internal static DateTime NextOccurrence(DateTime now, int hours, int minutes, int seconds) {
+            var at = now.Date + new TimeSpan(hours, minutes, seconds);
             return at < now.AddHours(-12) ? at.AddDays(1) : at;
         }
 
         public override TimeSpan GetEstimatedDuration() {
-            var left = NextOccurrence(DateTime.Now) - DateTime.Now;
+            var left = NextOccurrence(DateTime.Now, Hours, Minutes + MinutesOffset, Seconds) - DateTime.Now;
             return left < TimeSpan.Zero ? TimeSpan.Zero : left;
         }
 
@@ -266,10 +266,7 @@ namespace NINA.Sequencer.Conditions {
 
         public override bool Check(ISequenceItem previousItem, ISequenceItem nextItem) {
             var now = DateTime.Now;
-            var at = now.Date + new TimeSpan(Hours, Minutes + MinutesOffset, Seconds);
-            if (at < now.AddHours(-12)) {
-                at = at.AddDays(1);
-            }
+            var at = NINA.Sequencer.SequenceItem.Utility.WaitForTime.NextOccurrence(now, Hours, Minutes + MinutesOffset, Seconds);
             return now + (nextItem?.GetEstimatedDuration() ?? TimeSpan.Zero) <= at;
         }
 

@@ -14,21 +14,8 @@ namespace RenvaLix.NINA.Nightfront.Tests {
     /// Wind Speed Trigger's crossings and holds.
     /// </summary>
     [Collection("NightFront settings")]
-    public class FlatsWeatherTests : IDisposable {
-        private readonly string folder = Directory.CreateTempSubdirectory("nightfront-flatsweather-").FullName;
-        private readonly string savedDataFolder = Settings.Default.NightFrontDataFolder;
-        private readonly string savedConfigPath = Settings.Default.NightFrontConfigPath;
-
-        public FlatsWeatherTests() {
-            Settings.Default.NightFrontDataFolder = folder;
-            Settings.Default.NightFrontConfigPath = string.Empty;
-        }
-
-        public void Dispose() {
-            Settings.Default.NightFrontDataFolder = savedDataFolder;
-            Settings.Default.NightFrontConfigPath = savedConfigPath;
-            Directory.Delete(folder, true);
-        }
+    public class FlatsWeatherTests : DataFolderTests {
+        public FlatsWeatherTests() : base("nightfront-flatsweather-") { }
 
         private string WriteRequirements(params (string Filter, double Angle, bool Done)[] requirements) {
             var livePath = Path.Combine(folder, "calibration.metadata.json");

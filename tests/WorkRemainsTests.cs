@@ -6,21 +6,8 @@ using Xunit;
 namespace RenvaLix.NINA.Nightfront.Tests {
     /// <summary>While Work Remains over a config and the collected-frames ledger in the data folder.</summary>
     [Collection("NightFront settings")]
-    public class WorkRemainsTests : IDisposable {
-        private readonly string folder = Directory.CreateTempSubdirectory("nightfront-workremains-").FullName;
-        private readonly string savedDataFolder = Settings.Default.NightFrontDataFolder;
-        private readonly string savedConfigPath = Settings.Default.NightFrontConfigPath;
-
-        public WorkRemainsTests() {
-            Settings.Default.NightFrontDataFolder = folder;
-            Settings.Default.NightFrontConfigPath = string.Empty;
-        }
-
-        public void Dispose() {
-            Settings.Default.NightFrontDataFolder = savedDataFolder;
-            Settings.Default.NightFrontConfigPath = savedConfigPath;
-            Directory.Delete(folder, true);
-        }
+    public class WorkRemainsTests : DataFolderTests {
+        public WorkRemainsTests() : base("nightfront-workremains-") { }
 
         [Fact]
         public void WorkRemainsWhileATargetStillNeedsTimeNetOfTheLedger() {
