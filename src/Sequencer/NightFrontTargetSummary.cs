@@ -5,6 +5,7 @@ using System.Linq;
 using NINA.Core.Enum;
 using NINA.Sequencer.Conditions;
 using NINA.Sequencer.Container;
+using RenvaLix.NINA.Nightfront.Activity;
 using RenvaLix.NINA.Nightfront.Import;
 
 namespace RenvaLix.NINA.Nightfront.Sequencer {
@@ -61,8 +62,27 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             if (!NightFrontCollectedRecorder.CanChangeCount(e.PropertyName)) {
                 return;
             }
+            if (ReferenceEquals(sender, Container)) {
+                NoteRunInActivityLog();
+            }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Status)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CompletedCount)));
+        }
+
+        // Tells the activity log that the target started or ended; the log ignores a repeat. A target
+        // that a new plan handed off carries the hand-off condition and ends as replaced.
+        private void NoteRunInActivityLog() {
+            var activityLog = NightFrontActivityLog.Current;
+            if (activityLog == null) {
+                return;
+            }
+            if (Status == SequenceEntityStatus.RUNNING) {
+                activityLog.TargetStarted(Container, Name);
+            } else if (Status == SequenceEntityStatus.FINISHED || Status == SequenceEntityStatus.FAILED) {
+                var frames = NightFrontActivityPlanTable.Frames(Container);
+                bool replaced = (Container as IConditionable)?.GetConditionsSnapshot()?.OfType<NightFrontHandOffCondition>().Any() == true;
+                activityLog.TargetEnded(Container, Name, frames.Completed, frames.Planned, replaced);
+            }
         }
 
         // The container's own first time condition, else the first one in its containers.
