@@ -211,13 +211,14 @@ namespace RenvaLix.NINA.Nightfront.Tests {
 
         [Fact]
         public async Task BeforeTheCalculationTheSensorAndThePluginsOwnListAreChecked() {
+            // Touching the settings loads the ExoPlanets assembly, as the host has an installed plug-in loaded;
+            // the check finds the settings by its own lookup.
             var settings = global::NINA.Plugin.ExoPlanets.Properties.Settings.Default;
             settings["UseExposureTimes"] = true;
             settings["ExposureTimes"] = "30,45";
             var now = new DateTime(2026, 12, 14, 21, 0, 0, DateTimeKind.Utc);
             var check = new NightFrontExoPlanetsCheck(null) {
                 Stage = NightFrontExoPlanetsCheck.BeforeCalculation, ListedExposures = new List<int> { 30, 60 }, FilterName = "V",
-                TypeResolver = name => settings.GetType().Assembly.GetType(name),
                 DarkSetTemperatureC = -10, SettleAnchorOverride = () => now.AddMinutes(-20), CoolingBudgetSeconds = 600,
                 SensorTemperatureOverride = () => -10.2, UtcNowOverride = () => now,
             };

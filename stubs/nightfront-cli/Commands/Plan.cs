@@ -4,7 +4,9 @@
 // in its zone, from now (the clock NIGHTFRONT_CLI_NOW states, when set), up to --plan-until. A
 // night's worth that does not fit is cut down in proportion. It writes the plan as NINA sequence JSON
 // with NightFront's keys, the result envelope beside it (<plan>.result.json) and the authorship marker
-// (<plan>.authorship.json); `replan --overfill` plans full rows again when nothing is left.
+// (<plan>.authorship.json); `replan --overfill` plans full rows again when nothing is left. The night's
+// transit reservations go in at their windows as reserve-transit wrote them, their hosts out of the flow,
+// and the other targets' slots around them: a slot running into a reserved window is cut short at its start.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -30,17 +32,14 @@ namespace NightFrontCli {
             }
             string configPath = arguments.Words[0], outputPath = arguments.Words[2];
             var config = Read(configPath);
-            var now = Environment.GetEnvironmentVariable("NIGHTFRONT_CLI_NOW") is { Length: > 0 } stated
-                ? DateTime.Parse(stated, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal)
-                : DateTime.UtcNow;
+            var now = Now();
             var zone = SiteZone(config);
-            var local = TimeZoneInfo.ConvertTimeFromUtc(now, zone);
-            var night = (local.Hour < 12 ? local.Date.AddDays(-1) : local.Date).Date;
+            var night = NightOf(now, zone);
             var darkStart = TimeZoneInfo.ConvertTimeToUtc(night.AddHours(21), zone);
             var darkEnd = TimeZoneInfo.ConvertTimeToUtc(night.AddHours(29), zone);
             var start = now > darkStart ? now : darkStart;
-            var end = planUntil != null && DateTime.Parse(planUntil, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) is var until && until < darkEnd
-                ? until : darkEnd;
+            DateTime? until = planUntil == null ? null : ParseUtc(planUntil);
+            var end = until is { } cut && cut < darkEnd ? cut : darkEnd;
             var result = new JObject {
                 ["nightDate"] = night.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 ["windowStartUtc"] = Utc(start),
@@ -56,32 +55,57 @@ namespace NightFrontCli {
                 return 0;
             }
 
-            var targets = Targets(config, Collected(arguments.Value("collected")), false);
+            var reserved = Reservations(config, (string)result["nightDate"], now, until ?? DateTime.MaxValue);
+            // A reserved transit's host is imaged in its window, not in the flowing plan.
+            List<Target> Flowing(List<Target> all) => all.Where(t => reserved.All(r => r.TargetId != (t.Id ?? t.Name))).ToList();
+            var targets = Flowing(Targets(config, Collected(arguments.Value("collected")), false));
             if (targets.Count == 0 && overfill) {
-                targets = Targets(config, new List<JObject>(), true);
+                targets = Flowing(Targets(config, new List<JObject>(), true));
                 result["overfill"] = true;
             }
-            if (targets.Count == 0) {
+            if (targets.Count == 0 && reserved.Count == 0) {
                 result["status"] = "NOTHING_TO_PLAN";
                 result["message"] = "Every active target is complete.";
                 File.WriteAllText(resultPath, result.ToString());
                 return 0;
             }
 
-            // What does not fit in the window is cut down in proportion.
+            // What does not fit in the window, less the reserved windows, is cut down in proportion.
             var wanted = targets.Sum(t => t.Rows.Sum(r => r.Frames * r.Exposure));
-            var scale = Math.Min(1.0, (end - start).TotalSeconds / wanted);
+            var reservedSeconds = reserved.Sum(r => Math.Max(0, ((r.End < end ? r.End : end) - (r.Start > start ? r.Start : start)).TotalSeconds));
+            var scale = Math.Min(1.0, ((end - start).TotalSeconds - reservedSeconds) / wanted);
             var items = new JArray();
             var at = start;
             var planned = 0;
+            var next = 0;
+            void LayTransit() {
+                items.Add(reserved[next].Node);
+                at = reserved[next].End > at ? reserved[next].End : at;
+                next++;
+            }
+            List<Row> Fit(List<Row> rows, double share) =>
+                rows.Select(r => r with { Frames = (int)Math.Floor(r.Frames * share) }).Where(r => r.Frames > 0).ToList();
             foreach (var target in targets) {
-                var rows = target.Rows.Select(r => r with { Frames = (int)Math.Floor(r.Frames * scale) }).Where(r => r.Frames > 0).ToList();
+                var rows = Fit(target.Rows, scale);
+                // A slot running into the next reserved window is cut short at its start; when not a frame fits
+                // before it, the transit goes first and the slot follows it.
+                while (rows.Count > 0 && next < reserved.Count && at.AddSeconds(rows.Sum(r => r.Frames * r.Exposure)) > reserved[next].Start) {
+                    var before = Fit(rows, Math.Min(1.0, (reserved[next].Start - at).TotalSeconds / rows.Sum(r => r.Frames * r.Exposure)));
+                    if (before.Count > 0) {
+                        rows = before;
+                        break;
+                    }
+                    LayTransit();
+                }
                 if (rows.Count == 0) {
                     continue;
                 }
                 at = at.AddSeconds(rows.Sum(r => r.Frames * r.Exposure));
                 planned += rows.Sum(r => r.Frames);
                 items.Add(TargetNode(target, rows, at, zone));
+            }
+            while (next < reserved.Count) {
+                LayTransit();
             }
             var plan = new JObject {
                 ["$type"] = "NINA.Sequencer.Container.SequenceRootContainer" + Sequencer,
@@ -108,6 +132,27 @@ namespace NightFrontCli {
         private sealed record Row(string Filter, int Exposure, int Gain, int Offset, int Frames);
 
         private sealed record Target(string Name, string Id, double RaDeg, double DecDeg, double Rotation, List<Row> Rows);
+
+        /// <summary>A transit reserved for the night, with the plan reserve-transit wrote for it.</summary>
+        private sealed record Reservation(string TargetId, DateTime Start, DateTime End, JObject Node);
+
+        /// <summary>
+        /// The config's transit reservations for the night whose windows are not over by now and start before
+        /// the plan's end, in the order of their windows.
+        /// </summary>
+        private static List<Reservation> Reservations(JObject config, string night, DateTime now, DateTime until) {
+            var reserved = new List<Reservation>();
+            foreach (var node in (config["reservations"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
+                if (((string)node["kind"] ?? "transit") != "transit" || (string)node["nightDate"] != night) {
+                    continue;
+                }
+                DateTime start = ParseUtc((string)node["windowStartUtc"]), end = ParseUtc((string)node["windowEndUtc"]);
+                if (end > now && start < until && Program.ReservedTransit(config, node) is JObject transit) {
+                    reserved.Add(new Reservation((string)node["targetId"], start, end, transit));
+                }
+            }
+            return reserved.OrderBy(r => r.Start).ToList();
+        }
 
         /// <summary>The enabled, active, unfinished targets with coordinates, each with the frames its rows still need (or their full count).</summary>
         private static List<Target> Targets(JObject config, List<JObject> collected, bool fullRows) {
@@ -215,11 +260,28 @@ namespace NightFrontCli {
             };
         }
 
+        /// <summary>Now: the clock NIGHTFRONT_CLI_NOW states, when set, else this computer's.</summary>
+        internal static DateTime Now() =>
+            Environment.GetEnvironmentVariable("NIGHTFRONT_CLI_NOW") is { Length: > 0 } stated ? ParseUtc(stated) : DateTime.UtcNow;
+
+        /// <summary>The site date of the observing night (noon to noon in the site's zone) that holds a UTC instant.</summary>
+        internal static DateTime NightOf(DateTime nowUtc, TimeZoneInfo zone) {
+            var local = TimeZoneInfo.ConvertTimeFromUtc(nowUtc, zone);
+            return (local.Hour < 12 ? local.Date.AddDays(-1) : local.Date).Date;
+        }
+
+        private static DateTime ParseUtc(string text) =>
+            DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+
         /// <summary>The site's zone: the config's time zone id, else whole hours from its longitude, else this computer's.</summary>
         private static TimeZoneInfo SiteZone(JObject config) {
             var sites = (config["sites"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
             var site = sites.Count == 1 ? sites[0] : sites.FirstOrDefault(s => (string)s["id"] != null && (string)s["id"] == (string)config["homeSiteId"]);
-            var location = site?["location"] as JObject ?? config["location"] as JObject;
+            return LocationZone(site?["location"] as JObject ?? config["location"] as JObject);
+        }
+
+        /// <summary>A location's zone: its time zone id, else whole hours from its longitude, else this computer's.</summary>
+        internal static TimeZoneInfo LocationZone(JObject location) {
             if ((string)location?["timezoneId"] is { Length: > 0 } id) {
                 try {
                     return TimeZoneInfo.FindSystemTimeZoneById(id);

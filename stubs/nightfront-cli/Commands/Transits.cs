@@ -87,8 +87,10 @@ namespace NightFrontCli {
                 return RefuseReservation("no filter was given and the config sets no default transit filter");
             }
 
-            var reservations = config["reservations"] as JArray ?? new JArray();
-            config["reservations"] = reservations;
+            // Only a new list is set on the config: setting the list it holds would put a copy there.
+            if (config["reservations"] is not JArray reservations) {
+                config["reservations"] = reservations = new JArray();
+            }
             var notes = new List<string>();
             if (arguments.Value("replace") is string replaced
                 && reservations.OfType<JObject>().FirstOrDefault(r => (string)r["id"] == replaced) is JObject old) {
@@ -134,10 +136,11 @@ namespace NightFrontCli {
         /// <summary>The night, the site, where the site came from, the baseline and every transit of the night.</summary>
         private static (DateTime Night, (double Latitude, double Longitude) Site, string Source, string SiteId, int Baseline, List<TransitWindow> Windows)
             ListTransits(JObject config, Arguments arguments) {
+            var (site, source, siteId, location) = TransitSite(config, arguments.Value("site-near"));
+            // Without --night, the site's observing night under way, noon to noon in the site's zone.
             var night = arguments.Value("night") is string day
                 ? DateTime.ParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture)
-                : DateTime.UtcNow.Date;
-            var (site, source, siteId) = TransitSite(config, arguments.Value("site-near"));
+                : PlanCommands.NightOf(PlanCommands.Now(), PlanCommands.LocationZone(location));
             var baseline = arguments.Value("baseline-minutes") is string minutes
                 ? int.Parse(minutes, CultureInfo.InvariantCulture)
                 : (int?)config["transit"]?["baselineMinutes"] ?? 30;
@@ -165,10 +168,10 @@ namespace NightFrontCli {
         }
 
         /// <summary>
-        /// With --site-near, the config's site within 10 km of it, or else that location itself (source "cli");
-        /// otherwise the single or home site, or the config's own location.
+        /// With --site-near, the config's site within 10 km of it, or else that location itself (source "cli"; with
+        /// no config location its night is this computer's); otherwise the single or home site, or the config's own location.
         /// </summary>
-        private static ((double Latitude, double Longitude) Site, string Source, string Id) TransitSite(JObject config, string near) {
+        private static ((double Latitude, double Longitude) Site, string Source, string Id, JObject Location) TransitSite(JObject config, string near) {
             var sites = (config["sites"] as JArray ?? new JArray()).OfType<JObject>().ToList();
             (double, double) At(JToken location) => ((double)location["latitude"], (double)location["longitude"]);
             if (near is not null) {
@@ -176,12 +179,14 @@ namespace NightFrontCli {
                 var nearest = sites.Where(s => s["location"] is JObject)
                     .OrderBy(s => SiteKilometres(parts[0], parts[1], At(s["location"])))
                     .FirstOrDefault(s => SiteKilometres(parts[0], parts[1], At(s["location"])) <= 10);
-                return nearest is null ? ((parts[0], parts[1]), "cli", null) : (At(nearest["location"]), "config", (string)nearest["id"]);
+                return nearest is null
+                    ? ((parts[0], parts[1]), "cli", null, null)
+                    : (At(nearest["location"]), "config", (string)nearest["id"], (JObject)nearest["location"]);
             }
             var home = sites.Count == 1 ? sites[0] : sites.FirstOrDefault(s => (string)s["id"] == (string)config["homeSiteId"]);
             return home?["location"] is JObject location
-                ? (At(location), "config", (string)home["id"])
-                : (At(config["location"]), "config", null);
+                ? (At(location), "config", (string)home["id"], location)
+                : (At(config["location"]), "config", null, config["location"] as JObject);
         }
 
         private static double SiteKilometres(double latitude, double longitude, (double Latitude, double Longitude) other) {
@@ -228,6 +233,27 @@ namespace NightFrontCli {
         private static string UtcText(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
         private static string NightText(DateTime t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// A reservation reserve-transit wrote, as the plan it wrote for it; null when the config no longer holds
+        /// its host's transit.
+        /// </summary>
+        internal static JObject ReservedTransit(JObject config, JObject reservation) {
+            var target = (config["targets"] as JArray ?? new JArray()).OfType<JObject>()
+                .FirstOrDefault(t => ((string)t["targetId"] ?? (string)t["name"]) == (string)reservation["targetId"]);
+            if (target?["transit"] is not JObject elements) {
+                return null;
+            }
+            DateTime utc(string key) => DateTime.Parse((string)reservation[key], CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            DateTime start = utc("windowStartUtc"), end = utc("windowEndUtc");
+            var period = TimeSpan.FromDays((double)elements["periodDays"]);
+            var epoch = DateTime.Parse((string)elements["epochUtc"], CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            var mid = epoch + Math.Round((start + (end - start) / 2 - epoch) / period) * period;
+            return TransitSequence(config, new TransitWindow(target, elements, start, mid, end, 1), (string)reservation["id"],
+                (string)reservation["filter"]);
+        }
 
         /// <summary>
         /// The reserved transit as the plan the plug-in imports: a target container stating its window (so it

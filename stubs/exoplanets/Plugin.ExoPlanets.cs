@@ -1,7 +1,7 @@
 // Stand-in for the ExoPlanets plug-in of the host program, which NightFront reaches by reflection only
 // (the type names in src/Import/NightFrontExoPlanets.cs): its saved settings, read through the settings
-// class's static Default and its string indexer. It is built into NINA.Stubs, not into an assembly named
-// ExoPlanets, so NightFront's own lookup does not find it; a test hands the type to the check's resolver.
+// class's static Default and its string indexer. It is built into an assembly named ExoPlanets, as the
+// plug-in's is, so NightFront's own lookup finds it once the host (the example, a test) has it at hand.
 namespace NINA.Plugin.ExoPlanets.Properties {
     public partial class Settings {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.Ordinal);
