@@ -126,6 +126,7 @@ namespace NINA.Equipment.Interfaces {
     /// <summary>Told by the focuser mediator about the focuser and autofocus runs.</summary>
     public partial interface IFocuserConsumer : IDisposable {
         void UpdateDeviceInfo(FocuserInfo deviceInfo);
+        void AutoFocusRunStarting();
         void UpdateEndAutoFocusRun(AutoFocusInfo info);
         void UpdateUserFocused(FocuserInfo info);
     }

@@ -60,6 +60,9 @@ namespace NINA.Equipment.Mediator {
 
         public Task<int> MoveFocuserRelative(int offset, CancellationToken token) => MoveFocuser(Info.Position + offset, token);
 
+        /// <summary>Tells the consumers that an autofocus run starts, as the host does.</summary>
+        public void BroadcastAutoFocusRunStarting() => consumers.ToList().ForEach(consumer => consumer.AutoFocusRunStarting());
+
         /// <summary>Tells the consumers that an autofocus run ended, as the host does.</summary>
         public void BroadcastAutoFocusRun(AutoFocusInfo info) => consumers.ToList().ForEach(consumer => consumer.UpdateEndAutoFocusRun(info));
     }

@@ -1,7 +1,8 @@
 // Stands in for the host program's autofocus members that the plug-in's filter-offset instruction calls:
 // the autofocus view model its factory makes, the report a run returns, and the image history it is
 // appended to. The stand-in autofocus answers from in-memory state a caller sets: the best focus of each
-// filter. It moves the focuser there and tells the focuser's consumers the run ended, as the host does.
+// filter. It tells the focuser's consumers a run starts, moves the focuser there and tells them the run
+// ended, as the host does; the image history keeps the autofocus points appended to it.
 using NINA.Core.Model;
 using NINA.Core.Model.Equipment;
 using NINA.Equipment.Equipment.MyFocuser;
@@ -22,6 +23,17 @@ namespace NINA.WPF.Base.Interfaces.ViewModel {
 
     public partial interface IImageHistoryVM {
         void AppendAutoFocusPoint(AutoFocusReport report);
+    }
+}
+
+namespace NINA.WPF.Base.ViewModel {
+    /// <summary>The host's image history: keeps the autofocus points appended to it.</summary>
+    public partial class ImageHistoryVM : IImageHistoryVM {
+        private readonly List<AutoFocusReport> autoFocusPoints = new List<AutoFocusReport>();
+
+        public IReadOnlyList<AutoFocusReport> AutoFocusPoints => autoFocusPoints;
+
+        public void AppendAutoFocusPoint(AutoFocusReport report) => autoFocusPoints.Add(report);
     }
 }
 
@@ -48,6 +60,7 @@ namespace NINA.WPF.Base.ViewModel.AutoFocus {
 
         public async Task<AutoFocusReport> StartAutoFocus(FilterInfo filter, CancellationToken token, IProgress<ApplicationStatus> progress) {
             token.ThrowIfCancellationRequested();
+            Focuser.BroadcastAutoFocusRunStarting();
             if (filter?.Name == null || !BestFocus.TryGetValue(filter.Name, out var position)) {
                 return null;
             }
