@@ -266,9 +266,14 @@ namespace NINA.Sequencer.Container {
                     foreach (var condition in Conditions.ToList()) {
                         condition.SequenceBlockStarted();
                     }
+                    foreach (var trigger in Triggers.ToList()) {
+                        trigger.SequenceBlockStarted();
+                    }
                     int ran = 0;
-                    foreach (var item in Items.ToList()) {
-                        if (item.Status == SequenceEntityStatus.DISABLED || item.Status == SequenceEntityStatus.FINISHED || item.Status == SequenceEntityStatus.SKIPPED) {
+                    var items = Items.ToList();
+                    for (int index = 0; index < items.Count; index++) {
+                        var item = items[index];
+                        if (!IsPending(item)) {
                             continue;
                         }
                         if (!CheckConditions(previous, item)) {
@@ -277,12 +282,17 @@ namespace NINA.Sequencer.Container {
                         // Through the interface, as the host does, so a container that re-implements it is asked.
                         await ((ITriggerable)this).RunTriggers(previous, item, progress, source.Token);
                         await item.Run(progress, source.Token);
-                        await ((ITriggerable)this).RunTriggersAfter(item, null, progress, source.Token);
+                        // The item this pass runs next, or null when the pass ends with this one.
+                        var next = items.Skip(index + 1).FirstOrDefault(IsPending);
+                        await ((ITriggerable)this).RunTriggersAfter(item, next, progress, source.Token);
                         previous = item;
                         ran++;
                     }
                     foreach (var condition in Conditions.ToList()) {
                         condition.SequenceBlockFinished();
+                    }
+                    foreach (var trigger in Triggers.ToList()) {
+                        trigger.SequenceBlockFinished();
                     }
                     // A pass that ran nothing would loop forever without waiting.
                     if (ran == 0 || Conditions.Count == 0 || !CheckConditions(previous, null)) {
@@ -307,18 +317,28 @@ namespace NINA.Sequencer.Container {
             }
         }
 
-        /// <summary>Puts the container and everything in it back to not yet run.</summary>
-        public void ResetAll() {
-            ResetProgress();
-            foreach (var condition in Conditions.ToList()) {
-                condition.ResetProgress();
-            }
-        }
+        /// <summary>True for an item a pass still runs: neither disabled, finished nor skipped.</summary>
+        private static bool IsPending(ISequenceItem item) =>
+            item.Status != SequenceEntityStatus.DISABLED && item.Status != SequenceEntityStatus.FINISHED && item.Status != SequenceEntityStatus.SKIPPED;
 
+        /// <summary>Puts the container and everything in it back to not yet run.</summary>
+        public void ResetAll() => ResetProgress();
+
+        /// <summary>Puts the container, its items, conditions and triggers back to not yet run, nested loops' counts too.</summary>
         public override void ResetProgress() {
             base.ResetProgress();
             foreach (var item in Items.ToList()) {
-                item.ResetProgress();
+                if (item.Status != SequenceEntityStatus.DISABLED) {
+                    item.ResetProgress();
+                }
+            }
+            foreach (var condition in Conditions.ToList()) {
+                condition.ResetProgress();
+            }
+            foreach (var trigger in Triggers.ToList()) {
+                if (trigger.Status != SequenceEntityStatus.DISABLED) {
+                    trigger.ResetProgress();
+                }
             }
         }
 
@@ -394,6 +414,7 @@ namespace NINA.Sequencer.Trigger {
         bool ShouldTrigger(ISequenceItem previousItem, ISequenceItem nextItem);
         bool ShouldTriggerAfter(ISequenceItem previousItem, ISequenceItem nextItem);
         Task Run(ISequenceContainer context, IProgress<ApplicationStatus> progress, CancellationToken token);
+        void ResetProgress();
         void SequenceBlockInitialize();
         void SequenceBlockStarted();
         void SequenceBlockFinished();
@@ -414,6 +435,12 @@ namespace NINA.Sequencer.Trigger {
         public abstract bool ShouldTrigger(ISequenceItem previousItem, ISequenceItem nextItem);
 
         public virtual bool ShouldTriggerAfter(ISequenceItem previousItem, ISequenceItem nextItem) => false;
+
+        /// <summary>Puts the trigger and its instructions back to not yet run.</summary>
+        public virtual void ResetProgress() {
+            Status = SequenceEntityStatus.CREATED;
+            TriggerRunner?.ResetProgress();
+        }
 
         public virtual async Task Run(ISequenceContainer context, IProgress<ApplicationStatus> progress, CancellationToken token) {
             Status = SequenceEntityStatus.RUNNING;

@@ -7,7 +7,7 @@ using NINA.WPF.Base.Interfaces.Mediator;
 using NINA.WPF.Base.Interfaces.ViewModel;
 
 namespace NINA.WPF.Base.ViewModel {
-    /// <summary>A framing assistant without a screen: SetCoordinates frames the target as one panel.</summary>
+    /// <summary>A framing assistant without a screen: SetCoordinates frames the target as its grid of panels.</summary>
     public partial class FramingAssistantVM : IFramingAssistantVM {
         public DeepSkyObject DSO { get; set; }
         public DeepSkyObjectSearchVM DeepSkyObjectSearchVM { get; } = new DeepSkyObjectSearchVM();
@@ -31,9 +31,38 @@ namespace NINA.WPF.Base.ViewModel {
             Rectangle = dso?.Coordinates == null ? null : new FramingRectangle { Id = 1, Coordinates = dso.Coordinates, DSOPositionAngle = dso.RotationPositionAngle };
             Panels.Clear();
             if (Rectangle != null) {
-                Panels.Add(Rectangle);
+                DrawPanels(dso.Coordinates, dso.RotationPositionAngle);
             }
             return Task.FromResult(Rectangle != null);
+        }
+
+        /// <summary>
+        /// One panel per grid cell, row by row: each cell sits whole steps (the field less the overlap) from
+        /// the centre, on the stereographic plane touching the sky there (x east, y north), the grid's axes
+        /// turned by the rotation as the planner's mosaic-grid turns them.
+        /// </summary>
+        private void DrawPanels(Coordinates center, double rotationDegrees) {
+            double degreesPerPixel = CameraPixelSize / FocalLength * 206.26480624709635 / 3600;
+            double overlapX = OverlapUnit == "px" ? OverlapPixels * degreesPerPixel : CameraWidth * degreesPerPixel * OverlapPercentage;
+            double overlapY = OverlapUnit == "px" ? OverlapPixels * degreesPerPixel : CameraHeight * degreesPerPixel * OverlapPercentage;
+            double stepX = (CameraWidth * degreesPerPixel - overlapX) * Math.PI / 180;
+            double stepY = (CameraHeight * degreesPerPixel - overlapY) * Math.PI / 180;
+            double theta = rotationDegrees * Math.PI / 180;
+            double ra0 = center.RADegrees * Math.PI / 180, dec0 = center.Dec * Math.PI / 180;
+            for (int row = 0; row < VerticalPanels; row++) {
+                for (int column = 0; column < HorizontalPanels; column++) {
+                    double u = (column - (HorizontalPanels - 1) / 2.0) * stepX, v = (row - (VerticalPanels - 1) / 2.0) * stepY;
+                    double x = u * Math.Cos(theta) - v * Math.Sin(theta), y = u * Math.Sin(theta) + v * Math.Cos(theta);
+                    double rho = Math.Sqrt(x * x + y * y), c = 2 * Math.Atan(rho / 2);
+                    double dec = rho == 0 ? dec0 : Math.Asin(Math.Cos(c) * Math.Sin(dec0) + y * Math.Sin(c) * Math.Cos(dec0) / rho);
+                    double ra = rho == 0 ? ra0 : ra0 + Math.Atan2(x * Math.Sin(c), rho * Math.Cos(dec0) * Math.Cos(c) - y * Math.Sin(dec0) * Math.Sin(c));
+                    Panels.Add(new FramingRectangle {
+                        Id = Panels.Count + 1,
+                        Coordinates = new Coordinates((ra * 180 / Math.PI % 360 + 360) % 360, dec * 180 / Math.PI, center.Epoch, Coordinates.RAType.Degrees),
+                        DSOPositionAngle = rotationDegrees
+                    });
+                }
+            }
         }
     }
 }
