@@ -95,7 +95,7 @@ public static class NightFrontConfigTargetReader {
             var target = new NightFrontConfigTarget {
                 Name = name,
                 NormalizedName = NightFrontTargetNames.Normalize(name),
-                Enabled = node["enabled"]?.Value<bool?>() ?? true,
+                Enabled = ReadValue<bool>(node["enabled"]) ?? true,
                 Category = node["category"]?.Value<string>() ?? "ACTIVE",
                 CompletedAtUtc = node["completedAtUtc"]?.Value<string>(),
                 MosaicName = node["mosaicName"]?.Value<string>(),
@@ -202,8 +202,17 @@ public static class NightFrontConfigTargetReader {
         ? node.Value<string>()
         : null;
 
+    // A value that cannot be converted to the wanted type reads as absent.
+    private static T? ReadValue<T>(JToken node) where T : struct {
+        try {
+            return node?.Value<T?>();
+        } catch (Exception) {
+            return null;
+        }
+    }
+
     private static double? ReadDeg(JToken node, double lowerInclusive, double upper, bool inclusiveUpper) {
-        var deg = node?.Value<double?>();
+        var deg = ReadValue<double>(node);
         // NaN and infinities read as absent coordinates, and so does any value outside the range.
         // RA must be in [0, 360) and Dec in [-90, 90].
         if (deg is not { } value || !double.IsFinite(value)) return null;
@@ -212,7 +221,7 @@ public static class NightFrontConfigTargetReader {
     }
 
     // Absent or null reads as 0.
-    private static double ReadRotation(JToken node) => node?.Value<double?>() ?? 0;
+    private static double ReadRotation(JToken node) => ReadValue<double>(node) ?? 0;
 
     // A non-negative integer in range is taken as is; an old config without the key, or one
     // with an unreadable value, gets the planner's own default.
@@ -236,35 +245,35 @@ public static class NightFrontConfigTargetReader {
         if (string.IsNullOrWhiteSpace(filter)) return null;
 
         // No exposure → 1 s (wrong minutes, visible — never a crash).
-        var exposure = Math.Max(1, node["exposureSeconds"]?.Value<int?>() ?? 1);
+        var exposure = Math.Max(1, ReadValue<int>(node["exposureSeconds"]) ?? 1);
         // Without a planned frame count, the count derives from the integration hours when no
         // subframe count is given, otherwise from the subframe count.
         int planned;
         // An explicit planned count wins even when it is negative. ReconcileSecondsWithFrames
         // floors it at 0 afterwards.
-        if (node["planned"]?.Value<int?>() is { } plannedSeconds) {
+        if (ReadValue<int>(node["planned"]) is { } plannedSeconds) {
             planned = plannedSeconds;
         } else {
-            var integrationHours = node["integrationHours"]?.Value<double?>() ?? 0;
-            var asRequired = node["subframes"]?.Value<int?>() ?? 0;
+            var integrationHours = ReadValue<double>(node["integrationHours"]) ?? 0;
+            var asRequired = ReadValue<int>(node["subframes"]) ?? 0;
             // Example: 2.5 h at 300 s with no subframes gives 9000 / 300 = 30 frames. Any positive
             // hours value gives at least one frame.
             planned = integrationHours > 0 && asRequired <= 0
                 ? Math.Max(1, (int)(integrationHours * 3600 / exposure))
                 : Math.Max(0, asRequired);
         }
-        var frames = Math.Max(0, node["accepted"]?.Value<int?>() ?? 0);
+        var frames = Math.Max(0, ReadValue<int>(node["accepted"]) ?? 0);
 
         var row = new NightFrontConfigFilterRow {
             Filter = filter,
             ExposureSeconds = exposure,
-            Gain = node["gain"]?.Value<int?>() ?? 0,
-            Offset = node["offset"]?.Value<int?>() ?? 0,
+            Gain = ReadValue<int>(node["gain"]) ?? 0,
+            Offset = ReadValue<int>(node["offset"]) ?? 0,
             MoonProfileName = node["moonProfileName"]?.Value<string>(),
         };
-        row.PlannedSeconds = ReconcileSecondsWithFrames(node["plannedSeconds"]?.Value<int?>(),
+        row.PlannedSeconds = ReconcileSecondsWithFrames(ReadValue<int>(node["plannedSeconds"]),
             Math.Max(0, planned), exposure);
-        row.AcceptedSeconds = ReconcileSecondsWithFrames(node["acceptedSeconds"]?.Value<int?>(),
+        row.AcceptedSeconds = ReconcileSecondsWithFrames(ReadValue<int>(node["acceptedSeconds"]),
             frames, exposure);
         return row;
     }
