@@ -50,10 +50,9 @@ namespace RenvaLix.NINA.Nightfront.Import {
                 // 12:00 on that date.
                 var nightStart = night.Date.AddHours(12);
                 var existing = TryReadCapture(path, out var writtenUtc);
-                // The frozen default is kept only while tonight's stated modes still include the
-                // live mode; otherwise the branch below re-captures from the live value.
-                if (existing != null && IsTonights(existing.NightStart, writtenUtc, night, now)
-                    && existing.StatedModes.Contains(liveValue)) {
+                // The frozen default is kept for the whole night; only when there is no capture for
+                // tonight does the branch below capture from the live value.
+                if (existing != null && IsTonights(existing.NightStart, writtenUtc, night, now)) {
                     // Honor the value already captured for this night: once set it
                     // must NOT re-evaluate mid-night, so a later import's different
                     // stated set cannot retroactively change an already-assumed
@@ -70,8 +69,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                     WriteCapture(path, nightStart, existing.DefaultMode, widened);
                     return existing.DefaultMode;
                 }
-                // no capture for this night yet (or the live mode is not among the
-                // captured ones) — capture the current live value now
+                // no capture for this night yet — capture the current live value now
                 WriteCapture(path, nightStart, liveValue, stated.Distinct().ToList());
                 return liveValue;
             } catch (Exception ex) {
