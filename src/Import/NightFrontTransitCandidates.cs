@@ -52,7 +52,7 @@ namespace RenvaLix.NINA.Nightfront.Import
             if (night.HasValue)
             {
                 // Only the date part of night is sent. The time of day is dropped.
-                arguments.Add($"--night={night.Value:yyyy-MM-dd}");
+                arguments.Add("--night=" + night.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
 
             if (refresh)
