@@ -580,10 +580,13 @@ namespace RenvaLix.NINA.Nightfront.Messaging
                 foreach (var channel in targets)
                 {
                     var caption = job.Captions[channel.Name];
-                    if (await Send(channel, snapshot, "an image",
+                    var result = await Send(channel, snapshot, "an image",
                         (http, s, token) => channel.SendImage(http, s, jpeg, caption, token))
-                        .ConfigureAwait(false) == null)
+                        .ConfigureAwait(false);
+                    if (result == null)
                         return; // NINA is closing
+                    if (!result.Delivered)
+                        ReleaseImage(job.Tickets?.Where(t => t != null && string.Equals(t.Service, channel.Name, StringComparison.Ordinal)));
                 }
             }
         }
