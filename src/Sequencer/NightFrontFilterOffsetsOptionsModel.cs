@@ -419,9 +419,11 @@ public static class NightFrontFilterOffsetsOptionsModel
         }
         else if (input.UseFilterOffsets == true)
         {
-            if (uncommitted.Count > 0)
+            if (!referenceKnown || uncommitted.Count > 0)
             {
-                note.Add("\"Use filter offsets\" is ON but " + string.Join(", ", uncommitted)
+                note.Add(!referenceKnown
+                    ? "\"Use filter offsets\" is ON but no reference filter from the profile is set, so no filter has a committed offset yet and NINA moves the focuser by a zero or stale amount on every filter change. Until they are committed, turn it off and keep the \"Autofocus after filter change\" trigger."
+                    : "\"Use filter offsets\" is ON but " + string.Join(", ", uncommitted)
                          + " has no committed offset yet, so NINA moves the focuser by a zero or stale amount on every change to or from it. Until they are committed, turn it off and keep the \"Autofocus after filter change\" trigger.");
             }
             else
