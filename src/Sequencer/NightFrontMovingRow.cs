@@ -150,7 +150,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
 
                 // A dropped row with no live container counts as started.
                 return other.Item != null
-                    ? !string.Equals(other.Row.Status, nameof(SequenceEntityStatus.CREATED), StringComparison.Ordinal) || ShotFrames(other.Row)
+                    ? other.Item.Status != SequenceEntityStatus.CREATED || ShotFrames(other.Row)
                     : true;
             });
         }
