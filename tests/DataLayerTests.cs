@@ -113,6 +113,11 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             Assert.Equal(snapshot, configPath);
             // The callers read the resolved config's targets without a ledger.
             Assert.Equal("M 42", NightFrontConfigTargetReader.TryRead(configPath).Single().Name);
+            // A hand-edited number or flag that is not one reads as absent, not as a failed read.
+            File.WriteAllText(snapshot, """{ "targets": [ { "name": "M 42", "enabled": "yes", "filters": [ { "type": "L", "gain": "high", "accepted": "many" } ] } ] }""");
+            var edited = NightFrontConfigTargetReader.TryRead(snapshot).Single();
+            Assert.True(edited.Enabled);
+            Assert.Equal(0, edited.Filters.Single().Gain);
 
             // The planner: the setting when it names one, else the one beside the plug-in assembly.
             Assert.Equal(PlannerStandIn.Path, NightFrontMetadataPaths.ResolveCliPath(PlannerStandIn.Path, Path.Combine(folder, "plugin.dll")));

@@ -307,9 +307,9 @@ namespace RenvaLix.NINA.Nightfront.Import
                         continue;
                     }
 
-                    // A missing or null accepted reads as 0, and negatives are clamped to 0 before
+                    // A missing, null or unreadable accepted reads as 0, and negatives are clamped to 0 before
                     // summing.
-                    int accepted = filter["accepted"]?.Value<int?>() ?? 0;
+                    int accepted = NightFrontConfigTargetReader.ReadValue<int>(filter["accepted"]) ?? 0;
                     (string, string) key = (NightFrontTargetNames.Normalize(name), type);
                     result.TryGetValue(key, out int previous);
                     // Duplicate target or filter rows that normalize to the same key add together

@@ -203,7 +203,7 @@ public static class NightFrontConfigTargetReader {
         : null;
 
     // A value that cannot be converted to the wanted type reads as absent.
-    private static T? ReadValue<T>(JToken node) where T : struct {
+    internal static T? ReadValue<T>(JToken node) where T : struct {
         try {
             return node?.Value<T?>();
         } catch (Exception) {
