@@ -172,6 +172,25 @@ namespace RenvaLix.NINA.Nightfront.Tests {
         }
 
         [Fact]
+        public void ImageTheServiceRefusedHandsItsSlotBack() {
+            using var services = new PhoneServicesStandIn();
+            var settings = Both();
+            settings.PushoverOn = false;
+            settings.ImageIntervalSeconds = 60;
+            var messenger = new NightFrontMessenger(() => settings, channels: new object[] { new NightFrontTelegramChannel(services.BaseUrl, NoPause) });
+            var start = new DateTime(2026, 12, 14, 22, 0, 0);
+            messenger.AdmitImage(start, settings, out var tickets);
+            services.ReplyNext(400, "{\"ok\":false,\"description\":\"Bad Request: chat not found\"}");
+
+            messenger.EnqueueImage(new NightFrontImageJob {
+                Jpeg = new byte[] { 0xFF, 0xD8 }, Captions = new Dictionary<string, string> { ["Telegram"] = "M 31" }, Tickets = tickets,
+            });
+            // Within the interval, the next light is admitted once the refused image has handed its slot back.
+            Assert.True(SpinWait.SpinUntil(() => messenger.AdmitImage(start.AddSeconds(1), settings).ContainsKey("Telegram"), TimeSpan.FromSeconds(10)));
+            Assert.Equal("sendPhoto", Assert.Single(services.Requests).Method);
+        }
+
+        [Fact]
         public void ImageChoiceSendsActiveTargetsOrTheChosenKeysWithAMosaicAsOne() {
             var targets = new List<NightFrontConfigTarget> {
                 new NightFrontConfigTarget { TargetId = "p1", Name = "M31 Panel 1", MosaicName = "M31", MosaicId = "mosaic-7" },
