@@ -106,6 +106,15 @@ namespace RenvaLix.NINA.Nightfront.Tests {
             Assert.Equal((0, 1, 3, -50), (transit.WaitItemIndex, transit.DefocusItemIndex, transit.RestoreItemIndex, transit.ExportedRestoreSteps));
             var unknown = Assert.Throws<NightFrontImportException>(() => Importer().Import("""{"Items": [{"$type": "Some.Plugin.Item, Some.Plugin"}]}"""));
             Assert.Equal("Some.Plugin.Item", unknown.UnknownTypeName);
+
+            // The default a restore sets is the camera's mode captured once a night; a later change by hand does not move it.
+            var folder = Directory.CreateTempSubdirectory("nf-readout-").FullName;
+            var camera = new CameraMediator { Info = { Connected = true, ReadoutModeForNormalImages = 0 } };
+            var defaults = new NightFrontReadoutModeDefaults(camera, null, () => folder, () => DateTime.Now);
+            Assert.Equal(0, defaults.Resolve(new short[] { 1 }));
+            camera.Info.ReadoutModeForNormalImages = 2;
+            Assert.Equal(0, defaults.Resolve(new short[] { 1 }));
+            Directory.Delete(folder, true);
         }
 
         [Fact]
