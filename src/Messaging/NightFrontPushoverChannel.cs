@@ -85,7 +85,7 @@ namespace RenvaLix.NINA.Nightfront.Messaging
                        var image = new ByteArrayContent( jpeg );
                        image.Headers.ContentType = new MediaTypeHeaderValue( "image/jpeg" );
                        content.Add( image, "attachment", "light.jpg" );
-                       return (HttpContent) content;
+                       return content;
                    }, NightFrontMessagingHttp.ImageRequestTimeout, cancel );
         }
 

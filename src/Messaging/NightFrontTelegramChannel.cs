@@ -74,8 +74,8 @@ namespace RenvaLix.NINA.Nightfront.Messaging {
         ) {
             this.baseUrl = baseUrl.TrimEnd('/');
             // Injected pause and clock let tests run the spacing and 429 waits without real delay.
-            this.pause = pause ?? new Func<TimeSpan, CancellationToken, Task>(NightFrontMessagingHttp.RealPause);
-            this.now = now ?? new Func<DateTime>(() => DateTime.UtcNow);
+            this.pause = pause ?? NightFrontMessagingHttp.RealPause;
+            this.now = now ?? (() => DateTime.UtcNow);
         }
 
         /// <summary>
