@@ -106,7 +106,7 @@ namespace RenvaLix.NINA.Nightfront {
                 // The chat-id callback can fire from a worker thread, so it is posted to the UI
                 // thread. Messaging is null until the assignment below and stays null if this
                 // block throws, hence the null-conditional call.
-                messenger = new NightFrontMessenger(NightFrontMessagingOptions.ReadSettings, null, null, null, null, id => NightFrontUiThread.Post(() => Messaging?.AdoptChatId(id)), 200);
+                messenger = new NightFrontMessenger(NightFrontMessagingOptions.ReadSettings, null, null, null, null, id => NightFrontUiThread.Post(() => Messaging?.AdoptChatId(id)), NightFrontMessenger.DefaultMaxQueuedMessages);
                 // Set inside the try: if the messenger fails to build, the activity log keeps
                 // writing with no forwarder.
                 activityLog.Forwarder = messenger.Forward;

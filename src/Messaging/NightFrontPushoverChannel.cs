@@ -98,11 +98,11 @@ namespace RenvaLix.NINA.Nightfront.Messaging
             {
                 new KeyValuePair<string, string>( "token", settings.PushoverAppToken.Trim() ),
                 new KeyValuePair<string, string>( "user", settings.PushoverUserKey.Trim() ),
-                new KeyValuePair<string, string>( "title", NightFrontMessagingText.Truncate( title, 250 ) ),
+                new KeyValuePair<string, string>( "title", NightFrontMessagingText.Truncate( title, NightFrontMessagingText.PushoverMaxTitle ) ),
                 new KeyValuePair<string, string>( "message",
                                                   NightFrontMessagingText.Truncate(
                                                       string.IsNullOrWhiteSpace( body ) ? title : body,
-                                                      1024 ) )
+                                                      NightFrontMessagingText.PushoverMaxMessage ) )
             };
         }
 

@@ -106,7 +106,7 @@ namespace RenvaLix.NINA.Nightfront.Messaging {
         public Task<NightFrontSendResult> SendText(HttpClient client, NightFrontMessagingSettings settings, string title, string body, CancellationToken cancel) {
             // 4096 is the cap applied to message text; the text is built once and shared by both
             // attempts.
-            var text = NightFrontMessagingText.Truncate(NightFrontMessagingText.TelegramText(title, body), 4096);
+            var text = NightFrontMessagingText.Truncate(NightFrontMessagingText.TelegramText(title, body), NightFrontMessagingText.TelegramMaxText);
             return Send(
                 client, settings, "sendMessage",
                 chatId => new FormUrlEncodedContent(new[] {
@@ -119,7 +119,7 @@ namespace RenvaLix.NINA.Nightfront.Messaging {
 
         public Task<NightFrontSendResult> SendImage(HttpClient client, NightFrontMessagingSettings settings, byte[] jpeg, string caption, CancellationToken cancel) {
             // A null caption becomes empty; captions are held to 1024.
-            var text = NightFrontMessagingText.Truncate(caption ?? string.Empty, 1024);
+            var text = NightFrontMessagingText.Truncate(caption ?? string.Empty, NightFrontMessagingText.TelegramMaxCaption);
             return Send(
                 client, settings, "sendPhoto",
                 chatId => {
