@@ -83,7 +83,7 @@ namespace RenvaLix.NINA.Nightfront.Messaging
         /// Keyed by the metadata object itself: the announcement is matched by reference, so an
         /// equal but separate metadata instance never pairs.
         /// </summary>
-        private readonly List<( ImageMetaData Meta, Pending F )> pending    =
+        private readonly List<( ImageMetaData Meta, Pending Frame )> pending    =
             new List<( ImageMetaData, Pending )>();
         private readonly CancellationTokenSource                 stop       =
             new CancellationTokenSource();
@@ -347,7 +347,7 @@ namespace RenvaLix.NINA.Nightfront.Messaging
         {
             var now = this.clock();
             // A frame exactly PendingMaxAge old is kept; only one strictly older is dropped.
-            return this.pending.RemoveAll( p => now - p.F.At > PendingMaxAge );
+            return this.pending.RemoveAll( p => now - p.Frame.At > PendingMaxAge );
         }
 
         /// --------------------------------------------------------------------
@@ -465,7 +465,7 @@ namespace RenvaLix.NINA.Nightfront.Messaging
                     var index = this.pending.FindIndex( p => ReferenceEquals( p.Meta, meta ) );
                     if( index >= 0 )
                     {
-                        frame = this.pending[ index ].F;
+                        frame = this.pending[ index ].Frame;
                         // Removed at once, so a repeated announcement cannot send the same frame
                         // twice.
                         this.pending.RemoveAt( index );

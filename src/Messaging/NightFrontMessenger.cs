@@ -222,12 +222,12 @@ namespace RenvaLix.NINA.Nightfront.Messaging
                 }
                 try
                 {
-                    var now = ReadSettings();
+                    var snapshot = ReadSettings();
                     // Settings are read once per notice, so every service sees the same snapshot
                     // for it.
-                    foreach (var channel in channels.Where(c => c.IsReady(now)))
+                    foreach (var channel in channels.Where(c => c.IsReady(snapshot)))
                     {
-                        var result = await Send(channel, now, "a message",
+                        var result = await Send(channel, snapshot, "a message",
                             (http, snapshot, token) => channel.SendText(http, snapshot, next.Title, next.Body, token))
                             .ConfigureAwait(false);
                         // Leaving here skips no cleanup: the finally still clears messageSending

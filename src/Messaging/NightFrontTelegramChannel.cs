@@ -218,11 +218,11 @@ namespace RenvaLix.NINA.Nightfront.Messaging {
         internal static TimeSpan RetryAfter(NightFrontWire wire) {
             // Any unparsable body, or one missing either key, yields null here and falls to the
             // default.
-            var parameters = NightFrontPushoverChannel.Parse(wire.Body)?["parameters"]?["retry_after"];
-            if (parameters != null
-                && (parameters.Type == JTokenType.Integer || parameters.Type == JTokenType.Float)
+            var retryAfter = NightFrontPushoverChannel.Parse(wire.Body)?["parameters"]?["retry_after"];
+            if (retryAfter != null
+                && (retryAfter.Type == JTokenType.Integer || retryAfter.Type == JTokenType.Float)
             ) {
-                var seconds = parameters.Value<double>();
+                var seconds = retryAfter.Value<double>();
                 // Negative, NaN or huge values are refused; 1e6 keeps TimeSpan.FromSeconds far
                 // from overflow. A 0 or 0.3 becomes one second.
                 if (seconds >= 0 && seconds < 1e6) {
