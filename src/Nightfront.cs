@@ -495,8 +495,8 @@ namespace RenvaLix.NINA.Nightfront {
             NightFrontConfigPath = dialog.FileName;
             // ConfigPickQuestion returns null when there is nothing to ask, and it sets the
             // default button through defaultNo.
-            string who = NightFrontDataFolderConsistency.ConfigPickQuestion(dialog.FileName, NightFrontDataFolder, out var defaultNo);
-            if (who != null && Ask(who, defaultNo ? MessageBoxResult.No : MessageBoxResult.Yes)) {
+            string question = NightFrontDataFolderConsistency.ConfigPickQuestion(dialog.FileName, NightFrontDataFolder, out var defaultNo);
+            if (question != null && Ask(question, defaultNo ? MessageBoxResult.No : MessageBoxResult.Yes)) {
                 NightFrontDataFolder = pickedFolder;
             }
         }

@@ -430,7 +430,7 @@ namespace RenvaLix.NINA.Nightfront.Activity
             // Matching is by root identity: the pin counts as loaded when any loaded target sits
             // in the same tree.
             var root = RootOf(pinned);
-            var found = false;
+            var anyLoaded = false;
             foreach (var target in loadedTargets)
             {
                 if (target == null)
@@ -439,7 +439,7 @@ namespace RenvaLix.NINA.Nightfront.Activity
                 }
                 // This records that at least one non-null target was seen, which separates "not
                 // found" from "nothing loaded".
-                found = true;
+                anyLoaded = true;
                 if (ReferenceEquals(RootOf(target), root))
                 {
                     return true;
@@ -447,7 +447,7 @@ namespace RenvaLix.NINA.Nightfront.Activity
             }
 
             // No target loaded at all says nothing about the pin.
-            return found ? (bool?)false : null;
+            return anyLoaded ? (bool?)false : null;
         }
 
         private static global::NINA.Sequencer.Container.ISequenceContainer RootOf(
