@@ -13,7 +13,7 @@ namespace RenvaLix.NINA.Nightfront.Import
     // "tonight's ledger is unreadable" for the rest of the night, and the planner's
     // route handler can fail closed instead of recomputing from the umbrella's older,
     // larger live metadata (NightFrontLedgerIntegrity.FromNight). The static Shared
-    // instance is what the bundle's service host hands the route handler (#196), so the
+    // instance is what the bundle's service host hands the route handler, so the
     // collector and the handler latch and read the same set.
     public sealed class NightFrontLedgerFlushFailures
     {
@@ -196,7 +196,7 @@ namespace RenvaLix.NINA.Nightfront.Import
                     ["count"] = record.Count,
                     ["exposureSeconds"] = record.ExposureSeconds
                 };
-                // just-collected #96: carry the target identity so the planner bridges a
+                // carry the target identity so the planner bridges a
                 // renamed target via the fingerprint instead of reading its rows as orphans.
                 if (!string.IsNullOrWhiteSpace(record.TargetId))
                 {
@@ -372,7 +372,7 @@ namespace RenvaLix.NINA.Nightfront.Import
         //
         // A target with no template name keeps worklist identity and reconciles
         // exactly as before. A template-driven target has no accepted count;
-        // WarnAboutUnreconcilableTargets names it (#97).
+        // WarnAboutUnreconcilableTargets names it.
         internal static HashSet<string> ReadTemplateDrivenTargets(string configPath)
         {
             HashSet<string> set = new HashSet<string>(StringComparer.Ordinal);

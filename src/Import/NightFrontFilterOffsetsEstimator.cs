@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace RenvaLix.NINA.Nightfront.Import;
 
-/// <summary>Finds every Pass A bracket in a run list (item 15, Pass A), or refuses it.
+/// <summary>Finds every bracket in a run list, or refuses it.
 /// <para>
 /// A bracket is two same-session reference-filter runs with a non-reference run between them. Runs
 /// are grouped by session id with plain ordinal equality. The nearest reference run before and the
@@ -24,12 +24,12 @@ public static class NightFrontFilterOffsetsEstimator
     /// for a normal spread.</summary>
     public const double MadToSigma = 1.4826;
 
-    /// <summary>Pass A: every admissible bracket in the run list.</summary>
+    /// <summary>Every admissible bracket in the run list.</summary>
     /// <param name="runs">Every finished autofocus run of the instance. Runs with a null session id,
     /// a null filter or a non-finite position take no part.</param>
     /// <param name="referenceFilter">The instance's reference filter - plain string equality.</param>
     /// <param name="thresholds">The numeric framework; only the bracket limits are read here.</param>
-    /// <param name="refused">Non-null: each refused offset is added with why (item 15 section 4).</param>
+    /// <param name="refused">Non-null: each refused offset is added with why.</param>
     public static List<NightFrontFilterOffsetBracket> FindBrackets(
         IEnumerable<NightFrontAutoFocusRun> runs,
         string referenceFilter,
@@ -64,7 +64,7 @@ public static class NightFrontFilterOffsetsEstimator
                 var after = references.FirstOrDefault(r => r.TimestampUtc > x.TimestampUtc);
                 if (before == null || after == null)
                 {
-                    // a sequence with only one reference run brackets nothing (item 15 Pass A)
+                    // a sequence with only one reference run brackets nothing
                     continue;
                 }
 
@@ -86,8 +86,8 @@ public static class NightFrontFilterOffsetsEstimator
         return accepted.OrderBy(b => b.X.TimestampUtc).ToList();
     }
 
-    /// <summary>Item 15 Pass A: x's departure from the linear interpolation between its references.
-    /// On a drifting focuser that interpolation rides the drift; the residual is what the MAD in Pass B
+    /// <summary>x's departure from the linear interpolation between its references.
+    /// On a drifting focuser that interpolation rides the drift; the residual is what the MAD
     /// sees.</summary>
     public static double OffsetOf(NightFrontAutoFocusRun before, NightFrontAutoFocusRun x, NightFrontAutoFocusRun after)
     {
@@ -100,7 +100,7 @@ public static class NightFrontFilterOffsetsEstimator
         return x.Position - expected;
     }
 
-    /// <summary>Full estimation (item 15, Passes A and B): extract brackets from the run list, drop any
+    /// <summary>Full estimation: extract brackets from the run list, drop any
     /// outside the instance window, group per filter, and reduce each group.</summary>
     public static Dictionary<string, NightFrontFilterOffsetEstimate> Estimate(
         IEnumerable<NightFrontAutoFocusRun> runs,
@@ -118,7 +118,7 @@ public static class NightFrontFilterOffsetsEstimator
         var result = new Dictionary<string, NightFrontFilterOffsetEstimate>(StringComparer.Ordinal);
         var brackets = FindBrackets(runs, referenceFilter, thresholds);
 
-        // the window (item 15 Pass B): brackets older than the window fall out of the median, so the
+        // the window: brackets older than the window fall out of the median, so the
         // estimate means "now" rather than an average across a week
         var cutoff = nowUtc - thresholds.Window;
 
@@ -144,9 +144,9 @@ public static class NightFrontFilterOffsetsEstimator
         return result;
     }
 
-    /// <summary>Full Pass A-B' estimation: the per-filter estimates <see cref="Estimate"/> returns,
+    /// <summary>Full estimation with groups: the per-filter estimates <see cref="Estimate"/> returns,
     /// then, when <paramref name="groups"/> holds any parfocal grouping, each group judged against the
-    /// shared focus tolerance (item 15, Pass B') and the confirmed judgments applied to the
+    /// shared focus tolerance and the confirmed judgments applied to the
     /// estimates.</summary>
     public static NightFrontFilterOffsetEstimation EstimateWithGroups(
         IEnumerable<NightFrontAutoFocusRun> runs,
@@ -172,7 +172,7 @@ public static class NightFrontFilterOffsetsEstimator
         };
     }
 
-    /// <summary>Reduces one filter's brackets to its estimate (item 15, Pass B). <paramref name="newestFirst"/>
+    /// <summary>Reduces one filter's brackets to its estimate. <paramref name="newestFirst"/>
     /// holds every bracket in the window; the fit uses the newest
     /// <see cref="NightFrontFilterOffsetThresholds.NewestCount"/>, less any set aside as outliers.</summary>
     internal static NightFrontFilterOffsetEstimate EstimateFilter(
@@ -196,8 +196,8 @@ public static class NightFrontFilterOffsetsEstimator
             };
         }
 
-        // Item 15 Pass B: confirming reading (a), the consecutive-disagreeing rule. Applied before
-        // the outlier test, which may only subtract from the confirming set (reading (c)); never
+        // Confirming by the consecutive-disagreeing rule. Applied before
+        // the outlier test, which may only subtract from the confirming set; never
         // applied when there is no committed value.
         var universe = used;
         var confirmed = false;
@@ -267,7 +267,7 @@ public static class NightFrontFilterOffsetsEstimator
             flags.Add(NightFrontFilterOffsetFlag.ExceedsMaxIncrement);
         }
 
-        // the dead band (item 15, Pass B) rides along on the estimate; only an unflagged estimate
+        // the dead band rides along on the estimate; only an unflagged estimate
         // gets one
         var (toleranceSteps, noiseSteps, toleranceRule, commitSteps) = flags.Count > 0
             ? default((double?, double?, NightFrontToleranceRule, double?))
@@ -291,7 +291,7 @@ public static class NightFrontFilterOffsetsEstimator
         };
     }
 
-    /// <summary>The dead band (item 15, Pass B'): the focus tolerance, the noise allowance, the rule
+    /// <summary>The dead band: the focus tolerance, the noise allowance, the rule
     /// applied and the value to commit for this estimate, or all defaults when there is no usable
     /// tolerance. A committed value is held while the estimate stays within half the tolerance of it
     /// and the committed value itself lies outside that half-band; otherwise an estimate whose
@@ -402,7 +402,7 @@ public static class NightFrontFilterOffsetsEstimator
         return setAside;
     }
 
-    /// <summary>The consecutive-disagreeing rule (item 15 Pass B reading (a)): the longest newest-first
+    /// <summary>The consecutive-disagreeing rule: the longest newest-first
     /// run whose offsets sit beyond <c>maxStep</c> of the committed value, all on the same side of
     /// it. Empty when the newest bracket agrees with committed.</summary>
     internal static List<NightFrontFilterOffsetBracket> ConsecutiveDisagreeing(
@@ -437,8 +437,7 @@ public static class NightFrontFilterOffsetsEstimator
         return run;
     }
 
-    /// <summary>Median of a non-empty list; for an even count the mean of the two central values (item
-    /// 15 Pass B).</summary>
+    /// <summary>Median of a non-empty list; for an even count the mean of the two central values.</summary>
     internal static double Median(IReadOnlyList<double> values)
     {
         var sorted = values.OrderBy(v => v).ToList();
@@ -462,7 +461,7 @@ public static class NightFrontFilterOffsetsEstimator
         // limits fail too.
         if (after.TimestampUtc - before.TimestampUtc > t.MaxBracketSpan)
         {
-            // references far apart in time bracket something else (item 15 s.4)
+            // references far apart in time bracket something else
             return NightFrontFilterOffsetRefusal.SpanTooLong;
         }
 
@@ -471,7 +470,7 @@ public static class NightFrontFilterOffsetsEstimator
         if (before.TemperatureC is { } a && after.TemperatureC is { } b && double.IsFinite(a) && double.IsFinite(b)
             && Math.Abs(b - a) > t.MaxBracketTemperatureDeltaC)
         {
-            // the focus may have moved with the temperature (item 15 s.4)
+            // the focus may have moved with the temperature
             return NightFrontFilterOffsetRefusal.TemperatureChanged;
         }
 
