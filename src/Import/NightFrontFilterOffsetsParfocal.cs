@@ -62,7 +62,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
             }
 
             // MAD can read zero; BracketNoiseSteps is the floor then.
-            double sigmaSteps = Math.Max(1.4826 * NightFrontFilterOffsetsEstimator.Median(deviations), t.BracketNoiseSteps);
+            double sigmaSteps = Math.Max(NightFrontFilterOffsetsEstimator.MadToSigma * NightFrontFilterOffsetsEstimator.Median(deviations), t.BracketNoiseSteps);
             var pairs = new List<(string filter, string other, bool refPair, double diff, double bound, double tol, double? tf)>();
 
             if (!holdsReference) {
@@ -155,7 +155,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                 // Spread is measured around the pooled median, while the offset written is the
                 // group's center, which may be 0 for a reference group.
                 double offs = NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => b.Offset).ToList());
-                double spread = 1.4826 * NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => Math.Abs(b.Offset - offs)).ToList());
+                double spread = NightFrontFilterOffsetsEstimator.MadToSigma * NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => Math.Abs(b.Offset - offs)).ToList());
                 var taus = members.Select(m => NightFrontFocusTolerances.Of(tolerances, m)).ToList();
                 // The smallest tolerance of the members, only when every member has one.
                 double? planted = taus.Count > 0 && taus.All(x => x.HasValue) ? taus.Min() : (double?)null;
