@@ -63,14 +63,14 @@ public static class NightFrontFilterOffsetsCommitRules {
       return committed;
     // Null history and null entry lists are treated as empty so a partly written history still
     // reconciles.
-    var restored = (history ?? Enumerable.Empty<NightFrontFilterOffsetCommit>())
+    var landedFilters = (history ?? Enumerable.Empty<NightFrontFilterOffsetCommit>())
       .Where(NightFrontFilterOffsetsStore.Landed)
       .SelectMany(c => c.Entries ?? new List<NightFrontFilterOffsetCommitEntry>())
       .Where(e => e?.Filter is not null)
       .Select(e => e.Filter)
       .ToHashSet(StringComparer.Ordinal);
     foreach (var filter in live.Where(f => f?.Name is not null && !SameFilter(f.Name, referenceFilter)))
-      if (!committed.ContainsKey(filter.Name) && (restored.Contains(filter.Name) || filter.FocusOffset != reference.FocusOffset && filter.FocusOffset != 0))
+      if (!committed.ContainsKey(filter.Name) && (landedFilters.Contains(filter.Name) || filter.FocusOffset != reference.FocusOffset && filter.FocusOffset != 0))
         committed[filter.Name] = (double)filter.FocusOffset - reference.FocusOffset;
     return committed;
   }
@@ -198,20 +198,20 @@ public static class NightFrontFilterOffsetsCommitRules {
       var settling = commit.State == "pending" || commit.State == "applied";
       // Only filters not yet claimed by a newer commit are judged here; because history is walked
       // newest first, an older commit never overrides a newer one's reading of a filter.
-      var spells = commit.Entries.Where(e => e?.Filter is not null && !judged.Contains(e.Filter)).ToList();
+      var toJudge = commit.Entries.Where(e => e?.Filter is not null && !judged.Contains(e.Filter)).ToList();
       if (settling) {
         string verdict;
         // With nothing left to judge, an applied commit has been overwritten by newer ones, while
         // a pending one never showed its values.
-        if (spells.Count == 0)
+        if (toJudge.Count == 0)
           verdict = commit.State == "applied" ? "superseded" : "not-persisted";
         else {
           // A filter missing from the live list yields null, which equals neither its new nor its
           // old offset, so such a commit reads changed-externally.
-          var states = spells.Select(e => Find(live, e.Filter)?.FocusOffset).ToList();
-          if (states.Zip(spells, (v, e) => v == e.NewFocusOffset).All(x => x))
+          var states = toJudge.Select(e => Find(live, e.Filter)?.FocusOffset).ToList();
+          if (states.Zip(toJudge, (v, e) => v == e.NewFocusOffset).All(x => x))
             verdict = "verified";
-          else if (states.Zip(spells, (v, e) => v == e.OldFocusOffset).All(x => x))
+          else if (states.Zip(toJudge, (v, e) => v == e.OldFocusOffset).All(x => x))
             verdict = "not-persisted";
           else
             verdict = "changed-externally";

@@ -157,17 +157,17 @@ public static class NightFrontFilterOffsetsEstimator
         IReadOnlyList<NightFrontParfocalMember> groups,
         IReadOnlyDictionary<string, NightFrontFocusTolerance> tolerances = null)
     {
-        var members = Estimate(runs, referenceFilter, nowUtc, committed, thresholds, tolerances);
+        var estimates = Estimate(runs, referenceFilter, nowUtc, committed, thresholds, tolerances);
         // Without groups, no parfocal judgment runs and Groups stays unset.
         if (groups == null || groups.Count == 0)
         {
-            return new NightFrontFilterOffsetEstimation { Estimates = members };
+            return new NightFrontFilterOffsetEstimation { Estimates = estimates };
         }
 
-        var judged = NightFrontFilterOffsetsParfocal.Judge(groups, members, referenceFilter, thresholds, tolerances);
+        var judged = NightFrontFilterOffsetsParfocal.Judge(groups, estimates, referenceFilter, thresholds, tolerances);
         return new NightFrontFilterOffsetEstimation
         {
-            Estimates = NightFrontFilterOffsetsParfocal.ApplyConfirmed(members, judged, committed, thresholds, tolerances),
+            Estimates = NightFrontFilterOffsetsParfocal.ApplyConfirmed(estimates, judged, committed, thresholds, tolerances),
             Groups = judged
         };
     }

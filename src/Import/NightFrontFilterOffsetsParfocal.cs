@@ -145,20 +145,20 @@ namespace RenvaLix.NINA.Nightfront.Import {
             foreach (var group in (judgments ?? Array.Empty<NightFrontParfocalGroupJudgment>()).Where(j => j.Confirmed && j.OffsetSteps.HasValue)) {
                 // Members missing from estimates are skipped and get no entry added.
                 var members = group.Members.Where(m => !NightFrontFilterOffsetsCommitRules.SameFilter(m, group.ReferenceFilter) && result.ContainsKey(m)).ToList();
-                var group_ = members.Select(m => result[m]).ToList();
+                var memberEstimates = members.Select(m => result[m]).ToList();
                 // Distinct drops brackets shared between members. Newest first matters because the
                 // unconfirmed-step check takes the leading NewestCount brackets.
-                var brackets = group_.SelectMany(e => e.BracketsUsed).Distinct().OrderByDescending(b => b.X.TimestampUtc).ToList();
-                var setAside = group_.SelectMany(e => e.SetAside).OrderByDescending(s => s.Bracket.X.TimestampUtc).ToList();
-                int inWindow = group_.Sum(e => e.BracketsInWindow);
+                var brackets = memberEstimates.SelectMany(e => e.BracketsUsed).Distinct().OrderByDescending(b => b.X.TimestampUtc).ToList();
+                var setAside = memberEstimates.SelectMany(e => e.SetAside).OrderByDescending(s => s.Bracket.X.TimestampUtc).ToList();
+                int inWindow = memberEstimates.Sum(e => e.BracketsInWindow);
                 double center = group.OffsetSteps.Value;
                 // Spread is measured around the pooled median, while the offset written is the
                 // group's center, which may be 0 for a reference group.
-                double offs = NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => b.Offset).ToList());
-                double spread = NightFrontFilterOffsetsEstimator.MadToSigma * NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => Math.Abs(b.Offset - offs)).ToList());
+                double pooledMedian = NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => b.Offset).ToList());
+                double spread = NightFrontFilterOffsetsEstimator.MadToSigma * NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => Math.Abs(b.Offset - pooledMedian)).ToList());
                 var taus = members.Select(m => NightFrontFocusTolerances.Of(tolerances, m)).ToList();
                 // The smallest tolerance of the members, only when every member has one.
-                double? planted = taus.Count > 0 && taus.All(x => x.HasValue) ? taus.Min() : (double?)null;
+                double? groupTolerance = taus.Count > 0 && taus.All(x => x.HasValue) ? taus.Min() : (double?)null;
                 for (int i = 0; i < members.Count; i++) {
                     var f = members[i];
                     // Insufficient is checked against the pooled count, so every member of a group
@@ -181,7 +181,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                         // A change the member's own estimate had already confirmed stays
                         // confirmed. Otherwise the newest disagreeing run must reach both
                         // ConfirmingBrackets and MinimumBrackets.
-                        confirmedChange = group_[i].ConfirmedChange || (run.Count >= t.ConfirmingBrackets && run.Count >= t.MinimumBrackets);
+                        confirmedChange = memberEstimates[i].ConfirmedChange || (run.Count >= t.ConfirmingBrackets && run.Count >= t.MinimumBrackets);
                         if (!confirmedChange) flags.Add(NightFrontFilterOffsetFlag.UnconfirmedStep);
                     }
                     if (t.MaxIncrement.HasValue && Math.Abs(center) > t.MaxIncrement.Value) flags.Add(NightFrontFilterOffsetFlag.ExceedsMaxIncrement);
@@ -190,7 +190,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                     // tolerance fields and the default rule.
                     var (fTol, noise, rule, boundSteps) = flags.Count == 0
                         ? NightFrontFilterOffsetsEstimator.DeadBand(center, spread, brackets.Count, committedNow,
-                                                                    planted, group.HoldsReference, t)
+                                                                    groupTolerance, group.HoldsReference, t)
                         : default((double?, double?, NightFrontToleranceRule, double?));
                     result[f] = new NightFrontFilterOffsetEstimate {
                         Filter = f, Status = flags.Count == 0 ? NightFrontFilterOffsetStatus.Ready : NightFrontFilterOffsetStatus.Flagged,
