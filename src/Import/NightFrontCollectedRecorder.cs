@@ -450,7 +450,7 @@ namespace RenvaLix.NINA.Nightfront.Import
                 {
                     for (int u = 0; u < cycleBlock.Cycle.Units.Count; u++)
                     {
-                        var unit = cycleBlock.Cycle.Units[u].Planned;
+                        var planned = cycleBlock.Cycle.Units[u].Planned;
                         var filter = cycleBlock.FilterOf(u);
                         var row = rows.FirstOrDefault(r => string.Equals(r.Filter, filter, StringComparison.Ordinal));
                         if (row == null)
@@ -459,11 +459,11 @@ namespace RenvaLix.NINA.Nightfront.Import
                             rows.Add(row);
                         }
                         var done = cycleBlock.UnitCompleted(u);
-                        row.Planned += unit;
+                        row.Planned += planned;
                         row.Completed += done;
                         // Capped adds completed frames only up to the planned count, so overshoot
                         // in one unit can't fill a shortfall elsewhere.
-                        row.Capped += Math.Min(done, unit);
+                        row.Capped += Math.Min(done, planned);
                     }
                     return rows;
                 }
@@ -508,7 +508,7 @@ namespace RenvaLix.NINA.Nightfront.Import
                     var planned = s.Loop != null ? Math.Max(s.Loop.Iterations, 0) : 1;
                     // Under a shared loop no single exposure's counter stands for the loop, so the
                     // run reports null completed.
-                    var firstShooter = s.Loop == null || loopUses[s.Loop] == 1;
+                    var aloneInLoop = s.Loop == null || loopUses[s.Loop] == 1;
                     return new NightFrontFrameRun
                     {
                         Filter = s.Filter,
@@ -517,7 +517,7 @@ namespace RenvaLix.NINA.Nightfront.Import
                         Offset = s.Offset,
                         ReadoutMode = s.ReadoutMode,
                         Planned = planned,
-                        Completed = firstShooter ? (int?)Math.Min(s.ShotFrames(), planned) : null
+                        Completed = aloneInLoop ? (int?)Math.Min(s.ShotFrames(), planned) : null
                     };
                 }).ToList();
             }
@@ -611,12 +611,12 @@ namespace RenvaLix.NINA.Nightfront.Import
                 long latestTicks = 0;
                 for (int i = 0; i < Pairs.Count; i++)
                 {
-                    var finished = Pairs[i].Counter?.LastCreditIn(night) ?? 0;
+                    var creditTicks = Pairs[i].Counter?.LastCreditIn(night) ?? 0;
                     // Ticks of zero mean no credit, so only a pair credited in the night can
                     // become the latest. On a tie, the earlier pair is kept.
-                    if (finished > latestTicks)
+                    if (creditTicks > latestTicks)
                     {
-                        latestTicks = finished;
+                        latestTicks = creditTicks;
                         latest = i;
                     }
                 }

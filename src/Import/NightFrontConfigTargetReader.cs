@@ -251,8 +251,8 @@ public static class NightFrontConfigTargetReader {
         int planned;
         // An explicit planned count wins even when it is negative. ReconcileSecondsWithFrames
         // floors it at 0 afterwards.
-        if (ReadValue<int>(node["planned"]) is { } plannedSeconds) {
-            planned = plannedSeconds;
+        if (ReadValue<int>(node["planned"]) is { } plannedFrames) {
+            planned = plannedFrames;
         } else {
             var integrationHours = ReadValue<double>(node["integrationHours"]) ?? 0;
             var asRequired = ReadValue<int>(node["subframes"]) ?? 0;
@@ -296,10 +296,10 @@ public static class NightFrontConfigTargetReader {
         // saturates at int.MaxValue instead of wrapping negative.
         int fromFrames = (int)Math.Clamp(safeFrames * (long)exposure, 0, int.MaxValue);
         if (seconds is not { } present) return fromFrames;
-        int present_ = Math.Max(0, present);
+        int safeSeconds = Math.Max(0, present);
         // Agreement is judged in whole frames: with a 300 s exposure and 4 frames, 1250 s gives
         // 1250 / 300 = 4 and is kept, while 1500 s gives 5 and is replaced by 4 * 300 = 1200.
-        return present_ / exposure == safeFrames ? present_ : fromFrames;
+        return safeSeconds / exposure == safeFrames ? safeSeconds : fromFrames;
     }
 
     // Sums the collected seconds per (owning target, filter) from the ledger's reconciled
@@ -324,10 +324,10 @@ public static class NightFrontConfigTargetReader {
                 // frames logged under a variant name still land on the target that owns them.
                 var owner = NightFrontLedgerTargets.OwnerNameOf(targets, record);
                 var key = (owner, record.Filter);
-                collected.TryGetValue(key, out var so);
+                collected.TryGetValue(key, out var soFar);
                 // Count and exposure are each floored at 0 before they multiply, and the sum is a
                 // long, so a corrupt record can neither subtract seconds nor overflow the total.
-                collected[key] = so + (long)Math.Max(0, record.Count) * Math.Max(0, record.ExposureSeconds);
+                collected[key] = soFar + (long)Math.Max(0, record.Count) * Math.Max(0, record.ExposureSeconds);
             }
         } catch (Exception ex) {
             Logger.Warning($"NightFront: could not read the collected-frames ledger: {ex.Message}");
