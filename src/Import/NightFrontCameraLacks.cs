@@ -80,8 +80,7 @@ public static class NightFrontCameraLacks
 
         try
         {
-            var settings = Settings.Default;
-            return Read(NightFrontMetadataPaths.ResolveConfigPath(settings.NightFrontConfigPath, NightFrontFolders.DataFolder));
+            return Read(NightFrontMetadataPaths.ResolveConfigPath(Settings.Default.NightFrontConfigPath, NightFrontFolders.DataFolder));
         }
         catch (Exception ex)
         {

@@ -225,10 +225,9 @@ namespace RenvaLix.NINA.Nightfront.Import
                 // Example: 30 seconds after the last flush, the timer is set for 90 seconds.
                 if (since < MinFlushInterval)
                 {
-                    var pending = trailingFlush;
                     // Change replaces any earlier due time, so only one trailing flush is ever
                     // pending.
-                    pending?.Change(MinFlushInterval - since, Timeout.InfiniteTimeSpan);
+                    trailingFlush?.Change(MinFlushInterval - since, Timeout.InfiniteTimeSpan);
                     return;
                 }
             }
@@ -306,19 +305,18 @@ namespace RenvaLix.NINA.Nightfront.Import
         {
             // When adopted, a container's own loop condition applies to its exposures;
             // otherwise the enclosing loop does.
-            LoopCondition ownLoop;
+            LoopCondition loop;
             if (adoptOwnLoop)
             {
-                ownLoop = (container as IConditionable)?.Conditions?.OfType<LoopCondition>().FirstOrDefault();
+                loop = (container as IConditionable)?.Conditions?.OfType<LoopCondition>().FirstOrDefault();
                 // A child without its own loop stays under the enclosing loop, so a nested block
                 // inside a looped block counts by the outer loop.
-                ownLoop = ownLoop ?? enclosingLoop;
+                loop = loop ?? enclosingLoop;
             }
             else
             {
-                ownLoop = enclosingLoop;
+                loop = enclosingLoop;
             }
-            var loop = ownLoop;
             foreach (var item in container.Items)
             {
                 // A switch with no filter name leaves the current filter unchanged.

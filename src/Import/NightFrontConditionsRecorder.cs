@@ -128,8 +128,7 @@ namespace RenvaLix.NINA.Nightfront.Import
         {
             // The exchange makes a second Dispose, or one racing with another, dispose the timer
             // only once.
-            var t = Interlocked.Exchange(ref timer, null);
-            t?.Dispose();
+            Interlocked.Exchange(ref timer, null)?.Dispose();
         }
 
         /// <summary>A tick that throws must not vanish inside the timer. One diagnostic until the next

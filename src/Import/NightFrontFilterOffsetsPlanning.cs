@@ -339,10 +339,9 @@ namespace RenvaLix.NINA.Nightfront.Import
             // Deadline is the earlier of now + budget and the −18° crossing. With the 40 min
             // example, starting at 19:50 gives 20:30, and starting at 20:10 is capped at 20:40.
             var deadline = nowUtc + budget < minus18Utc.Value ? nowUtc + budget : minus18Utc.Value;
-            string source = nowUtc < minus12Utc.Value
+            why = nowUtc < minus12Utc.Value
                 ? $"started before the Sun reached −12° (at {minus12Utc.Value.ToLocalTime():t}), so the budget is the twilight window's length ({budget.TotalMinutes:0} min) from now"
                 : $"the evening twilight window ends at {minus18Utc.Value.ToLocalTime():t} (Sun −18°)";
-            why = source;
             return deadline;
         }
 

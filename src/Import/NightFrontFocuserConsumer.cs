@@ -443,10 +443,9 @@ namespace RenvaLix.NINA.Nightfront.Import {
 
             string key = profileId;
             var session = CopySession( openSession );
-            bool enabled = enabledProvider( );
             // With capture off the session is held in memory only, and no record of it is queued
             // for the file.
-            if( enabled ) pending.Add( doc => NightFrontFilterOffsetsStore.UpsertSession( doc, key, session ) );
+            if( enabledProvider( ) ) pending.Add( doc => NightFrontFilterOffsetsStore.UpsertSession( doc, key, session ) );
         }
 
         private void CloseSessionLocked( string reason ) {
@@ -460,8 +459,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
             // Cleared after copying so the queued record keeps the end time and reason.
             openSession = null;
 
-            bool enabled = enabledProvider( );
-            if( enabled ) pending.Add( doc => NightFrontFilterOffsetsStore.UpsertSession( doc, key, session ) );
+            if( enabledProvider( ) ) pending.Add( doc => NightFrontFilterOffsetsStore.UpsertSession( doc, key, session ) );
         }
 
         private void ClearSnapshotLocked( ) {
