@@ -158,7 +158,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                 double spread = NightFrontFilterOffsetsEstimator.MadToSigma * NightFrontFilterOffsetsEstimator.Median(brackets.Select(b => Math.Abs(b.Offset - pooledMedian)).ToList());
                 var taus = members.Select(m => NightFrontFocusTolerances.Of(tolerances, m)).ToList();
                 // The smallest tolerance of the members, only when every member has one.
-                double? groupTolerance = taus.Count > 0 && taus.All(x => x.HasValue) ? taus.Min() : (double?)null;
+                double? groupTolerance = taus.Count > 0 && taus.All(x => x.HasValue) ? taus.Min() : null;
                 for (int i = 0; i < members.Count; i++) {
                     var f = members[i];
                     // Insufficient is checked against the pooled count, so every member of a group
