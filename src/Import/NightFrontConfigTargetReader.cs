@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NINA.Core.Utility;
+using RenvaLix.NINA.Nightfront.Sequencer;
 
 namespace RenvaLix.NINA.Nightfront.Import;
 
@@ -236,7 +237,7 @@ public static class NightFrontConfigTargetReader {
         } catch (Exception) {
             // unreadable → the planner's default below
         }
-        return 60;
+        return NightFrontFillNight.DefaultMinimumImagingMinutes;
     }
 
     private static NightFrontConfigFilterRow ReadRow(JObject node) {
@@ -428,7 +429,7 @@ public class NightFrontConfigTarget {
         !WindowUnparseable && WindowEndUtc is { } end && end <= nowUtc;
     /// <summary>Rotation; absent reads as 0.</summary>
     public double RotationAngleDeg { get; set; }
-    public int MinimumImagingTimeMinutes { get; set; } = 60;
+    public int MinimumImagingTimeMinutes { get; set; } = NightFrontFillNight.DefaultMinimumImagingMinutes;
     public bool HasCoordinates => RaDeg.HasValue && DecDeg.HasValue;
     /// <summary>
     /// Nonsidereal facts for a moving target. Absent on every fixed target.
