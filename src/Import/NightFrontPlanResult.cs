@@ -12,7 +12,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
     /// on the same instant and dark window the timeline graphics draw from. The
     /// plugin CONSUMES this (PlanFileDetector → LastPlanResult → the tab's "plan
     /// status … — planner chose" headline) instead of re-deriving the verdict from
-    /// window ± 30 s. For a pre-v155 container the result is absent and the
+    /// window ± 30 s. For an older container the result is absent and the
     /// threshold derivation stands — that loudness is unchanged by contract.
     /// </summary>
     public class NightFrontPlanResult {
@@ -53,7 +53,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// time fraction on what the CONTRACT calls the gravity path — under
         /// density-proportional allocation (the PRODUCTION mode) quality is the
         /// binding axis and low utilization with high quality is a legitimate,
-        /// named outcome (NightFront issue #106), not a defect.
+        /// named outcome, not a defect.
         /// </summary>
         [JsonProperty("utilization")]
         public double? Utilization { get; set; }
@@ -76,7 +76,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// <summary>
         /// How the CLI's schedule came out: ExactOptimal (full search, placements
         /// admit no improvement) vs Heuristic. Drives the tab's Optimal/Heuristic
-        /// quality segment (ADR-010 R7a) — files lacking the field mean Heuristic.
+        /// quality segment — files lacking the field mean Heuristic.
         /// </summary>
         [JsonProperty("selectionMode")]
         public string SelectionMode { get; set; }
@@ -85,7 +85,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         public string Message { get; set; }
 
         /// <summary>
-        /// Live conditions the CLI imaged the night against (ADR-010 R7b) —
+        /// Live conditions the CLI imaged the night against —
         /// disclosure only; omitted from the file when the CLI had no live source.
         /// </summary>
         [JsonProperty("liveConditions")]
@@ -105,7 +105,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// <summary>
         /// Why verified moving-target frames could not be EXPORTED this night —
         /// the camera stays dark and NINA already reported the error (conditionless
-        /// INSTRUCTION ERROR line, ADR-011 R6). Folds into the tab's Error
+        /// INSTRUCTION ERROR line). Folds into the tab's Error
         /// headline; the GUI shows the matching toast.
         /// </summary>
         [JsonProperty("movingExportNotes")]
@@ -116,7 +116,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// math for the container's site — cross-app/POINT-IN-TIME) or "FALLBACK"
         /// (the CLI's session window — observer-PC/CURRENT). NINA's Simple Sequence
         /// Timer always fires on the OBSERVER's PC, so the plugin gates the host's
-        /// "Next Frame" cue under current rules against this (NightFront#110).
+        /// "Next Frame" cue under current rules against this.
         /// TOLERANT converter: a rejected value MUST decode to null (fail toward
         /// "not calculated"), never abort the whole result and silently void
         /// NINA's host cues.
@@ -139,7 +139,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// fit. The Manual WINDOW still landed on the timeline (border-snapped to
         /// the dark night); these say which targets were bundled and how to fix the
         /// plan. Each is a finished sentence .ps1 copies verbatim. Tolerant
-        /// converter: a rejected value must fail toward NO notes (R11 — a note with
+        /// converter: a rejected value must fail toward NO notes (a note with
         /// nothing behind it is worse than a missing one), never abort the result
         /// decode.
         /// </summary>
@@ -158,7 +158,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
         public IReadOnlyList<string> SiteNotes { get; set; } = Array.Empty<string>();
 
         /// <summary>
-        /// Advisory diagnostics strings from the CLI schedule export (ADR-011 verified
+        /// Advisory diagnostics strings from the CLI schedule export (verified
         /// safe-time contracts, etc.). Tolerant like ReservationNotes: a rejected
         /// value must fail toward NO diagnostics rather than abort the decode.
         /// </summary>
@@ -174,11 +174,11 @@ namespace RenvaLix.NINA.Nightfront.Import {
         }
 
         /// <summary>
-        /// Tolerant disk reader — never throws (R25); every problem logs and returns
+        /// Tolerant disk reader — never throws; every problem logs and returns
         /// null so detection falls back to "container read is all there is". The
         /// file is written atomically (temp + move), so a half-written file is
         /// either the old one or the new one; a complete file that does not parse is
-        /// a cross-version skew (R15) and leaves the state unchanged.
+        /// a cross-version skew and leaves the state unchanged.
         /// </summary>
         public static NightFrontPlanResult TryRead(string outputPlanPath, out bool fileWasPresent) {
             // Set before any early return, so the caller always gets a definite answer on every

@@ -6,10 +6,10 @@ using System.Collections.Generic;
 
 namespace RenvaLix.NINA.Nightfront.Import {
     /// <summary>
-    /// The Consumables one-line view's input (this session's R6/R7b): per-target
+    /// The Consumables one-line view's input: per-target
     /// planned/remaining counts the CLIENT already holds — NightFrontProgressSync's
-    /// merge accounting produced the identical result a moment earlier
-    /// (ADR-006 R24 derivation). Whole-file atomic write on the same settle
+    /// merge accounting produced the identical result a moment earlier.
+    /// Whole-file atomic write on the same settle
     /// cadence the merge runs on.
     /// </summary>
     public class NightFrontProgressSnapshot {
@@ -21,17 +21,16 @@ namespace RenvaLix.NINA.Nightfront.Import {
 
         /// <summary>True once reservation-source rows carry a mark — not yet a
         /// capability grant; the Go reader still ignores this block until its paired
-        /// drain lands (NightFront R12/R12a; this session's NightFrontPlanner).</summary>
+        /// drain lands.</summary>
         public bool MarksReservationRows { get; set; }
 
         /// <summary>True once moving-target rows carry their own subframes mark (a
-        /// moving row grants NO residual credit and has NO singular-level state —
-        /// NightFront R12/R24 note 2).</summary>
+        /// moving row grants NO residual credit and has NO singular-level state).</summary>
         public bool MarksMovingFrames { get; set; }
 
         /// <summary>True once at least one visit row carries the visit's terminal
-        /// verdict (NightFrontPlanner #181 completed-night feedback). The Go reader
-        /// ignores this until consuming lands — additive, R11.</summary>
+        /// verdict (completed-night feedback). The Go reader
+        /// ignores this until consuming lands — additive.</summary>
         public bool MarksVisitRows { get; set; }
 
         /// <summary>
@@ -66,32 +65,32 @@ namespace RenvaLix.NINA.Nightfront.Import {
         public int? CompletedCount { get; set; }
 
         /// <summary>"complete" when remaining is zero, "partial" otherwise — the
-        /// CLIENT's verdicts (design.md invariant 3); the consumer displays and
-        /// records them, never recomputes or overrides (#68).</summary>
+        /// CLIENT's verdicts; the consumer displays and
+        /// records them, never recomputes or overrides.</summary>
         public string Status { get; set; }
 
         /// <summary>The restated reservation-source row id — a remote client's
         /// local issued-reservation record for the SAME id means the owner
-        /// restated this target, so its added count is final (singular request,
-        /// NightFront#175). Additive and inert until consumers read it; the writer
-        /// omits any field it cannot vouch for (R11 —
-        /// NullValueHandling.Ignore).</summary>
+        /// restated this target, so its added count is final (singular request).
+        /// Additive and inert until consumers read it; the writer
+        /// omits any field it cannot vouch for
+        /// (NullValueHandling.Ignore).</summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string ReservationId { get; set; }
 
         /// <summary>
         /// The visit row's stable NINA-formatted GUID — joins this row to its
-        /// dispatched receipt for the post-hoc diagnostics (NightFrontCalculator#424).
+        /// dispatched receipt for the post-hoc diagnostics.
         /// Omitted when absent — an older planner loses the join alone, and the
-        /// readers resolve what verdicts they hold by NAME, never by this (R11).
+        /// readers resolve what verdicts they hold by NAME, never by this.
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string TargetId { get; set; }
 
         /// <summary>The visit's composite spec, grouped per (filter, exposure, gain,
-        /// offset) with remainders against completedCount (NightFrontCalculator#424).
+        /// offset) with remainders against completedCount.
         /// Traveling visit rows only; OMITTED when null; additive and
-        /// backward-compatible (R11) — readers keying off this snapshot must
+        /// backward-compatible — readers keying off this snapshot must
         /// tolerate its absence on an older planner.</summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public List<NightFrontFrameRun> Frames { get; set; }
@@ -104,19 +103,19 @@ namespace RenvaLix.NINA.Nightfront.Import {
 
         /// <summary>Traveling visit rows only: the next unfinished planned unit
         /// (1-based — equals completedCount + 1 when CLIENT-derived). Omitted
-        /// when there is no value to pass (#415).</summary>
+        /// when there is no value to pass.</summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public int? NextUnit { get; set; }
 
         /// <summary>The verdict capability flag, ROW-level, deliberately: an old
         /// writer's row may not carry it and its peers' accounting must survive
-        /// that row's read. In-memory only (NightFrontPlanner #401).</summary>
+        /// that row's read. In-memory only.</summary>
         [JsonIgnore]
         internal bool VisitsUnjudged { get; set; }
     }
 
     /// <summary>
-    /// One spec line inside a visit's composite (NightFrontPlanner #414/#422):
+    /// One spec line inside a visit's composite:
     /// the per-cycle planned subframes at one capture group's settings, the
     /// CLIENT's accepted count at it, and the cycle structure for window-bound
     /// rotation.
@@ -139,15 +138,15 @@ namespace RenvaLix.NINA.Nightfront.Import {
         /// <summary>The run's Planned is a CYCLE quantity the visit rotates
         /// through (window-bound): EVERY frame count and remainder downstream
         /// arithmetic must treat it as per-cycle (ceil-to-cycle; remainder never
-        /// wraps). Omitted when null (additive). NightFrontPlanner #405.</summary>
+        /// wraps). Omitted when null (additive).</summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public int? CountPerCycle { get; set; }
     }
 
     /// <summary>
     /// Writes the snapshot to the given path. Best-known, not confirmed delivery —
-    /// the file is (re)derivable from the container (ADR-006 R32/R33); a failed
-    /// write is reported, never thrown (R25/R2).
+    /// the file is (re)derivable from the container; a failed
+    /// write is reported, never thrown.
     /// </summary>
     public static class NightFrontProgressSnapshotWriter {
         public static bool Write(string path, NightFrontProgressSnapshot snapshot) {
