@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace RenvaLix.NINA.Nightfront.Import;
 
-/// <summary>Item 15 Pass B': one filter's place in the configured parfocal grouping.</summary>
+/// <summary>One filter's place in the configured parfocal grouping.</summary>
 public sealed class NightFrontParfocalMember
 {
     /// <summary>
@@ -23,7 +23,7 @@ public sealed class NightFrontParfocalMember
     public int Group { get; }
 }
 
-/// <summary>Item 15 Pass B': one group's judgment of its filters' offsets against the shared focus
+/// <summary>One group's judgment of its filters' offsets against the shared focus
 /// tolerance.</summary>
 public sealed class NightFrontParfocalGroupJudgment
 {

@@ -5,13 +5,12 @@ using System.IO;
 namespace RenvaLix.NINA.Nightfront.Import {
     /// <summary>
     /// The plugin's own user guide, shipped in the packaged folder beside the
-    /// plugin DLLs (NightFrontPlanner/NightFrontPlugin#198) — the walkthrough the
+    /// plugin DLLs — the walkthrough the
     /// GitHub Pages site presented is not reachable from every install, and a user
     /// looking at the sequencer's (disabled) Show buttons should find an answer
     /// that is actually there. A plain FILE path rather than a pack-URI resource:
     /// a PDF viewer wants a real file, and this sidesteps pack-URI/appdomain
-    /// resolution concerns entirely — the viewer is an OS concern, not ours
-    /// (ADR-006 R20).
+    /// resolution concerns entirely — the viewer is an OS concern, not ours.
     /// </summary>
     public static class NightFrontPluginGuide {
         public const string FileName = "NightFront-Plugin-Guide.pdf";
@@ -34,10 +33,10 @@ namespace RenvaLix.NINA.Nightfront.Import {
 
         /// <summary>
         /// Tries to open the guide in the OS's PDF viewer. Returns null on success,
-        /// or an honest message the caller shows as its own status line (R25, R6) —
+        /// or an honest message the caller shows as its own status line —
         /// no PDF viewer installed is a real possibility and must not look like
         /// nothing happened. Never throws; <paramref name="launch"/> is a seam for
-        /// the test project (the viewer is an OS concern, unit-tested around — ADR-012).
+        /// the test project (the viewer is an OS concern, unit-tested around).
         /// </summary>
         public static string Open(string path, Action<string> launch = null) {
             // Checking existence first makes a missing file produce its own message, not a viewer

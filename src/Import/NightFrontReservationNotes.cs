@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace RenvaLix.NINA.Nightfront.Import {
     /// <summary>
-    /// The reservation-notes pipeline's PURE surface (NightFront#106 follow-on):
+    /// The reservation-notes pipeline's PURE surface:
     /// the CLI collects notes across both its passes and waypoint resets, so the
     /// plugin's job is display hygiene — exact-dup collapse, stable order — never
     /// dedup logic of its own. The exact strings are the CLI's contract.
@@ -39,13 +39,13 @@ namespace RenvaLix.NINA.Nightfront.Import {
                     line.IndexOf("not exported as a transit", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     // newer exporters speak visit accounting; a phrase that never matches
                     // stays a DETAIL — the failure mode is "warning looks like detail",
-                    // never a crash (NightFrontPlanner #304).
+                    // never a crash.
                     line.IndexOf("not exported as a visit", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary>
-        /// The per-entity identity a note's LATEST line supersedes
-        /// (NightFrontPlanner #337): everything before " was under way at" for
+        /// The per-entity identity a note's LATEST line supersedes:
+        /// everything before " was under way at" for
         /// that wording, else the shared subject up to the em-dash, else the
         /// whole line.
         /// </summary>

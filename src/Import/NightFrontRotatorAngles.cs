@@ -5,10 +5,10 @@ using System;
 
 namespace RenvaLix.NINA.Nightfront.Import {
     /// <summary>
-    /// Fixed-position camera rig angle rules (fixed-angle targets, issue #24). A
+    /// Fixed-position camera rig angle rules (fixed-angle targets). A
     /// rig with no rotator enabled — the "No Rotator" choice, value "No_Device"
     /// (NINA.Equipment's StaticDeviceIds.NO_ROTATOR), reported as 0° — or the
-    /// "Manual Rotator" choice (issue #125) has exactly one capturable mechanical
+    /// "Manual Rotator" choice has exactly one capturable mechanical
     /// position.
     /// </summary>
     public static class NightFrontRotatorAngles {
@@ -45,7 +45,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
             }
         }
 
-        /// <summary>True when the active profile's rotator is NINA's static "Manual Rotator" — no hardware at all (issue #125).</summary>
+        /// <summary>True when the active profile's rotator is NINA's static "Manual Rotator" — no hardware at all.</summary>
         public static bool ManualRotatorChosen(IProfileService profileService) {
             try {
                 return string.Equals(profileService?.ActiveProfile?.RotatorSettings?.Id, ManualRotatorId, StringComparison.Ordinal);

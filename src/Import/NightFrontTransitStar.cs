@@ -150,7 +150,7 @@ namespace RenvaLix.NINA.Nightfront.Import
             return placed;
         }
 
-        // Property rollup (just-collected #93): the host star's pixel. A missing host star
+        // The host star's pixel. A missing host star
         // or an unprojectable position falls back to the frame center.
         public static (double X, double Y)? HostPixel(
             NightFrontFramePlacement placement,
