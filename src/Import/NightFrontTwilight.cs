@@ -63,10 +63,10 @@ namespace RenvaLix.NINA.Nightfront.Import
         {
             // Longitude is east-positive, so 15° east shifts noon one hour earlier; this is mean
             // solar noon, with no equation-of-time correction.
-            var theOffset = TimeSpan.FromHours(-longitudeDeg / 15.0);
+            var noonOffset = TimeSpan.FromHours(-longitudeDeg / 15.0);
             // Date of a Local or Unspecified instant is taken as if UTC; the two loops below
             // correct any day off.
-            DateTime noon = nowUtc.Date.AddHours(12.0) + theOffset;
+            DateTime noon = nowUtc.Date.AddHours(12.0) + noonOffset;
             while (noon > nowUtc) noon = noon.AddDays(-1.0);
             while (noon.AddDays(1.0) <= nowUtc) noon = noon.AddDays(1.0);
             // Marked Utc so callers and SunAltitudeDeg never treat the result as local time.
@@ -85,14 +85,14 @@ namespace RenvaLix.NINA.Nightfront.Import
             var  theStep = TimeSpan.FromMinutes(2.0);
             DateTime end = fromUtc + within;
             DateTime left = fromUtc;
-            double aboveAtLeft = SunAltitudeDeg(left, latitudeDeg, longitudeDeg);
+            double altitudeAtLeft = SunAltitudeDeg(left, latitudeDeg, longitudeDeg);
             while (left < end)
             {
                 DateTime right = left + theStep;
-                double  aboveAtRight = SunAltitudeDeg(right, latitudeDeg, longitudeDeg);
+                double altitudeAtRight = SunAltitudeDeg(right, latitudeDeg, longitudeDeg);
                 // Only a strictly above to at-or-below change counts, so a rising crossing or a
                 // start already below is skipped.
-                if (aboveAtLeft > altitudeDeg && aboveAtRight <= altitudeDeg)
+                if (altitudeAtLeft > altitudeDeg && altitudeAtRight <= altitudeDeg)
                 {
                     // Bisect down to the second.
                     while (right - left > TimeSpan.FromSeconds(1.0))
@@ -108,7 +108,7 @@ namespace RenvaLix.NINA.Nightfront.Import
                     return DateTime.SpecifyKind(right, DateTimeKind.Utc);
                 }
                 left = right;
-                aboveAtLeft = aboveAtRight;
+                altitudeAtLeft = altitudeAtRight;
             }
             return null;   // the sun never crosses that way in the window asked for
         }
