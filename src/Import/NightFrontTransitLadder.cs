@@ -500,23 +500,23 @@ public static class NightFrontTransitLadder
             }
 
             // Over: step down to a shorter listed exposure predicted to stay under.
-            var rise = ladder.Where(e => e < current.ExposureSeconds).ToList();
-            // rise always holds at least ladder[0], since every frame here is a listed exposure
+            var shorter = ladder.Where(e => e < current.ExposureSeconds).ToList();
+            // shorter always holds at least ladder[0], since every frame here is a listed exposure
             // longer than the shortest.
             var governing = stars.Governing(current)!.Value;
             // With a good frame already below, step only to the next shorter listed exposure.
             // Without one, jump to the longest shorter exposure predicted under the limit. When
             // the peak was clipped and cannot be scaled, go to the shortest listed exposure.
-            var coverSeconds = best is not null
-                ? rise[^1]
+            var stepDownSeconds = best is not null
+                ? shorter[^1]
                 : governing < SaturatedFraction
-                ? Math.Max(rise.Where(e => Predict(governing, current.BackgroundFraction,
-                        current.ExposureSeconds, e) < limit).DefaultIfEmpty(rise[0]).Max(), rise[0])
-                : rise[0];
+                ? Math.Max(shorter.Where(e => Predict(governing, current.BackgroundFraction,
+                        current.ExposureSeconds, e) < limit).DefaultIfEmpty(shorter[0]).Max(), shorter[0])
+                : shorter[0];
 
             // An exposure already shot is read again rather than reshot; if it is still over, the
             // loop steps down from it.
-            var known = rungs.LastOrDefault(r => r.ExposureSeconds == coverSeconds);
+            var known = rungs.LastOrDefault(r => r.ExposureSeconds == stepDownSeconds);
             if (known is not null)
             {
                 if (known.PeakFraction is not null && stars.Under(known))
@@ -526,7 +526,7 @@ public static class NightFrontTransitLadder
                 current = known;
                 continue;
             }
-            current = await run(coverSeconds);
+            current = await run(stepDownSeconds);
             if (current.PeakFraction is null)
             {
                 break;
@@ -577,7 +577,7 @@ public static class NightFrontTransitLadder
                     : Fail(rungs, reason, $"the {raw.ExposureSeconds} s test frame could not be measured");
             }
 
-            var frame2 = raw;
+            var basis = raw;
             // A host past the level even at the shortest exposure is not one a shorter one can fix.
             if (!stars.Under(raw) && current <= floor && !stars.HostUnder(raw))
             {
@@ -596,7 +596,7 @@ public static class NightFrontTransitLadder
                     stars.TryDropAtShortest(raw);
                     // With the host under and the over comparisons dropped, the frame just shot
                     // now counts as under, so First() has at least it.
-                    frame2 = rungs
+                    basis = rungs
                         .Where(stars.Under)
                         .OrderByDescending(r => r.ExposureSeconds)
                         .First();
@@ -615,18 +615,18 @@ public static class NightFrontTransitLadder
             }
 
             // The next exposure is scaled to the governing peak.
-            var under = stars.Under(frame2);
-            var governing = stars.Governing(frame2)!.Value;
+            var under = stars.Under(basis);
+            var governing = stars.Governing(basis)!.Value;
             if (under)
             {
-                lastUnder = frame2;
+                lastUnder = basis;
             }
             // Scales linearly to put the governing peak at the ceiling, and 0.999 keeps an exact
             // hit just below it before flooring to whole seconds. Example: 10 s at 0.35 with a 0.7
             // ceiling gives 19.98, so 19 s. A zero peak jumps straight to the longest allowed
             // exposure.
-            var verified = governing > 0
-                ? ClampWhole(frame2.ExposureSeconds * ceiling / governing * 0.999, cameraMin, cameraMax)
+            var scaled = governing > 0
+                ? ClampWhole(basis.ExposureSeconds * ceiling / governing * 0.999, cameraMin, cameraMax)
                 : ClampWhole(cameraMax, cameraMin, cameraMax);
             if (!under)
             {
@@ -638,22 +638,22 @@ public static class NightFrontTransitLadder
                 // Example at 20 s with a 0.7 ceiling: a clipped 1.0 scales to 13 s, but halving
                 // gives 10 s, while an unclipped 0.8 gives 17 s. current / 2 is integer division,
                 // so 15 s halves to 7 s.
-                var headroom = clipped ? Math.Min(verified, current / 2) : verified;
+                var stepDown = clipped ? Math.Min(scaled, current / 2) : scaled;
                 // Always at least one second shorter than the frame just shot, so an over frame is
                 // never repeated, and never below the shortest exposure.
-                current = Math.Max(floor, Math.Min(headroom, current - 1));
+                current = Math.Max(floor, Math.Min(stepDown, current - 1));
                 continue;
             }
 
             // Stops once the scaled exposure is no longer than the frame it came from.
             // StoppedAtSetupEnd is set only when the setup ended while a longer exposure was still
             // predicted.
-            if (verified <= frame2.ExposureSeconds || setupOver())
+            if (scaled <= basis.ExposureSeconds || setupOver())
             {
-                return Chosen(rungs, reason, frame2.ExposureSeconds,
-                    setupOver() && verified > frame2.ExposureSeconds);
+                return Chosen(rungs, reason, basis.ExposureSeconds,
+                    setupOver() && scaled > basis.ExposureSeconds);
             }
-            current = verified;
+            current = scaled;
         }
 
         if (lastUnder is not null)
@@ -661,9 +661,9 @@ public static class NightFrontTransitLadder
             return Chosen(rungs, reason, lastUnder.ExposureSeconds, false);
         }
         // Names the comparisons still over in the last frame while the host was under.
-        var overTwice = stars.OverWhileHostUnder(rungs[^1]);
-        return Fail(rungs, reason, overTwice.Count > 0
-                                       ? $"comparison star{(overTwice.Count == 1 ? "" : "s")} {List(overTwice)} "
+        var stillOver = stars.OverWhileHostUnder(rungs[^1]);
+        return Fail(rungs, reason, stillOver.Count > 0
+                                       ? $"comparison star{(stillOver.Count == 1 ? "" : "s")} {List(stillOver)} "
                                          + $"still peaked over the ceiling when the {rungs.Count} test frames "
                                          + "ran out, so the window was not imaged"
                                        : "no test frame peaked under the ceiling");
@@ -697,14 +697,14 @@ public static class NightFrontTransitLadder
             return others.Count == 0 ? head : head + $" (comparison stars up to {pct(others.Max())})";
         }));
         var cap = pick.MaxExposureSeconds is { } m ? $", at most {m} s, this transit's max exposure" : "";
-        var head2 = $"Pick transit exposure · {hostLabel} · {filterName} "
+        var title = $"Pick transit exposure · {hostLabel} · {filterName} "
                     + $"(ceiling {pct(ceilingFraction)} of full scale{cap})";
         var outcome = pick.Succeeded
             ? $"{pick.ChosenSeconds} s chosen"
               + (pick.StoppedAtSetupEnd ? " (the setup shoulder ended before a longer exposure was tried)" : "")
             : "stopped — " + pick.Failure + ". The window's exposures were skipped; nothing saturated was imaged";
         var host = DescribeHost(pick, hostNote);
-        return $"{head2}: {outcome}. Test frames: {(tested.Length == 0 ? "none" : tested)}. "
+        return $"{title}: {outcome}. Test frames: {(tested.Length == 0 ? "none" : tested)}. "
                + $"{Capitalize(pick.StartReason)}. {DescribeComparisons(pick, comparisonNote)}" +
                (host.Length == 0 ? "" : " " + host);
     }
