@@ -92,10 +92,10 @@ namespace RenvaLix.NINA.Nightfront.Import {
             var provisional = ProvisionalDesignationRegex.Match(designation);
             if (provisional.Success) {
                 // A fragment is also looked for under the provisional form without its prefix.
-                var year = provisional.Groups[1].Value;
+                var yearAndLetters = provisional.Groups[1].Value;
                 // Group 1 holds year and letters without the fragment, so "C/2019 Y4-B" is
                 // searched as itself and as "/2019 Y4".
-                return designation.IndexOf('-') >= 0 ? new[] { designation, "/" + year } : new[] { designation };
+                return designation.IndexOf('-') >= 0 ? new[] { designation, "/" + yearAndLetters } : new[] { designation };
             }
 
             var dash = designation.IndexOf('-');
@@ -197,8 +197,8 @@ namespace RenvaLix.NINA.Nightfront.Import {
                 case Outcome.Ambiguous: {
                         // At most four names are listed, followed by an ellipsis when there are
                         // more.
-                        var two = string.Join(", ", resolution.Matches.Take(4).Select(m => "\"" + m + "\""));
-                        return $"{who}, and its list holds {resolution.Matches.Count} objects with its designation {resolution.Designation} ({two}{(resolution.Matches.Count > 4 ? ", …" : "")}), so NightFront cannot tell which";
+                        var listed = string.Join(", ", resolution.Matches.Take(4).Select(m => "\"" + m + "\""));
+                        return $"{who}, and its list holds {resolution.Matches.Count} objects with its designation {resolution.Designation} ({listed}{(resolution.Matches.Count > 4 ? ", …" : "")}), so NightFront cannot tell which";
                     }
                 // A found designation is reported, never set.
                 case Outcome.Found: {

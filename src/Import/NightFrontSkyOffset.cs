@@ -28,16 +28,16 @@ namespace RenvaLix.NINA.Nightfront.Import
             var cosDelta = Math.Cos(delta);
 
             // This is the spherical law of cosines; the result is sin of the new declination.
-            var newDecRad = sinDec * cosDelta + cosDec * sinDelta * Math.Cos(positionAngleRad);
+            var sinNewDec = sinDec * cosDelta + cosDec * sinDelta * Math.Cos(positionAngleRad);
             // Rounding can push the sine just past ±1, and Asin would then return NaN.
-            newDecRad = Math.Min(1.0, Math.Max(-1.0, newDecRad));
-            var newDec = Math.Asin(newDecRad);
+            sinNewDec = Math.Min(1.0, Math.Max(-1.0, sinNewDec));
+            var newDec = Math.Asin(sinNewDec);
 
             // This is the RA shift east of the origin; atan2 keeps the correct quadrant when the
             // offset goes over a pole.
             var newRaRad = Math.Atan2(
                 Math.Sin(positionAngleRad) * sinDelta * cosDec,
-                cosDelta - sinDec * newDecRad);
+                cosDelta - sinDec * sinNewDec);
 
             var newRa = (raOriginRad + newRaRad) / (Math.PI / 12.0);
             // Wraps into [0, 24) h, so 25 h becomes 1 h and −1 h becomes 23 h.

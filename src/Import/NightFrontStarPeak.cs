@@ -152,16 +152,16 @@ public static class NightFrontStarPeak {
             else hostMissed = true;
         }
         for (int i = 0; i < n; i++) {
-            if (comparisons![i] is not var (peakX, peakY)) continue;
+            if (comparisons![i] is not var (cx, cy)) continue;
             // Reach is tested on whole pixel cells, the same flooring MeasureBox uses for the box
             // centre.
-            int cellX = (int)System.Math.Floor(peakX);
-            int cellY = (int)System.Math.Floor(peakY);
+            int cellX = (int)System.Math.Floor(cx);
+            int cellY = (int)System.Math.Floor(cy);
             // The host sits within the radius the comparison's box itself would reach.
             reachesHost[i] = hostPosition is { X: var hx, Y: var hy } && double.IsFinite(hx) && double.IsFinite(hy)
                 && System.Math.Floor(hx) >= cellX - searchRadius && System.Math.Floor(hx) <= cellX + searchRadius
                 && System.Math.Floor(hy) >= cellY - searchRadius && System.Math.Floor(hy) <= cellY + searchRadius;
-            var fixedApertureComparison = Box(peakX, peakY, searchRadius);
+            var fixedApertureComparison = Box(cx, cy, searchRadius);
             peaks[i] = fixedApertureComparison.Fraction;
             // When the host's own star is missed, peaks are still recorded, but no comparison is
             // marked found, neighbour-only or disagreeing.

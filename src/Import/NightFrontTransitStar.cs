@@ -112,11 +112,11 @@ namespace RenvaLix.NINA.Nightfront.Import
 
             // WCS->Pixel, " Note that for a clockwise rotation (your typical use case),
             // rotation needs to be negated."
-            double nightDegrees = 360.0 - placement.PositionAngleDeg;
+            double rotationDegrees = 360.0 - placement.PositionAngleDeg;
             Point pixel = star.XYProjection(
                 center, new Point(centerX, centerY),
                 arcsecPerFramePixel, arcsecPerFramePixel,
-                nightDegrees, Coordinates.ProjectionType.Gnomonic);
+                rotationDegrees, Coordinates.ProjectionType.Gnomonic);
 
             // The flip mirrors X about the frame center: with width 1000, X = 200 becomes 800, and
             // Y is unchanged.
