@@ -130,7 +130,7 @@ internal static class NightFrontOrbitals
     /// comets list for object type 1, otherwise the asteroid list.
     /// </summary>
     internal static string UpdateListHint(int objectType) =>
-        objectType == 1
+        objectType == NightFrontOrbitalsDesignation.Comet
             ? "NINA › Imaging › Orbitals › Update Comets"
             : "NINA › Imaging › Orbitals, updating its asteroid list";
 

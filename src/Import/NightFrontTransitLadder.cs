@@ -243,7 +243,7 @@ public static class NightFrontTransitLadder
             }
             // Three checked comparisons is the minimum set. DescribeComparisons prints the same 3,
             // so the two must change together.
-            if (Enumerable.Range(0, Count).Count(Checked) < 3)
+            if (Enumerable.Range(0, Count).Count(Checked) < NightFrontComparisonGeometry.EnoughComparisonStars)
             {
                 shortSet = true;
             }
@@ -754,7 +754,7 @@ public static class NightFrontTransitLadder
             parts.Add($"dropped {List(pick.ComparisonsDropped)} — over the ceiling even at the shortest exposure; "
                       + $"{pick.ComparisonsChecked.Count} remain"
                       + (pick.ComparisonSetShort
-                          ? $", fewer than the {3} a comparison set "
+                          ? $", fewer than the {NightFrontComparisonGeometry.EnoughComparisonStars} a comparison set "
                             + "needs, so the window is imaged with a short comparison set"
                           : ""));
         }
@@ -770,7 +770,7 @@ public static class NightFrontTransitLadder
         if (pick.ComparisonsDisagreeing.Count > 0)
         {
             parts.Add("the star where expected is not as bright as its V says (beyond "
-                      + $"±{1.5.ToString("0.0", CultureInfo.InvariantCulture)} mag "
+                      + $"±{NightFrontStarPeak.BrightnessAgreementMag.ToString("0.0", CultureInfo.InvariantCulture)} mag "
                       + $"against the host), so not checked: {List(pick.ComparisonsDisagreeing)}");
         }
         if (pick.ComparisonsNotFound.Count > 0)
