@@ -31,7 +31,7 @@ public static class NightFrontStarPeak {
             || double.IsNaN(vMagValue) || double.IsNaN(hostVMagValue)
             || double.IsInfinity(vMagValue) || double.IsInfinity(hostVMagValue)) return null;
         // A comparison 2.5 mag fainter than the host gives 10^-1 = 0.1. Equal magnitudes give 1.
-        return System.Math.Pow(DetectionSigma, -0.4 * (vMagValue - hostVMagValue));
+        return System.Math.Pow(10.0, -0.4 * (vMagValue - hostVMagValue));
     }
 
     /// Brightness test against the predicted ratio. Both clipped is never judged. An
@@ -47,7 +47,7 @@ public static class NightFrontStarPeak {
         double ratio = comparisonSignal / hostSignal;
         // With 1.5 mag agreement the bracket is 10^0.6, about 3.98. An expected ratio of 0.1 then
         // accepts measured ratios from about 0.025 to 0.398.
-        double bracket = System.Math.Pow(DetectionSigma, 0.4 * BrightnessAgreementMag);
+        double bracket = System.Math.Pow(10.0, 0.4 * BrightnessAgreementMag);
         bool tooBright = ratio > expectedRatio * bracket;
         bool tooFaint = ratio < expectedRatio / bracket;
         // An unclipped comparison beside a clipped host can only be judged too faint, because the
