@@ -124,8 +124,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
                 if (sameName.Count > 0) {
                     // When some candidate has the framed name but none of them is usable, this
                     // returns null rather than falling through to the nearest usable candidate.
-                    Candidate chosen = sameName.FirstOrDefault(usableByPanelCount);
-                    return chosen;
+                    return sameName.FirstOrDefault(usableByPanelCount);
                 }
                 if (framedNameInConfig) {
                     // The framed point knows its target but the report shows no panel by that name, so

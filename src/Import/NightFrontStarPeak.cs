@@ -58,8 +58,7 @@ public static class NightFrontStarPeak {
     }
 
     public static double? PeakFraction(ushort[] data, int width, int height, int bitDepth) {
-        var measured = MeasureHost(data, width, height, bitDepth);
-        return measured?.Fraction;
+        return MeasureHost(data, width, height, bitDepth)?.Fraction;
     }
 
     private static (double Fraction, double Signal, bool Clipped, double BackgroundFraction)? MeasureHost(

@@ -93,8 +93,7 @@ public static class NightFrontTransitNightStore
     // The flow's own writer if it set one, otherwise the shipped atomic write.
     private static Exception? WriteText(string path, string contents)
     {
-        FlowScope? f = flow.Value;
-        return (f?.WriteText ?? NightFrontAtomicWrite.TryWriteText)(path, contents);
+        return (flow.Value?.WriteText ?? NightFrontAtomicWrite.TryWriteText)(path, contents);
     }
 
     public static string? Folder
