@@ -35,7 +35,7 @@ namespace RenvaLix.NINA.Nightfront.Import {
             var root = Read(json) ?? new JObject();
             string id = profileId ?? string.Empty;
             // A profile entry that is not an object is replaced by an empty one.
-            if (!(root[id] as JObject is JObject rows)) rows = new JObject();
+            if (!(root[id] is JObject rows)) rows = new JObject();
             if (!string.IsNullOrEmpty(filter)) {
                 if (group >= 1 && group <= GroupCount) rows[filter] = group; else rows.Remove(filter);
             }

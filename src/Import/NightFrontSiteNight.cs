@@ -545,7 +545,7 @@ namespace RenvaLix.NINA.Nightfront.Import
         {
             var span = planSpanCache.Get(path, static p =>
             {
-                try { return (DatedSpan?)SpanOf(File.ReadAllText(p)); }
+                try { return SpanOf(File.ReadAllText(p)); }
                 catch (Exception) { return null; }
             }, out var found);
             // A missing file, or one whose read failed, raises no objection.
