@@ -27,8 +27,8 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         // container's own first-pass wait uses (WorthATransit).
         public const int MinimumFillMinutes = 30;
 
-        // Three refills a night is the realistic ceiling now "Enable Recovery" exists
-        // (ADR-022): the fourth window is tail end, and the bailout branches own recovery.
+        // Three refills a night is the realistic ceiling now "Enable Recovery" exists:
+        // the fourth window is tail end, and the bailout branches own recovery.
         public const int MaxRefillsPerNight = 3;
 
         // The shortest gap between two plans, so a pass that finishes instantly but plans
@@ -36,11 +36,11 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         public const int MinimumMinutesBetweenRefills = 5;
 
         // The no-target default of the threshold ladder — the same `minimumImagingTimeMinutes`
-        // a config without one is written with (D-1, ADR-024): ~60 min of imaging plus the
+        // a config without one is written with: ~60 min of imaging plus the
         // ~5-min slew-center-rotate tax is the 65-min floor.
         public const int DefaultMinimumImagingMinutes = 60;
 
-        // The slice's own config knob (ADR-023 / D-1): the fixed overhead the threshold
+        // The slice's own config knob: the fixed overhead the threshold
         // folds in, NOT a per-target one.
         public const double DefaultSlewCenterRotateMinutes = 5.0;
 
@@ -50,10 +50,10 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         internal static readonly TimeSpan NightEndIsGateTolerance = TimeSpan.FromMinutes(1);
 
         /// <summary>
-        /// The minimum remaining window before the fill declines to refill (#27, ADR-024):
+        /// The minimum remaining window before the fill declines to refill:
         /// the largest active target's <c>minimumImagingTimeMinutes</c> plus the fixed
         /// <c>slewCenterRotateMinutes</c> knob — the same ~60 min of imaging plus ~5 tax the
-        /// pacer gate wears (D-1) — floored at the 30-minute project floor, with the 60-min
+        /// pacer gate wears — floored at the 30-minute project floor, with the 60-min
         /// imaging figure standing in when no target is active. Pure, so the tests drive it
         /// with targets; the production caller is <see cref="ReadThreshold"/>.
         /// </summary>
@@ -81,7 +81,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         }
 
         /// <summary>
-        /// The production reader of <see cref="Threshold"/> (#27): the plan config's active
+        /// The production reader of <see cref="Threshold"/>: the plan config's active
         /// targets' <c>minimumImagingTimeMinutes</c> and <c>criteria.slewCenterRotateMinutes</c>,
         /// OR the 65-min fallback when the config holds no usable number.
         /// <see cref="NightFrontConfigTargetReader.TryRead"/> is itself missing-not-throwing,
@@ -98,9 +98,9 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         }
 
         /// <summary>
-        /// The plan config's <c>criteria.slewCenterRotateMinutes</c> (#27) — the fixed
-        /// overhead the threshold folds in and the <b>only</b> knob this slice reads (D-1:
-        /// the directive raise is <c>directiveRaiseMinutes</c>, §2, not read, not wired).
+        /// The plan config's <c>criteria.slewCenterRotateMinutes</c> — the fixed
+        /// overhead the threshold folds in and the <b>only</b> knob this slice reads (the
+        /// directive raise is <c>directiveRaiseMinutes</c>, not read, not wired).
         /// Missing/explicit-null/non-numeric/negative — and any read fault — all read the
         /// 5-minute default, mirroring the directive's fidelity rule.
         /// </summary>
@@ -123,8 +123,8 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         }
 
         /// <summary>
-        /// Tonight's night end as a schedulable gate (ADR-023), in LOCAL time. The last
-        /// deep-sky container decides: a self-backing transit (#29) answers with its own
+        /// Tonight's night end as a schedulable gate, in LOCAL time. The last
+        /// deep-sky container decides: a self-backing transit answers with its own
         /// window; any other container answers with the latest instant its
         /// <see cref="TimeCondition"/>s point at (<see cref="GateInstant"/>). Null when no
         /// TimeCondition with a real DayTime can be read — the caller treats that as "night's
@@ -136,7 +136,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             // containers are ignored.
             var container = (items ?? Enumerable.Empty<ISequenceItem>()).ToList()
                             .OfType<IDeepSkyObjectContainer>().LastOrDefault();
-            // A self-backing transit (#29) holds its nautical dusk-to-dawn window inside
+            // A self-backing transit holds its nautical dusk-to-dawn window inside
             // itself — Plan night drops its seed's wall-clock TimeConditions for it — so
             // that window is the answer, UTC → the fill's local clock.
             if (container is NightFrontTransitContainer transit)
@@ -301,7 +301,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             if (inputs.NightEnd == null)
                 return new NightFrontFillNightDecision { Reason = NightFrontFillNightReason.NightEndUnknown };
 
-            // Night's end, not nautical dawn (ADR-023). The effective end of the enclosing
+            // Night's end, not nautical dawn. The effective end of the enclosing
             // conditions only names the gate when it sits on the night's end.
             var timeLeft = inputs.NightEnd.Value - inputs.Now;
             // Asking for the effective end with DateTime.MaxValue as the fallback means "no
@@ -367,7 +367,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             => new() { Reason = reason, Quiet = true };
 
         /// <summary>
-        /// Ground truth first (#27, ADR-023): an ItemStatus-as-truth test of the plan root's
+        /// Ground truth first: an ItemStatus-as-truth test of the plan root's
         /// own children — a child still created, running or skipped means the sequence
         /// stopped the plan before it finished.
         /// </summary>
@@ -414,8 +414,8 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         }
 
         /// <summary>
-        /// "a minute" / "90 s" / "2 h 5 m" — the pass-wait clause the label names
-        /// (Journey 27): the minute is the stock default and reads naturally; a shorter
+        /// "a minute" / "90 s" / "2 h 5 m" — the pass-wait clause the label names:
+        /// the minute is the stock default and reads naturally; a shorter
         /// wait names its seconds, a longer one its hours and minutes.
         /// </summary>
         internal static string DescribeWaitLength(TimeSpan delay)
@@ -452,9 +452,9 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
                    : FinishedClause(finishedAt, decision.TimeLeft, decision.NightEndGate);
 
         /// <summary>
-        /// The Refill/Continue activities' enabled-path "why won't it add" lines (Journey 21):
+        /// The Refill/Continue activities' enabled-path "why won't it add" lines:
         /// the reason <see cref="Decide"/> declined, in the same words the Transits health
-        /// line speaks once the chain ends (<c>useful-fill-window-spec.md</c>); null for the
+        /// line speaks once the chain ends; null for the
         /// reasons a line has nothing to say about.
         /// </summary>
         internal static string DescribeDecline(NightFrontFillNightDecision decision, DateTime finishedAt)
@@ -473,7 +473,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
                 NightFrontFillNightReason.NightEndUnknown => finished + " — the night's end could not be read from the plan, so not refilling",
                 NightFrontFillNightReason.EnclosingTimeConditionShut => finished + " — " + (decision.EnclosingTime ?? NightFrontLastTargetContinuation.WhyEnclosingTime(null)) + ", so not refilling",
                 NightFrontFillNightReason.TooLittleTimeLeft => decision.EnclosingTime is null
-                    // Below-threshold, not zero (#26) — the refill line's decline wording.
+                    // Below-threshold, not zero — the refill line's decline wording.
                     ? decision.TimeLeft is { } left && left > TimeSpan.Zero
                         ? finished + " — less than " + FormatDuration(decision.Threshold ?? TimeSpan.FromMinutes(MinimumFillMinutes)) + " left, so not refilling"
                         : finished + ", at the end of the night"
