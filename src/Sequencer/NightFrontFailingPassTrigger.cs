@@ -77,10 +77,10 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             // A NaN, infinite, zero or negative exposure time gives no half, so the floor decides
             // alone. With a 5 s floor, a 30 s shortest exposure gives a 15 s threshold, while a 4
             // s one gives 2 s and falls back to 5 s.
-            TimeSpan virtualhalf_ = double.IsFinite(shortestExposureSeconds) && shortestExposureSeconds > 0
+            TimeSpan half = double.IsFinite(shortestExposureSeconds) && shortestExposureSeconds > 0
                 ? TimeSpan.FromSeconds(shortestExposureSeconds / 2)
                 : TimeSpan.Zero;
-            return virtualhalf_ > floor ? virtualhalf_ : floor;
+            return half > floor ? half : floor;
         }
 
         /// <summary>The line a target's waits are announced by, once a night.</summary>

@@ -89,11 +89,11 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             double result = Fold360(Math.Round(raDeg, PushDecimalsOfDegree));
             // NINA shows RA in hours, so the sixty-minute check works on hours: 15 degrees make
             // one hour.
-            double raFold = result / 15.0;
-            if (NinaShowsSixtyMinutes(raFold))
+            double raHours = result / 15.0;
+            if (NinaShowsSixtyMinutes(raHours))
             {
                 // The next whole hour can be 24h, which folds back to 0 degrees.
-                result = Fold360((Math.Truncate(raFold) + 1) * 15.0);
+                result = Fold360((Math.Truncate(raHours) + 1) * 15.0);
             }
             return result;
         }

@@ -272,17 +272,16 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
                 return null;
             }
 
-            // Despite the name, this variable holds J2000 coordinates.
-            Coordinates jnow = coordinates.Transform(Epoch.J2000);
-            if (!IsFinite(jnow.RADegrees) || !IsFinite(jnow.Dec) || !IsFinite(positionAngleDeg))
+            Coordinates j2000 = coordinates.Transform(Epoch.J2000);
+            if (!IsFinite(j2000.RADegrees) || !IsFinite(j2000.Dec) || !IsFinite(positionAngleDeg))
             {
                 return null;
             }
 
             return new Panel
             {
-                RaDeg = Normalize360(jnow.RADegrees),
-                DecDeg = jnow.Dec,
+                RaDeg = Normalize360(j2000.RADegrees),
+                DecDeg = j2000.Dec,
                 RotationDeg = Normalize360(positionAngleDeg)
             };
         }

@@ -99,8 +99,8 @@ internal static class NightFrontLastTargetContinuation
         // Time and loop conditions are skipped because Build has already replaced them with the
         // night-end gate and a single pass. Whatever is left must pass now, or the continuation
         // would stop at once.
-        var floorParkOn = ((IConditionable)continuation).GetConditionsSnapshot().FirstOrDefault(Blocks);
-        if (floorParkOn != null) return Not(WhyBelowFloor);
+        var blocking = ((IConditionable)continuation).GetConditionsSnapshot().FirstOrDefault(Blocks);
+        if (blocking != null) return Not(WhyBelowFloor);
 
         return new NightFrontContinuationAttempt { Target = target, TargetName = name, Continuation = continuation, Until = until };
     }
