@@ -395,20 +395,20 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         public void PopulateItems(IEnumerable<ISequenceItem> newItems, string sourcePlanFileName = null) {
             // A null plan becomes an empty list, which empties the container except for running
             // items and one pending tracking reset.
-            var updatedRootBookkeeping = (newItems ?? Enumerable.Empty<ISequenceItem>()).ToList();
+            var incoming = (newItems ?? Enumerable.Empty<ISequenceItem>()).ToList();
             // Counting is armed before any item joins, so frames collected from the first exposure
             // onward are recorded.
-            NightFrontCollectedRecorder.StartCounting(updatedRootBookkeeping);
+            NightFrontCollectedRecorder.StartCounting(incoming);
             movingVerdicts.Forget();
             InstalledExposureVariant = null;
             // This runs before the loop below. The running target it compares against is still in
             // the container and still RUNNING at this point.
-            ContinueCenteringIfUnmoved(updatedRootBookkeeping);
+            ContinueCenteringIfUnmoved(incoming);
             ISequenceItem keptSiderealReset = null;
             foreach (var existing in Items.ToList()) {
                 // An item that reappears in the new plan is removed and added back, so it takes
                 // its new position instead of being skipped.
-                if (updatedRootBookkeeping.Any(item => ReferenceEquals(item, existing))) {
+                if (incoming.Any(item => ReferenceEquals(item, existing))) {
                     Remove(existing);
                     continue;
                 }
@@ -435,7 +435,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
                 Remove(existing);
             }
 
-            foreach (var item in updatedRootBookkeeping) {
+            foreach (var item in incoming) {
                 Add(item);
             }
 

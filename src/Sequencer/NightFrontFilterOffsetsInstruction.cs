@@ -438,8 +438,8 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
                 visited.Add(container);
                 foreach (var child in container.Items ?? new List<ISequenceItem>())
                 {
-                    var (filter, night) = FirstSwitchFilterIn(child, visited);
-                    if (filter != null || night) return (filter, night);
+                    var (filter, decided) = FirstSwitchFilterIn(child, visited);
+                    if (filter != null || decided) return (filter, decided);
                 }
                 // The NightFront container decides only after none of its children held a named
                 // switch, so a switch of its own still wins.

@@ -182,11 +182,11 @@ public static class NightFrontFilterOffsetsOptionsModel
                 }
                 // A filter can have a group estimate but no solo one; its solo counts then show as
                 // 0.
-                plain.TryGetValue(name, out var previous);
-                var solely = previous == null ? 0 : previous.BracketsUsed.Count;
-                var soleSet = previous?.SetAside == null ? 0 : previous.SetAside.Count;
-                var soleWindow = previous == null ? 0 : previous.BracketsInWindow;
-                cells[name] = $"{solely} used, {(soleSet > 0 ? $"{soleSet} set aside, " : string.Empty)}{soleWindow} in the last 90 days"
+                plain.TryGetValue(name, out var sole);
+                var soleUsed = sole == null ? 0 : sole.BracketsUsed.Count;
+                var soleSet = sole?.SetAside == null ? 0 : sole.SetAside.Count;
+                var soleWindow = sole == null ? 0 : sole.BracketsInWindow;
+                cells[name] = $"{soleUsed} used, {(soleSet > 0 ? $"{soleSet} set aside, " : string.Empty)}{soleWindow} in the last 90 days"
                     + $" · group {group.Group.ToString(CultureInfo.InvariantCulture)}: {estimate.BracketsUsed.Count} used";
             }
         }
@@ -239,10 +239,10 @@ public static class NightFrontFilterOffsetsOptionsModel
             var bound = NightFrontFilterOffsetsCommitRules.Steps(g.LargestBoundSteps);
             if (g.AwaitingBrackets)
             {
-                var stale = $"waiting for {g.MinimumBrackets.ToString(CultureInfo.InvariantCulture)} brackets in all ({(g.PooledBrackets ?? 0).ToString(CultureInfo.InvariantCulture)} so far) before anything is committed.";
+                var waiting = $"waiting for {g.MinimumBrackets.ToString(CultureInfo.InvariantCulture)} brackets in all ({(g.PooledBrackets ?? 0).ToString(CultureInfo.InvariantCulture)} so far) before anything is committed.";
                 return (g.HoldsReference
                     ? $"{name}: confirmed with the reference {g.ReferenceFilter} (closest: bound {bound} against tolerance {tolerance})"
-                    : $"{name}: confirmed (closest: bound {bound} against tolerance {tolerance})") + ", but " + stale;
+                    : $"{name}: confirmed (closest: bound {bound} against tolerance {tolerance})") + ", but " + waiting;
             }
             return g.HoldsReference
                 ? $"{name}: confirmed with the reference {g.ReferenceFilter}. Every member is bounded inside its tolerance " +

@@ -423,10 +423,10 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             try
             {
                 // null = unreadable; an empty list means a config with no moving targets.
-                var moving = read(path);
-                names = moving == null
+                var targets = read(path);
+                names = targets == null
                     ? null
-                    : moving
+                    : targets
                         .Where(t => t.IsMoving && !string.IsNullOrEmpty(t.NormalizedName))
                         .GroupBy(t => t.NormalizedName)
                         .ToDictionary(g => g.Key, g => KindFor(g.First().MotionKind));
