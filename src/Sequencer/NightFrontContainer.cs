@@ -893,9 +893,9 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         // searches downward from there, depth first in position order.
         public static NightFrontContainer FindAnywhere(ISequenceItem from) {
             // With a null `from` or no parent, the search starts from null and finds nothing.
-            var root = ((IDroppable)from)?.Parent;
-            while (((IDroppable)root)?.Parent != null) {
-                root = ((IDroppable)root).Parent;
+            var root = from?.Parent;
+            while (root?.Parent != null) {
+                root = root.Parent;
             }
 
             return FindInSubtree(root, new HashSet<ISequenceContainer>(ReferenceEqualityComparer.Instance));
@@ -1112,13 +1112,13 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             // A night rolled over since the last pass: the counts start clean.
             fillState.RollTo(now);
 
-            var children = ((SequentialContainer)this).GetItemsSnapshot().ToList();
+            var children = GetItemsSnapshot().ToList();
             var decision = NightFrontFillNight.Decide(new NightFrontFillNightInputs {
                 Enabled = SafeRead(env.Enabled, false),
                 HasFiller = env.Filler != null,
                 Cancelled = interruptRequested || token.IsCancellationRequested,
                 Children = children,
-                IsSafe = SafeRead(env.IsSafe, (bool?)null),
+                IsSafe = SafeRead(env.IsSafe, null),
                 Now = now,
                 NightEnd = SafeRead<DateTime?>(() => env.NightEnd(children, now), null),
                 CompletedFrames = env.CompletedFrames != null

@@ -166,7 +166,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
                 // trigger then does not wait rather than compare against an unknown starting
                 // count.
                 lock (gate) { passOpen = false; }
-                Logger.Debug($"NightFront: could not read the frames of '{((ISequenceEntity)Parent)?.Name}' at a pass's start ({ex.Message}).");
+                Logger.Debug($"NightFront: could not read the frames of '{Parent?.Name}' at a pass's start ({ex.Message}).");
             }
         }
 
@@ -187,7 +187,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             try {
                 ISequenceContainer loop = Parent;
                 // Only at the end of a pass, and only for an item of the loop this trigger sits in.
-                if (nextItem != null || previousItem == null || loop == null || !ReferenceEquals(((IDroppable)previousItem).Parent, loop)) {
+                if (nextItem != null || previousItem == null || loop == null || !ReferenceEquals(previousItem.Parent, loop)) {
                     // A null next item marks the end of the pass. Items from nested containers are
                     // ignored because their parent is not this loop.
                     return false;
@@ -223,7 +223,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
                 // A pass that credited frames to this container made progress.
                 return FramesCredited(loop) == frames;
             } catch (Exception ex) {
-                Logger.Debug($"NightFront: could not judge a pass of '{((ISequenceEntity)Parent)?.Name}' ({ex.Message}); not waiting.");
+                Logger.Debug($"NightFront: could not judge a pass of '{Parent?.Name}' ({ex.Message}); not waiting.");
                 // Any error while judging means no wait, so a fault here can never slow a working
                 // loop.
                 return false;
@@ -296,20 +296,20 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         /// loop's own name.
         /// </summary>
         internal static string TargetNameOf(ISequenceContainer loop) {
-            for (ISequenceContainer c = loop; c != null; c = ((IDroppable)c).Parent) {
+            for (ISequenceContainer c = loop; c != null; c = c.Parent) {
                 if (c is IDeepSkyObjectContainer deepSky) {
                     string targetName = deepSky.Target?.TargetName;
                     // The container's own name takes precedence over its target's name. The search
                     // stops at the first deep-sky container, even if that container has no usable
                     // name.
-                    if (!string.IsNullOrWhiteSpace(((ISequenceEntity)c).Name)) {
-                        return ((ISequenceEntity)c).Name;
+                    if (!string.IsNullOrWhiteSpace(c.Name)) {
+                        return c.Name;
                     }
                     return string.IsNullOrWhiteSpace(targetName) ? "a NightFront target" : targetName;
                 }
             }
 
-            string loopName = loop != null ? ((ISequenceEntity)loop).Name : null;
+            string loopName = loop != null ? loop.Name : null;
             // Outside any deep-sky container the loop's name is used, and a fixed phrase is used
             // when that name is blank as well.
             return !string.IsNullOrWhiteSpace(loopName) ? loopName : "a NightFront target";
@@ -319,7 +319,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         /// The nearest NightFront container a loop sits in, or null for a loop outside one.
         /// </summary>
         private static NightFrontContainer NightFrontContainerAbove(ISequenceContainer loop) {
-            for (ISequenceContainer c = loop; c != null; c = ((IDroppable)c).Parent) {
+            for (ISequenceContainer c = loop; c != null; c = c.Parent) {
                 if (c is NightFrontContainer nightFront) return nightFront;
             }
             return null;

@@ -396,7 +396,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             // The climb starts at this instruction's parent and moves one container up per pass;
             // current tracks the child whose later siblings are searched, so items before it are
             // never considered.
-            for (var parent = (from as IDroppable)?.Parent; parent != null; parent = parent.Parent)
+            for (var parent = from?.Parent; parent != null; parent = parent.Parent)
             {
                 var siblings = parent.Items;
                 var index = siblings?.IndexOf(current) ?? -1;
