@@ -19,7 +19,7 @@ public static class NightFrontFilterOffsetsOptionsModel
     {
         // A null live list becomes empty so the rest can count and filter it without null checks.
         // Null entries inside it are skipped at each use.
-        var live = (IReadOnlyList<NightFrontLiveFilter>)input.Live ?? Array.Empty<NightFrontLiveFilter>();
+        var live = input.Live ?? Array.Empty<NightFrontLiveFilter>();
         var stored = input.Stored ?? new NightFrontFilterOffsetsProfile();
         // The reference is trimmed before use, but filter names are compared ordinally and
         // untrimmed, so a live name with stray spaces never matches it.

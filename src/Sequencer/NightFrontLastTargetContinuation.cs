@@ -304,16 +304,16 @@ internal static class NightFrontLastTargetContinuation
             var unit = units[index];
             if (unit.Readout is { } mode && readout != mode.Mode)
             {
-                cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)((SetReadoutMode)unit.Readout).Clone());
+                cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)unit.Readout.Clone());
                 readout = mode.Mode;
             }
             // The filter switch is repeated before every sub, even when the filter has not
             // changed, so each sub starts on its own filter.
-            if (unit.Filter is { } swap) cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)((SwitchFilter)swap).Clone());
-            cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)((TakeExposure)unit.Exposure).Clone());
+            if (unit.Filter is { } swap) cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)swap.Clone());
+            cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)unit.Exposure.Clone());
         }
         // Only one dither is added, at the end of the whole cycle.
-        if (dither is not null) cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)((Dither)dither).Clone());
+        if (dither is not null) cycle.Add((global::NINA.Sequencer.SequenceItem.ISequenceItem)dither.Clone());
         NightFrontFailingPassTrigger.GuardIfImagingLoop(cycle);
 
         for (var i = 0; i < preserved.Count; i++)

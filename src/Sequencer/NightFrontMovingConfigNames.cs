@@ -351,7 +351,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             try
             {
                 path = configPath();
-                writeUtc = string.IsNullOrWhiteSpace(path) ? (DateTime?)null : lastWriteUtc(path);
+                writeUtc = string.IsNullOrWhiteSpace(path) ? null : lastWriteUtc(path);
             }
             catch (Exception)
             {
