@@ -134,8 +134,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
 
         public override bool Check(ISequenceItem previousItem, ISequenceItem nextItem) {
             // Without an instant the base time-of-day judgment applies unchanged.
-            if (UntilUtc is not System.DateTime untilUtcValue) return base.Check(previousItem, nextItem);
-            System.DateTime untilUtc = untilUtcValue;
+            if (UntilUtc is not System.DateTime untilUtc) return base.Check(previousItem, nextItem);
             System.DateTime nowUtc = AsUtc(UtcNow());
             // Reaching the instant exactly already counts as passed.
             if (IsPast(untilUtc, nowUtc)) {

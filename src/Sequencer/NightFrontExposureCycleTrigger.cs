@@ -170,10 +170,9 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             var takes = snapshot.OfType<TakeExposure>().ToList();
             // A container with a count loop of its own, or a body that does not match the cycle, is
             // left as it stands.
-            var controller = container as IConditionable;
             // A container's own count loop would repeat the body from its start, so skipping its
             // leading frames would not keep the cycle's place; it is left alone.
-            var ownLoop = controller?.GetConditionsSnapshot()?.OfType<LoopCondition>().Any() == true;
+            var ownLoop = (container as IConditionable)?.GetConditionsSnapshot()?.OfType<LoopCondition>().Any() == true;
             var body = ownLoop ? "it has a count loop of its own" : cycle.CheckBody(NightFrontJsonImporter.BodyPairs(container));
             if (body != null)
             {
