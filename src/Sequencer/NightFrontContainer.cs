@@ -546,8 +546,8 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
 
             // 0.001388888888888889 degrees is 5 arcseconds, since 5 / 3600 = 0.0013889.
             return NightFrontFramingPush.SeparationDeg(firstCoordinates.RADegrees, firstCoordinates.Dec,
-                                                       secondCoordinates.RADegrees, secondCoordinates.Dec) <= 0.001388888888888889 &&
-                   NightFrontFramingPush.AngleDeltaDeg(first.PositionAngle, second.PositionAngle) <= 0.1;
+                                                       secondCoordinates.RADegrees, secondCoordinates.Dec) <= NightFrontFramingPush.NoOpSeparationDeg &&
+                   NightFrontFramingPush.AngleDeltaDeg(first.PositionAngle, second.PositionAngle) <= NightFrontFramingPush.NoOpRotationDeg;
         }
 
         // Ends a running item at the next item boundary and remembers it
@@ -1124,7 +1124,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
                 CompletedFrames = env.CompletedFrames != null
                     ? SafeRead(() => env.CompletedFrames(this), 0)
                     : CompletedFramesInPlan(),
-                Threshold = () => SafeRead(env.Threshold, TimeSpan.FromMinutes(30)),
+                Threshold = () => SafeRead(env.Threshold, TimeSpan.FromMinutes(NightFrontFillNight.MinimumFillMinutes)),
                 Authorship = () => SafeRead(() => env.Authorship(SourcePlanFileName), null),
                 ReplanNonGaPlans = () =>
                     SafeRead(() => env.ReplanNonGaPlans(this), false),

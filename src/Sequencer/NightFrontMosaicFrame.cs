@@ -62,10 +62,10 @@ public static class NightFrontMosaicFrame {
     internal const string FramePanelsInstead = "Frame its panels one at a time instead.";
 
     // The farthest a panel may land from where the config has it and still count as not moved: 5″.
-    private const double NoOpFloorDeg = 0.001388888888888889;
+    private const double NoOpFloorDeg = NightFrontFramingPush.NoOpSeparationDeg;
 
     // The same for a panel's rotation, in degrees.
-    private const double RotationFloorDeg = 0.1;
+    private const double RotationFloorDeg = NightFrontFramingPush.NoOpRotationDeg;
 
     // Below an arcminute a distance is written in arcseconds.
     private const double ArcminuteDeg = 0.016666666666666666;
