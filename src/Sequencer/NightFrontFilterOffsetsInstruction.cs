@@ -108,7 +108,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
             // Clamped to 0 to 365; 0 is passed on to the runner unchanged.
             set { refreshDays = Math.Clamp(value, 0, MaxRefreshDays); RaisePropertyChanged(); }
         }
-        private int refreshDays = 7;
+        private int refreshDays = NightFrontFilterOffsetsPlanning.DefaultRefreshDays;
 
         internal const int MaxBudgetMinutes = 12 * 60;
         internal const int MaxRefreshDays = 365;

@@ -357,7 +357,7 @@ public static class NightFrontFilterOffsetsOptionsModel
         return baseLine
             + " Focus tolerance τ, how far from best focus the stars grow "
             + 5d.ToString("0", CultureInfo.InvariantCulture) + " % (the median of each filter's newest "
-            + 20.ToString(CultureInfo.InvariantCulture) + " well-fitted autofocus V-curves): "
+            + NightFrontFilterOffsetThresholds.FocusToleranceNewestFits.ToString(CultureInfo.InvariantCulture) + " well-fitted autofocus V-curves): "
             + string.Join(", ", taken) + " steps. Where it is known, a parfocal pair must be bounded within ½ τ, an offset bounded within ½ τ "
             + "of the reference commits 0 (unless the committed offset is itself more than ½ τ from the reference and the estimate is within ½ τ of it, "
             + "which leaves the table as it is), and a committed offset is rewritten only by an estimate more than ½ τ from it; "
