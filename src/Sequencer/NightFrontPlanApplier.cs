@@ -36,18 +36,16 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
 
         /// <summary>
         /// Test seam that simulates a fault inside the Apply pipeline at the
-        /// <see cref="NightFrontMetadataRecorder"/> construction (NFA-029/030)
+        /// <see cref="NightFrontMetadataRecorder"/> construction
         /// so a regression test can verify the rotator-listener detach + the
         /// <c>IsActive</c> safety brake end-to-end. AsyncLocal-stored: each
         /// test's ExecutionContext is independent, so when tests run in
         /// parallel one test's fault set cannot leak into another test's
-        /// <c>Apply</c> call (the v3.23.1 NFA-029 cleanup hardening that made
-        /// this safe for the SERIALISED test reads panel suite). Production
+        /// <c>Apply</c> call. Production
         /// code never sets it; the in-pipeline invoke is guarded by
         /// <c>!= null</c> so production reads stay a single un-contended
         /// AsyncLocal lookup.
-        /// v3.25.0 NFA-034 (settled FP-005): assembly-visibility REST TIGHTENED
-        /// from <c>public</c> → <c>internal</c> (plugin-only). Third-party
+        /// It is <c>internal</c> (plugin-only): third-party
         /// dependents (a future NINA plugin that builds on the
         /// NightFront primitives) lose the test-fault knob; the test
         /// suite already runs under <c>[assembly: InternalsVisibleTo]</c>
@@ -173,7 +171,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
         /// fails. The container runs the imported plan even when this returns
         /// false; what fails is the on-disk copy, which is what a later replan
         /// loads and archives.
-        /// <paramref name="now"/> names the archive entry (injected, per NFA-020):
+        /// <paramref name="now"/> names the archive entry (injected):
         /// back-to-back replans within the same second share one name and
         /// overwrite, which is fine — they are the same plan repeated.
         /// </summary>

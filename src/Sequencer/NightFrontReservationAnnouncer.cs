@@ -7,8 +7,8 @@ using NINA.Core.Utility;
 namespace RenvaLix.NINA.Nightfront.Sequencer
 {
     /// <summary>
-    /// The single place the plugin turns a plan's ReservationNotes into visible NINA output
-    /// (NightFront_Design.md, "Show the reservation notes in the plugin"). With no plan,
+    /// The single place the plugin turns a plan's ReservationNotes into visible NINA output.
+    /// With no plan,
     /// or a plan without notes, nothing is logged or announced.
     ///
     /// Per note text it writes one NightFront entry in NINA's log and, the first time
