@@ -87,11 +87,11 @@ internal static class NightFrontReplanRunner
             };
         }
 
-        var assemblyDir = Assembly.GetExecutingAssembly().Location;
-        var cliPath = NightFrontMetadataPaths.ResolveCliPath(Settings.Default.NightFrontCliPath, assemblyDir);
+        var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+        var cliPath = NightFrontMetadataPaths.ResolveCliPath(Settings.Default.NightFrontCliPath, assemblyLocation);
         if (cliPath == null)
         {
-            var expected = NightFrontMetadataPaths.CoLocatedCliPath(assemblyDir);
+            var expected = NightFrontMetadataPaths.CoLocatedCliPath(assemblyLocation);
             Logger.Error(
                 $"NightFront: {subject} could not find nightfront-cli.exe (expected at " +
                 $"'{expected}') — nothing was replanned, and tonight's existing plan has been left in place.");
@@ -135,11 +135,11 @@ internal static class NightFrontReplanRunner
             if (!scanFolder)
             {
                 var rememberedPlan = Path.Combine(folder, container.SourcePlanFileName);
-                var staleMarker = StaleRememberedPlanWarning(subject, folder, container.SourcePlanFileName, tonight, zone, now);
-                if (staleMarker != null)
+                var staleWarning = StaleRememberedPlanWarning(subject, folder, container.SourcePlanFileName, tonight, zone, now);
+                if (staleWarning != null)
                 {
                     // The remembered plan belongs to another night — folder scan instead, below.
-                    Logger.Warning(staleMarker);
+                    Logger.Warning(staleWarning);
                     scanFolder = true;
                     tonightDated = false;
                 }
@@ -264,7 +264,7 @@ internal static class NightFrontReplanRunner
                 };
             }
 
-            var result = NightFrontPlanResult.TryRead(cliOutputPath, out var presentButUnreadable);
+            var result = NightFrontPlanResult.TryRead(cliOutputPath, out var resultFileWasPresent);
             // Existence is checked apart from TryRead, so a missing file can be told from one that
             // is present but unreadable.
             var resultExists = File.Exists(cliOutputPath);
@@ -272,7 +272,7 @@ internal static class NightFrontReplanRunner
             NightFrontCliDiagnostics.Log(result, cliStderr, subject);
 
             var disposition = NightFrontPlanOutcome.Decide(result, resultExists, allowLegacyNoResultContract: true,
-                resultFileUnreadable: presentButUnreadable && result == null);
+                resultFileUnreadable: resultFileWasPresent && result == null);
             if (disposition == NightFrontPlanDisposition.EmptyContainer)
             {
                 // Only when emptying is requested does a running last-target continuation win. The
@@ -323,14 +323,14 @@ internal static class NightFrontReplanRunner
                 NightFrontStatusPublisher.TryPublish(folder, result, conditions, now);
                 // Reservation and site notes are announced only when the container was emptied.
                 // Otherwise the finished plan stays and the suffixes are empty.
-                var noNotes = request.EmptyContainerOnNothingToPlan
+                var reservationNotesSuffix = request.EmptyContainerOnNothingToPlan
                     ? NightFrontReservationAnnouncer.Announce(result, request.LogSubject) : string.Empty;
-                var noSiteNotes = request.EmptyContainerOnNothingToPlan
+                var siteNotesSuffix = request.EmptyContainerOnNothingToPlan
                     ? NightFrontSiteAnnouncer.Announce(result, request.LogSubject) : string.Empty;
                 return new NightFrontReplanOutcome
                 {
                     Kind = NightFrontReplanOutcomeKind.NothingToPlan, Authorship = priorAuthorship, Result = result,
-                    ReservationNotesSuffix = noNotes, SiteNotesSuffix = noSiteNotes,
+                    ReservationNotesSuffix = reservationNotesSuffix, SiteNotesSuffix = siteNotesSuffix,
                 };
             }
 
@@ -585,8 +585,8 @@ internal static class NightFrontReplanRunner
         // matched file.
         if (matchedFile is not null && endedExport is not null)
         {
-            var dropout = RenvaLix.NINA.Nightfront.Import.NightFrontMetadataPaths.DistanceFromNow(matchedFile, nowUtc);
-            if (dropout is { } dt && endedDrift < dt)
+            var matchedDistance = RenvaLix.NINA.Nightfront.Import.NightFrontMetadataPaths.DistanceFromNow(matchedFile, nowUtc);
+            if (matchedDistance is { } dt && endedDrift < dt)
             {
                 return endedExport;
             }
@@ -645,10 +645,10 @@ internal static class NightFrontReplanRunner
         markerOf = tonightFile;
         // If tonight's file is missing, or its marker is optimizer-authored, the search goes on to
         // the nearest ended export.
-        var banked = File.Exists(tonightFile) ? NightFrontPlanAuthorship.TryRead(tonightFile) : null;
-        if (banked is not null && !banked.IsGaAuthored)
+        var tonightMarker = File.Exists(tonightFile) ? NightFrontPlanAuthorship.TryRead(tonightFile) : null;
+        if (tonightMarker is not null && !tonightMarker.IsGaAuthored)
         {
-            return banked;
+            return tonightMarker;
         }
 
         var dawn = RenvaLix.NINA.Nightfront.Import.NightFrontMetadataPaths.NearestEndedExport(
@@ -667,7 +667,7 @@ internal static class NightFrontReplanRunner
 
         // When neither marker is hand-built, tonight's file's marker is returned, possibly null.
         // markerOf still names tonight's file in that case.
-        return banked;
+        return tonightMarker;
     }
 
     // Runs the populate, then carries the comet/asteroid verdicts across it even when the
