@@ -299,7 +299,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             double? hostVMag = HostStar?.VMag is double h && double.IsFinite(h) ? h : (double?)null;
             Import.NightFrontFramePlacement placement = null;
             string noPlacement = null;
-            string skippedHostNote = null;
+            string comparisonNote = null;
 
             bool needsPlacement = HostStar != null && HostStar.HasPosition;
             // Placement is resolved only when frames are really taken and something needs it: the
@@ -317,30 +317,30 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             // comes first, then a missing host V, then a missing placement. Each branch empties
             // the star list, so the ladder then checks the host alone.
             if (stars.Count > 0 && MeasureOverride != null) {
-                skippedHostNote = "this step measured the host alone";
+                comparisonNote = "this step measured the host alone";
                 stars = new List<Import.NightFrontTransitStar>();
             } else if (stars.Count > 0 && hostVMag == null) {
-                skippedHostNote = "the plan states no V for the host star, so a comparison star's "
+                comparisonNote = "the plan states no V for the host star, so a comparison star's "
                     + "brightness could not be checked against it";
                 stars = new List<Import.NightFrontTransitStar>();
             } else if (stars.Count > 0) {
                 // A placement built from the target's coordinates still carries a note here. When
                 // the placement exists, that note is reported but the stars are kept.
-                skippedHostNote = noPlacement;
+                comparisonNote = noPlacement;
                 if (placement == null) {
                     // The frame could not be placed, so no comparison star can be looked up in it.
-                    skippedHostNote = skippedHostNote ?? "nothing to place them in the frame with";
+                    comparisonNote = comparisonNote ?? "nothing to place them in the frame with";
                     stars = new List<Import.NightFrontTransitStar>();
                 }
             }
 
             // With no comparison stars left, the report says how the host was found in the frame.
-            string noPlacementFallback = null;
+            string hostNote = null;
             // This applies only when the host must be placed and no comparison star survived. With
             // no placement, the measurement reads the brightest star near the middle of the frame
             // as the host. With a placement, any note on how it was made is passed on.
             if (MeasureOverride == null && needsPlacement && stars.Count == 0) {
-                noPlacementFallback = placement == null
+                hostNote = placement == null
                     ? $"host star not placed in the frame ({noPlacement ?? "nothing to place it with"}), "
                       + "so the brightest star in the middle of the frame was read as the host"
                     : (noPlacement == null ? null : $"host star {noPlacement}");
@@ -360,7 +360,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
                 measure, () => SetupEndsUtc.HasValue && (UtcNowOverride?.Invoke() ?? DateTime.UtcNow) >= Import.NightFrontUtc.AsUtc(SetupEndsUtc.Value), token,
                 MaxExposureSeconds);
 
-            string report = WithFallbackReason(Import.NightFrontTransitLadder.Describe(pick, hostName, FilterName, PeakCeilingFraction, skippedHostNote, noPlacementFallback));
+            string report = WithFallbackReason(Import.NightFrontTransitLadder.Describe(pick, hostName, FilterName, PeakCeilingFraction, comparisonNote, hostNote));
             string evidence = Import.NightFrontTransitLadder.ComparisonStatus(pick);
             LastReport = report;
             LastRunTimestamp = DateTime.Now;
@@ -385,10 +385,10 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
             // The memory key matches the one used for Recall: folder, profile id, host target id,
             // filter and horizontal binning. 'now' is the time captured when Execute began, not
             // the time the pick finished.
-            bool remembered2 = Import.NightFrontTransitExposureMemory.Remember(
+            bool saved = Import.NightFrontTransitExposureMemory.Remember(
                 folder, profileId, HostTargetId, FilterName, pick.ChosenSeconds.Value, now, binning);
 
-            string note = $"{report}{(remembered2 ? $" Remembered for next time: {pick.ChosenSeconds} s." : "")}";
+            string note = $"{report}{(saved ? $" Remembered for next time: {pick.ChosenSeconds} s." : "")}";
             // Dropped, unchecked or unplaced stars mean the exposure went out without the full check,
             // so the outcome is logged as a warning.
             bool starsUnknown = pick.ComparisonsDropped.Count > 0
@@ -707,9 +707,9 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         internal int HandOff(int seconds) {
             // Only the siblings that follow this item in the same parent are searched. The first
             // of them that is a container receives the exposure, and any later containers do not.
-            ISequenceContainer cls = Parent;
-            if (cls == null) return 0;
-            var items = cls.GetItemsSnapshot().ToList();
+            ISequenceContainer parent = Parent;
+            if (parent == null) return 0;
+            var items = parent.GetItemsSnapshot().ToList();
             // If this item is not found among its parent's items, nothing is written.
             int mine = items.IndexOf(this);
             var below = mine < 0 ? null : items.Skip(mine + 1).OfType<ISequenceContainer>().FirstOrDefault();
