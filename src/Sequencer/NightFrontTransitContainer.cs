@@ -513,7 +513,7 @@ public class NightFrontTransitContainer : DeepSkyObjectContainer
         var missing = new List<string>();
 
         // A slot that is stated but no longer holds an item of the expected type is reported as missing.
-        T wh<T>(int? index, string role) where T : class
+        T HookAt<T>(int? index, string role) where T : class
         {
             if (index is not int i)
             {
@@ -531,9 +531,9 @@ public class NightFrontTransitContainer : DeepSkyObjectContainer
             return null;
         }
 
-        Attach(wh<WaitForTime>(slots.Wait, "wait"), wh<MoveFocuserRelative>(slots.Defocus, "defocus"), wh<MoveFocuserRelative>(slots.Restore, "focus restore"));
-        AttachCooling(wh<CoolCamera>(slots.Cool, "cool"), wh<CoolCamera>(slots.RestoreSetpoint, "setpoint restore"));
-        AttachAutofocus(wh<RunAutofocus>(slots.Autofocus, "start autofocus"));
+        Attach(HookAt<WaitForTime>(slots.Wait, "wait"), HookAt<MoveFocuserRelative>(slots.Defocus, "defocus"), HookAt<MoveFocuserRelative>(slots.Restore, "focus restore"));
+        AttachCooling(HookAt<CoolCamera>(slots.Cool, "cool"), HookAt<CoolCamera>(slots.RestoreSetpoint, "setpoint restore"));
+        AttachAutofocus(HookAt<RunAutofocus>(slots.Autofocus, "start autofocus"));
 
         if (restoreItem is not null && restoreSteps is int savedSteps)
         {
@@ -1418,9 +1418,9 @@ public class NightFrontTransitContainer : DeepSkyObjectContainer
         // the transit.
         while (current is not null)
         {
-            if (current is ITriggerable coordinated)
+            if (current is ITriggerable triggerable)
             {
-                triggers.AddRange(coordinated.GetTriggersSnapshot() ?? Enumerable.Empty<ISequenceTrigger>());
+                triggers.AddRange(triggerable.GetTriggersSnapshot() ?? Enumerable.Empty<ISequenceTrigger>());
             }
 
             current = current.Parent;

@@ -268,18 +268,18 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
                     }
 
                     var on = info.CoolerOn;
-                    var now2 = info.TemperatureSetPoint;
-                    if (on && !double.IsFinite(now2))
+                    var setpoint = info.TemperatureSetPoint;
+                    if (on && !double.IsFinite(setpoint))
                         return false; // no reading yet
 
                     // The setpoint is put back only while it still matches the dark set's
                     // temperature within 0.05 °C. For example, dark -10.0 and setpoint -10.03
                     // restores, while setpoint -5 is taken as the user's choice and is left alone.
-                    if (!on || Math.Abs(now2 - dark.Value) >= 0.05)
+                    if (!on || Math.Abs(setpoint - dark.Value) >= 0.05)
                     {
                         // The setpoint is no longer the dark set's, so it is not forced back.
                         skippedBecause = on
-                            ? "set to " + NightFrontTransitCooling.Format(now2) + " °C"
+                            ? "set to " + NightFrontTransitCooling.Format(setpoint) + " °C"
                             : "with its cooler off";
                     }
                     else
