@@ -26,12 +26,11 @@ namespace RenvaLix.NINA.Nightfront.Sequencer {
         /// not called. The clone's Target is the same instance as the original's.
         /// </summary>
         public override object Clone() {
-            var clone = new NightFrontTargetContext() {
+            return new NightFrontTargetContext() {
                 Name = Name,
                 Target = Target,
                 EndedByPlanReplacement = EndedByPlanReplacement,
             };
-            return clone;
         }
 
         public override string ToString() {
