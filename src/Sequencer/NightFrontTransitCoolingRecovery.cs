@@ -275,7 +275,7 @@ namespace RenvaLix.NINA.Nightfront.Sequencer
                     // The setpoint is put back only while it still matches the dark set's
                     // temperature within 0.05 °C. For example, dark -10.0 and setpoint -10.03
                     // restores, while setpoint -5 is taken as the user's choice and is left alone.
-                    if (!on || Math.Abs(setpoint - dark.Value) >= 0.05)
+                    if (!on || Math.Abs(setpoint - dark.Value) >= NightFrontTransitCooling.SetpointTolerance)
                     {
                         // The setpoint is no longer the dark set's, so it is not forced back.
                         skippedBecause = on
