@@ -353,7 +353,7 @@ public static class NightFrontStarPeak {
         var deviations = sorted.Select(s => System.Math.Abs(s - median)).OrderBy(d => d).ToList();
         // 1.4826 times the median absolute deviation estimates a Gaussian sigma. It is robust to
         // the stars themselves.
-        return (median, 1.4826 * deviations[deviations.Count / 2]);
+        return (median, NightFrontFilterOffsetsEstimator.MadToSigma * deviations[deviations.Count / 2]);
     }
 
     private static int SampledMedian(ushort[] data, int width, int x0, int x1, int y0, int y1) {
