@@ -374,8 +374,8 @@ public sealed class NightFrontActivityLog : INotifyPropertyChanged {
 
     private string SafeFolder() {
         try {
-            var config = baseFolderProvider?.Invoke();
-            return string.IsNullOrWhiteSpace(config) ? null : Path.Combine(config, "nina-logs");
+            var baseFolder = baseFolderProvider?.Invoke();
+            return string.IsNullOrWhiteSpace(baseFolder) ? null : Path.Combine(baseFolder, "nina-logs");
         } catch {
             return null;
         }
